@@ -1,0 +1,61 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+
+using Autodesk.Revit.DB;
+
+using WSMDotNetWrapper;
+
+namespace AXMImporter.WSMVisitor
+{
+  public class WSMFaceVisitor : WSMVisitorBase
+  {
+    public WSMFaceVisitor(RevitHelper revitHelper, StreamWriter logger, bool isMetric) : base(revitHelper, logger, isMetric) { }
+
+    public void VisitingFaces(UInt64 originalHistory, UInt64 history, UInt64 instance, string instancestr, ArrayList faces)
+    {
+      if (instance == APIWSMConstants.APIINVALID_ID) {
+        // Create a reference family
+        string categoryName = string.Empty;
+        string templatePath = RevitHelper.GetFamilyTemplatePath(categoryName, IsMetric);
+        var familyDoc = RevitAPIUtils.CreateFamilyDocument(RevitHelper.App, RevitHelper.Doc, templatePath, false, Logger);
+        IList<ElementId> elementIds = new List<ElementId>();
+        bool bSuccess = TranslateUtils.TranslateNonownedFaces(RevitHelper.Doc, familyDoc, history, faces, Logger, ref elementIds);
+
+        // Finish the reference
+        ElementId referencedElemID = ElementId.InvalidElementId;
+
+        if (bSuccess) {
+          referencedElemID = RevitHelper.LoadFamilyToDoc(familyDoc, RevitHelper.LowestLevel.GetPlaneReference(), null, Logger);
+        }
+
+        familyDoc.Close(false);
+      } else {
+        // Unlike the body visitor, the dictionary is indexed directly, so a history missing from
+        // it throws KeyNotFoundException.
+        FormItGroupInfo formItGroupInfo = RevitHelper.FormItGroupInfosOfHistories[originalHistory];
+        Document groupDoc = formItGroupInfo.familyDoc;
+
+        IList<ElementId> elementIds = new List<ElementId>();
+        bool bSuccess = TranslateUtils.TranslateNonownedFaces(RevitHelper.Doc, groupDoc, history, faces, Logger, ref elementIds);
+
+        if (bSuccess) {
+          string familyTypeName = string.Empty;
+          if (!RevitHelper.TransformManager.GetFamilyTypeName(instancestr, ref familyTypeName)) {
+            familyTypeName = RevitHelper.CreateNewFamilyType(groupDoc,
+                                                             formItGroupInfo.bIsGeneratedFromRFA,
+                                                             formItGroupInfo.bIsGeneratedFromBuilinRFA,
+                                                             formItGroupInfo.sFamilyCategory,
+                                                             formItGroupInfo.sFamilyReference,
+                                                             formItGroupInfo.sFamilyType,
+                                                             formItGroupInfo.sFamilyExtraData);
+            RevitHelper.TransformManager.SetFamilyTypeName(instancestr, familyTypeName);
+          }
+
+          AssociateElementsWithVisibleParameter(groupDoc, familyTypeName, elementIds);
+        }
+      }
+    }
+  }
+}

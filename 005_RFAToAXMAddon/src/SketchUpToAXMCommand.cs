@@ -1,0 +1,30 @@
+#region Namespaces
+using System.Drawing.Imaging;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+using log4net;
+#endregion
+
+namespace RFAToAXMAddon
+{
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    [Journaling(JournalingMode.NoCommandData)]
+    public class SketchUpToAXMCommand : IExternalCommand
+    {
+        #region External Command Execute
+
+        // The external command entry point invoked by the Revit framework.
+        // The external application is activated right before the command execution and deactivated right after it is finished.
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            // Same entry point as RFAToAXMCommand. Nothing here is specific to SketchUp.
+            Command_IMP cmd = new Command_IMP();
+            return cmd.Execute(commandData, ref message, elements);
+        }
+
+        #endregion
+    }
+}
