@@ -9,7 +9,8 @@ namespace RFAToAXMAddon
 {
     /// <summary>
     /// Decides access from the ACL entries that apply to the current Windows user SID or to any of
-    /// its group SIDs. A null or empty path, or any error while reading the ACL, gives false.
+    /// its group SIDs; where the platform has no ACLs, from the POSIX permission bits. A null or
+    /// empty path, or any other error while reading the ACL, gives false.
     /// </summary>
     class PermissionHelper
     {
@@ -27,6 +28,10 @@ namespace RFAToAXMAddon
                 // compare directly with identity.Groups and User.Value.
                 AuthorizationRuleCollection collection = rules.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
                 return IsAccessAllowedUnderRulesUsingIdentity(FileSystemRights.Read, collection, WindowsIdentity.GetCurrent());
+            }
+            catch (PlatformNotSupportedException)
+            {
+                return Mono.Unix.Native.Syscall.access(filePath, Mono.Unix.Native.AccessModes.R_OK) == 0;
             }
             catch
             {
@@ -49,6 +54,10 @@ namespace RFAToAXMAddon
                 AuthorizationRuleCollection collection = rules.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
                 return IsAccessAllowedUnderRulesUsingIdentity(FileSystemRights.Read, collection, WindowsIdentity.GetCurrent());
             }
+            catch (PlatformNotSupportedException)
+            {
+                return Mono.Unix.Native.Syscall.access(directoryPath, Mono.Unix.Native.AccessModes.R_OK | Mono.Unix.Native.AccessModes.X_OK) == 0;
+            }
             catch
             {
                 ;
@@ -69,6 +78,10 @@ namespace RFAToAXMAddon
                 DirectorySecurity rules = Directory.GetAccessControl(directoryPath);
                 AuthorizationRuleCollection collection = rules.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
                 return IsAccessAllowedUnderRulesUsingIdentity(FileSystemRights.Write, collection, WindowsIdentity.GetCurrent());
+            }
+            catch (PlatformNotSupportedException)
+            {
+                return Mono.Unix.Native.Syscall.access(directoryPath, Mono.Unix.Native.AccessModes.W_OK | Mono.Unix.Native.AccessModes.X_OK) == 0;
             }
             catch
             {
