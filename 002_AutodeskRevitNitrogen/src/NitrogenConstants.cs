@@ -58,6 +58,7 @@ namespace Autodesk.Revit.Nitrogen
             CONSUMERSECRETE = consumerSecretkey;
             CONSUMERKEY_STAGING = stagingConsumerKey;
             CONSUMERSECRETE_STAGING = stagingConsumerSecret;
+            NitrogenConstants.ProductionStorageLocation = Environment.GetEnvironmentVariable("NITROGEN_STORAGE_LOCATION") ?? NitrogenConstants.ProductionStorageLocation;
         }
 
         public static StorageResponse List(AdWebServicesBaseUI adServiceUI, string userId, string serviceId, string folderId)

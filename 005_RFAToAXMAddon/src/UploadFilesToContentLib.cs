@@ -70,16 +70,16 @@ namespace RFAToAXMAddon
                     return;
                 }
                 string folderId = null;
-                if (!NitrogenRestClientUtils.DoesFileOrFolderExist(formItName, AdWebServicesBaseUI.GetInstance(), "@me", "my", ref folderId))
+                if (!NitrogenRestClientUtils.DoesFileOrFolderExist(formItName, AdWebServicesBaseUI.GetInstance(), "@me", "my", out folderId))
                 {
-                    NitrogenRestClientUtils.CreateFolder(formItName, AdWebServicesBaseUI.GetInstance(), "@me", "my", "@root", null, ref folderId);
+                    NitrogenRestClientUtils.CreateFolder(formItName, AdWebServicesBaseUI.GetInstance(), "@me", "my", "@root", null, out folderId);
                 }
                 // The Content folder is looked up or created only when the FormIt folder id is
                 // known; otherwise contentLibFolderId stays null and Upload refuses to run.
                 if (folderId != null &&
-                    !NitrogenRestClientUtils.DoesFileOrFolderExist(formItName + "/" + contentLibName, AdWebServicesBaseUI.GetInstance(), "@me", "my", ref contentLibFolderId))
+                    !NitrogenRestClientUtils.DoesFileOrFolderExist(formItName + "/" + contentLibName, AdWebServicesBaseUI.GetInstance(), "@me", "my", out contentLibFolderId))
                 {
-                    NitrogenRestClientUtils.CreateFolder(contentLibName, AdWebServicesBaseUI.GetInstance(), "@me", "my", folderId, null, ref contentLibFolderId);
+                    NitrogenRestClientUtils.CreateFolder(contentLibName, AdWebServicesBaseUI.GetInstance(), "@me", "my", folderId, null, out contentLibFolderId);
                 }
             }
             catch (Exception ex)
@@ -160,8 +160,8 @@ namespace RFAToAXMAddon
                             }
                             string folderName = Path.GetFileName(folderPath);
                             string folderId = null;
-                            if (NitrogenRestClientUtils.FindFolder(folderName, AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, ref folderId)
-                                || NitrogenRestClientUtils.CreateFolder(folderName, AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, null, ref folderId))
+                            if (NitrogenRestClientUtils.FindFolder(folderName, AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, out folderId)
+                                || NitrogenRestClientUtils.CreateFolder(folderName, AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, null, out folderId))
                             {
                                 readWriterLock.EnterWriteLock();
                                 try
@@ -300,7 +300,7 @@ namespace RFAToAXMAddon
                             string fileId = null;
                             // An existing file of the same name is replaced and reported as
                             // overwritten rather than uploaded as a second copy.
-                            if (NitrogenRestClientUtils.FindFile(Path.GetFileName(filePath), AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, ref fileId))
+                            if (NitrogenRestClientUtils.FindFile(Path.GetFileName(filePath), AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, out fileId))
                             {
                                 var response = NitrogenRestClient.UpdateFile(AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, filePath, fileId, null);
                                 if (response.Response.Files.Length == 1)
