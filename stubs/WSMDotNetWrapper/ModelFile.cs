@@ -93,15 +93,16 @@ namespace WSMDotNetWrapper
                     }
                     else if (s.Keyword == "units")
                     {
-                        units = s.Text.ToLowerInvariant() == "metric" ? UnitMeasure.UnitMeasureMetric : UnitMeasure.UnitMeasureImperial;
+                        string text = s.Text.ToLowerInvariant();
+                        if (text != "imperial" && text != "metric")
+                        {
+                            throw s.Error("is imperial or metric");
+                        }
+                        units = text == "metric" ? UnitMeasure.UnitMeasureMetric : UnitMeasure.UnitMeasureImperial;
                     }
                     else if (s.Keyword == "sun")
                     {
                         sunData = ReadSun(s);
-                    }
-                    else if (s.Keyword == "history")
-                    {
-                        break;
                     }
                 }
             }
@@ -152,7 +153,7 @@ namespace WSMDotNetWrapper
     internal class ModelLoader
     {
         private readonly List<History> histories = new List<History>();
-        private readonly List<Tuple<WSMObject, string, Statement>> groupReferences = new List<Tuple<WSMObject, string, Statement>>();
+        private readonly List<Tuple<WSMObject, string, Statement, History>> groupReferences = new List<Tuple<WSMObject, string, Statement, History>>();
         private History history;
         private Dictionary<string, UInt64> levels, materials;
         private WSMObject last;                      // the object the modifiers apply to
@@ -221,6 +222,20 @@ namespace WSMDotNetWrapper
                     throw reference.Item3.Error(count == 0 ? "no history named '" + reference.Item2 + "'" : "several histories named '" + reference.Item2 + "'");
                 }
             }
+            foreach (var reference in groupReferences)
+            {
+                if (Places(histories.First(h => h.Name == reference.Item2), reference.Item4, new HashSet<History>()))
+                {
+                    throw reference.Item3.Error("history '" + reference.Item2 + "' places this one in turn");
+                }
+            }
+        }
+
+        /// <summary>Whether the history places the other one, through its groups or theirs.</summary>
+        private bool Places(History placing, History placed, HashSet<History> seen)
+        {
+            return placing == placed || (seen.Add(placing) && groupReferences.Where(r => r.Item4 == placing)
+                .Any(r => Places(histories.First(h => h.Name == r.Item2), placed, seen)));
         }
 
         private void StartHistory(string name)
@@ -296,8 +311,12 @@ namespace WSMDotNetWrapper
                     History.Link(last, end);
                     break;
                 case "group":
+                    if (s.Words.Length == 0)
+                    {
+                        throw s.Error("names the history it places");
+                    }
                     last = group = history.Add(ObjectType.APIGroup, s.Text);
-                    groupReferences.Add(Tuple.Create(last, s.Text, s));
+                    groupReferences.Add(Tuple.Create(last, s.Text, s, history));
                     break;
                 case "instance":
                     if (group == null)
