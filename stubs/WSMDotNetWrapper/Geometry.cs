@@ -11,7 +11,7 @@ namespace WSMDotNetWrapper
         public double y { get; }
         public double z { get; }
 
-        public APIPoint3d(double x, double y, double z)
+        internal APIPoint3d(double x, double y, double z)
         {
             this.x = x;
             this.y = y;
@@ -27,7 +27,7 @@ namespace WSMDotNetWrapper
         public double y { get; }
         public double z { get; }
 
-        public APIVector3d(double x, double y, double z)
+        internal APIVector3d(double x, double y, double z)
         {
             this.x = x;
             this.y = y;

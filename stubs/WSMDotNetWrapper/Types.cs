@@ -72,14 +72,14 @@ namespace WSMDotNetWrapper
     /// <summary>Where and when the sun of a model is: degrees, hours from UTC, a date and an hour.</summary>
     public class APISunData
     {
-        public double Latitude { get; set; }
-        public double Longitude { get; set; }
-        public double UTCTimeZone { get; set; }
-        public int SunLocationYear { get; set; }
-        public int SunLocationMonth { get; set; }
-        public int SunLocationDay { get; set; }
+        public double Latitude { get; internal set; }
+        public double Longitude { get; internal set; }
+        public double UTCTimeZone { get; internal set; }
+        public int SunLocationYear { get; internal set; }
+        public int SunLocationMonth { get; internal set; }
+        public int SunLocationDay { get; internal set; }
         /// <summary>Hours after midnight, e.g. 13.5 for 13:30.</summary>
-        public double SunLocationTime { get; set; }
+        public double SunLocationTime { get; internal set; }
     }
 
     /// <summary>Ground data of a model. The parts only pass it on; the stand-in's files hold none.</summary>
