@@ -124,7 +124,6 @@ namespace Autodesk.Revit.DB
             }
             Document document = Read(application, path, Path.GetFileNameWithoutExtension(path), family);
             document.PathName = Path.GetFullPath(path);
-            document.IsModified = false;
             return document;
         }
 
@@ -240,6 +239,7 @@ namespace Autodesk.Revit.DB
                 view.Name = "{3D}";
                 document.Add(view);
             }
+            document.IsModified = false;
             return document;
         }
 

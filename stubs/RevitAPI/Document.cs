@@ -210,6 +210,7 @@ namespace Autodesk.Revit.DB
             }
             family.FamilyCategory = owner.FamilyCategory;
             family.Definition = familyDocument.Copy(name);
+            family.MaterialMap = ReceiveMaterials(familyDocument);
             FamilyContent content = family.Definition.FamilyData;
             List<string> typeNames = content.Types.Select(t => t.Name).ToList();
             if (typeNames.Count == 0)
@@ -242,6 +243,35 @@ namespace Autodesk.Revit.DB
             }
             MarkModified();
             return true;
+        }
+
+        /// <summary>Copies the family document's materials (and their appearance assets) that this document lacks, by name.</summary>
+        private Dictionary<int, ElementId> ReceiveMaterials(Document source)
+        {
+            Dictionary<int, ElementId> map = new Dictionary<int, ElementId>();
+            foreach (Material material in source.LiveElements().OfType<Material>())
+            {
+                Material here = LiveElements().OfType<Material>().FirstOrDefault(m => m.Name == material.Name);
+                if (here == null)
+                {
+                    here = (Material)material.CloneFor(this);
+                    here.AppearanceAssetId = ElementId.InvalidElementId;
+                    AppearanceAssetElement asset = source.GetElement(material.AppearanceAssetId) as AppearanceAssetElement;
+                    if (asset != null)
+                    {
+                        AppearanceAssetElement assetHere = AppearanceAssetElement.GetAppearanceAssetElementByName(this, asset.Name);
+                        if (assetHere == null)
+                        {
+                            assetHere = (AppearanceAssetElement)asset.CloneFor(this);
+                            Add(assetHere);
+                        }
+                        here.AppearanceAssetId = assetHere.Id;
+                    }
+                    Add(here);
+                }
+                map[material.Id.IntegerValue] = here.Id;
+            }
+            return map;
         }
 
         /// <summary>Imports a SAT polygon list as one import instance; InvalidElementId when the file holds no face.</summary>

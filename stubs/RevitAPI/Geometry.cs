@@ -812,7 +812,14 @@ namespace Autodesk.Revit.DB
                 return Enumerable.Empty<Solid>();
             }
             Document definition = family.Definition;
-            return DocumentSolids(definition, definition.FamilyData.FindType(symbol.TypeKey), depth + 1, null);
+            // Materials of the family's copy are the ones loaded with it into the symbol's document.
+            Func<ElementId, ElementId> material = id =>
+            {
+                ElementId mapped;
+                return family.MaterialMap != null && family.MaterialMap.TryGetValue(id.IntegerValue, out mapped) ? mapped : ElementId.InvalidElementId;
+            };
+            return DocumentSolids(definition, definition.FamilyData.FindType(symbol.TypeKey), depth + 1, null)
+                .Select(s => new Solid(s.FaceList.Select(f => new Face(f.Facets, material(f.BaseMaterialId))))).ToList();
         }
 
         /// <summary>Solids a family document shows for one of its types (or for its current type).</summary>
@@ -829,22 +836,32 @@ namespace Autodesk.Revit.DB
             }
             foreach (Element element in doc.LiveElements())
             {
-                if ((shown != null && !shown(element)) || !IsVisible(doc, element, type))
+                if (element is ElementType || (shown != null && !shown(element)) || !IsVisible(doc, element, type))
                 {
                     continue;
                 }
                 FamilyInstance instance = element as FamilyInstance;
-                if (instance != null)
-                {
-                    Transform transform = instance.GetTransform();
-                    solids.AddRange(SymbolSolids(instance.Symbol, depth).Select(s => s.TransformedBy(transform)));
-                }
-                else
-                {
-                    solids.AddRange(element.OwnSolids());
-                }
+                IEnumerable<Solid> own = instance != null
+                    ? SymbolSolids(instance.Symbol, depth).Select(s => s.TransformedBy(instance.GetTransform()))
+                    : element.OwnSolids();
+                solids.AddRange(Painted(element, own));
             }
             return solids;
+        }
+
+        /// <summary>The solids with the element's painted faces taking their paint's material.</summary>
+        private static IEnumerable<Solid> Painted(Element element, IEnumerable<Solid> solids)
+        {
+            if (element.Paint.Count == 0)
+            {
+                return solids;
+            }
+            int index = 0;
+            return solids.Select(s => new Solid(s.FaceList.Select(f =>
+            {
+                ElementId paint;
+                return element.Paint.TryGetValue(index++, out paint) ? new Face(f.Facets, paint) : f;
+            }).ToList())).ToList();
         }
 
         /// <summary>An element's visibility: its own Visible value, or the type's value of the family parameter it is tied to.</summary>
