@@ -540,7 +540,7 @@ namespace AXMImporter
                   APITransf3d transform = null;
                   if (WSMAPI.APIGetInstanceTransf3dReadOnly(parentHistoryId, instHistoryId, out transform))
                   {
-                     Autodesk.Revit.DB.Transform instTrf = AXMImporter.AXMImporter_WSMUtility.ConvertWSMTransformToRevitTransform(transform);
+                     Autodesk.Revit.DB.Transform instTrf = AXMImporter_WSMUtility.ConvertWSMTransformToRevitTransform(transform);
                      // create instance in top level doc for this family                     
                      ElementId newFamilyInstanceId = CreateInstForExistingGroup(parentDoc, fs, instTrf, bIsGeneratedFromBuiltinRFA);
                      if (ElementId.InvalidElementId != newFamilyInstanceId)
