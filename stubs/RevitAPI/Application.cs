@@ -22,11 +22,6 @@ namespace Autodesk.Revit.ApplicationServices
         {
         }
 
-        public string VersionNumber => "2021";
-        public string VersionBuild => "21.0.0.0";
-        public string Username => Environment.UserName;
-        public DocumentSet Documents => new DocumentSet(documents);
-
         /// <summary>A new project from a template file (.rte): its levels and 3D views.</summary>
         public Document NewProjectDocument(string templateFileName)
         {
@@ -76,38 +71,10 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void Forget(Document document) => documents.Remove(document);
     }
-
-    /// <summary>The application as add-ins see it at start-up.</summary>
-    public class ControlledApplication
-    {
-        internal ControlledApplication(Application application)
-        {
-            Application = application;
-        }
-
-        internal Application Application { get; }
-        public string VersionNumber => Application.VersionNumber;
-        public IDictionary<string, string> GetLibraryPaths() => Application.GetLibraryPaths();
-    }
 }
 
 namespace Autodesk.Revit.DB
 {
-    public class DocumentSet : IEnumerable<Document>
-    {
-        private readonly List<Document> items;
-
-        internal DocumentSet(IEnumerable<Document> items)
-        {
-            this.items = items.ToList();
-        }
-
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public IEnumerator<Document> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-    }
-
     /// <summary>
     /// Reads the stand-in's document files: plain text, one statement a line (category, family,
     /// parameter, type, value, box, level, view3d); see the README.

@@ -33,11 +33,6 @@ namespace Autodesk.Revit.DB
             categoryId = (int)category;
         }
 
-        public ElementCategoryFilter(ElementId categoryId)
-        {
-            this.categoryId = categoryId.IntegerValue;
-        }
-
         internal override bool Passes(Element element) => element.Category != null && element.Category.Id.IntegerValue == categoryId;
     }
 
@@ -53,56 +48,6 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element element) => element is FamilyInstance instance && instance.SymbolId == symbolId;
     }
 
-    public class ElementIsElementTypeFilter : ElementFilter
-    {
-        private readonly bool inverted;
-
-        public ElementIsElementTypeFilter() : this(false)
-        {
-        }
-
-        public ElementIsElementTypeFilter(bool inverted)
-        {
-            this.inverted = inverted;
-        }
-
-        internal override bool Passes(Element element) => (element is ElementType) != inverted;
-    }
-
-    public class LogicalOrFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> filters;
-
-        public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2)
-        {
-            filters = new List<ElementFilter> { filter1, filter2 };
-        }
-
-        public LogicalOrFilter(IList<ElementFilter> filters)
-        {
-            this.filters = filters.ToList();
-        }
-
-        internal override bool Passes(Element element) => filters.Any(f => f.Passes(element));
-    }
-
-    public class LogicalAndFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> filters;
-
-        public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2)
-        {
-            filters = new List<ElementFilter> { filter1, filter2 };
-        }
-
-        public LogicalAndFilter(IList<ElementFilter> filters)
-        {
-            this.filters = filters.ToList();
-        }
-
-        internal override bool Passes(Element element) => filters.All(f => f.Passes(element));
-    }
-
     /// <summary>The document's elements (in creation order) that pass every filter applied.</summary>
     public class FilteredElementCollector : IEnumerable<Element>
     {
@@ -116,9 +61,6 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => WherePasses(new ElementCategoryFilter(categoryId));
-        public FilteredElementCollector WhereElementIsElementType() => WherePasses(new ElementIsElementTypeFilter(false));
-        public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
 
         public FilteredElementCollector WherePasses(ElementFilter filter)
         {
@@ -128,9 +70,6 @@ namespace Autodesk.Revit.DB
 
         public IList<Element> ToElements() => Matches().ToList();
         public ICollection<ElementId> ToElementIds() => Matches().Select(e => e.Id).ToList();
-        public Element FirstElement() => Matches().FirstOrDefault();
-        public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
-        public int GetElementCount() => Matches().Count();
         public FilteredElementIterator GetElementIterator() => new FilteredElementIterator(Matches().ToList());
         public IEnumerator<Element> GetEnumerator() => Matches().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

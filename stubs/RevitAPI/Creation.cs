@@ -115,7 +115,7 @@ namespace Autodesk.Revit.Creation
                 throw new Exceptions.ArgumentException("At least two reference points are needed.");
             }
             List<XYZ> positions = points.Select(p => p.Position).ToList();
-            CurveByPoints curve = new CurveByPoints(Target, HermiteSpline.Create(positions, false), positions);
+            CurveByPoints curve = new CurveByPoints(Target, HermiteSpline.Create(positions, false));
             Target.Add(curve);
             return curve;
         }
@@ -145,7 +145,7 @@ namespace Autodesk.Revit.Creation
                 }
                 AddCaps(faces, chain, normal * Math.Sign(end), offset);
             }
-            Extrusion extrusion = new Extrusion(Target, isSolid, new[] { new Solid(faces) }, end, sketchPlane.Id);
+            Extrusion extrusion = new Extrusion(Target, isSolid, new[] { new Solid(faces) });
             Target.Add(extrusion);
             return extrusion;
         }

@@ -11,7 +11,7 @@ using Autodesk.Revit.ApplicationServices;
 
 namespace Autodesk.Revit.DB
 {
-    public class Document : IDisposable
+    public class Document
     {
         private readonly SortedDictionary<int, Element> live = new SortedDictionary<int, Element>();
         private readonly Dictionary<int, Element> known = new Dictionary<int, Element>();
@@ -37,8 +37,7 @@ namespace Autodesk.Revit.DB
         public bool IsFamilyDocument { get; }
         public bool IsModified { get; internal set; }
         public bool IsModifiable => OpenTransaction != null;
-        public bool IsReadOnly => false;
-        public bool IsClosed { get; private set; }
+        internal bool IsClosed { get; private set; }
         public Settings Settings { get; } = new Settings();
         public Creation.Document Create { get; }
         public Creation.FamilyItemFactory FamilyCreate { get; }
@@ -54,12 +53,6 @@ namespace Autodesk.Revit.DB
         {
             Element element;
             return id != null && live.TryGetValue(id.IntegerValue, out element) ? element : null;
-        }
-
-        public Element GetElement(string uniqueId) => LiveElements().FirstOrDefault(e => e.UniqueId == uniqueId);
-
-        public void Regenerate()
-        {
         }
 
         public ICollection<ElementId> Delete(ElementId elementId)
@@ -121,14 +114,6 @@ namespace Autodesk.Revit.DB
             IsClosed = true;
             Application?.Forget(this);
             return true;
-        }
-
-        public void Dispose()
-        {
-            if (!IsClosed)
-            {
-                Close(false);
-            }
         }
 
         public Document EditFamily(Family loadedFamily)
@@ -331,12 +316,6 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsPainted(ElementId elementId, Face face) => PaintTarget(elementId, face).Paint.ContainsKey(face.Index);
-
-        public ElementId GetPaintedMaterial(ElementId elementId, Face face)
-        {
-            ElementId material;
-            return PaintTarget(elementId, face).Paint.TryGetValue(face.Index, out material) ? material : ElementId.InvalidElementId;
-        }
 
         private Element PaintTarget(ElementId elementId, Face face)
         {

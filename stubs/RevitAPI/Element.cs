@@ -44,7 +44,6 @@ namespace Autodesk.Revit.DB
         public override bool Equals(object obj) => obj is ElementId other && other.IntegerValue == IntegerValue;
         public override int GetHashCode() => IntegerValue;
         public int CompareTo(ElementId other) => IntegerValue.CompareTo(other.IntegerValue);
-        public int Compare(ElementId other) => CompareTo(other);
         public override string ToString() => IntegerValue.ToString(CultureInfo.InvariantCulture);
     }
 
@@ -111,10 +110,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId Id { get; }
         public string Name { get; }
-        public Category Parent => null;
-        public bool AllowsBoundParameters => true;
-
-        internal static IEnumerable<Category> All => all.Values;
 
         internal static Category Get(BuiltInCategory id)
         {
@@ -130,25 +125,16 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Categories : IEnumerable<Category>
+    public class Categories
     {
         internal Categories()
         {
         }
 
-        public int Size => Category.All.Count();
-
         [IndexerName("Items")]
         public Category this[BuiltInCategory categoryId] => get_Item(categoryId);
 
-        [IndexerName("Items")]
-        public Category this[string name] => get_Item(name);
-
         public Category get_Item(BuiltInCategory categoryId) => Category.Get(categoryId);
-        public Category get_Item(string name) => Category.ByName(name);
-        public Category GetCategory(ElementId categoryId) => Category.Get(categoryId);
-        public IEnumerator<Category> GetEnumerator() => Category.All.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Settings
@@ -165,19 +151,13 @@ namespace Autodesk.Revit.DB
         private readonly List<Category> items = new List<Category>();
 
         public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
 
         public bool Insert(Category item)
         {
-            if (items.Contains(item))
-            {
-                return false;
-            }
             items.Add(item);
             return true;
         }
 
-        public bool Contains(Category item) => items.Contains(item);
         public IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -187,19 +167,13 @@ namespace Autodesk.Revit.DB
         private readonly List<Element> items = new List<Element>();
 
         public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
 
         public bool Insert(Element item)
         {
-            if (items.Contains(item))
-            {
-                return false;
-            }
             items.Add(item);
             return true;
         }
 
-        public bool Contains(Element item) => items.Contains(item);
         public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -225,17 +199,11 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public virtual Category Category => category;
         public bool IsValidObject => Document != null && Document.IsLive(this);
-        public string UniqueId => (Document?.Title ?? string.Empty) + "-" + Id;
 
         public virtual string Name
         {
             get { return name; }
             set { name = value ?? string.Empty; }
-        }
-
-        public ElementId GetTypeId()
-        {
-            return (this as FamilyInstance)?.Symbol?.Id ?? ElementId.InvalidElementId;
         }
 
         public Parameter get_Parameter(BuiltInParameter parameterId)
@@ -249,8 +217,6 @@ namespace Autodesk.Revit.DB
             return Specs().Where(s => s.Name == name).Select(s => new Parameter(this, s)).ToList();
         }
 
-        public Parameter LookupParameter(string name) => GetParameters(name).FirstOrDefault();
-
         public ParameterMap ParametersMap
         {
             get
@@ -261,19 +227,6 @@ namespace Autodesk.Revit.DB
                     map.Insert(spec.Name, new Parameter(this, spec));
                 }
                 return map;
-            }
-        }
-
-        public ParameterSet Parameters
-        {
-            get
-            {
-                ParameterSet set = new ParameterSet();
-                foreach (ParameterSpec spec in Specs())
-                {
-                    set.Insert(new Parameter(this, spec));
-                }
-                return set;
             }
         }
 
@@ -370,11 +323,6 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         IS_VISIBLE_PARAM = -1013303,
         IMPORT_BASE_LEVEL = -1002115,
-        ALL_MODEL_TYPE_NAME = -1002002,
-        ALL_MODEL_FAMILY_NAME = -1002003,
-        ELEM_FAMILY_PARAM = -1140362,
-        LEVEL_ELEV = -1007001,
-        MATERIAL_ID_PARAM = -1001906,
         FAMILY_SHARED = -1011900,
     }
 
@@ -491,10 +439,6 @@ namespace Autodesk.Revit.DB
         public Element Element { get; }
         public Definition Definition => new InternalDefinition(spec.Name, spec.Type, spec.Group, spec.BuiltIn);
         public StorageType StorageType => spec.Storage;
-        public bool IsReadOnly => spec.ReadOnly;
-        public bool IsShared => false;
-        public ElementId Id => new ElementId(spec.BuiltIn);
-        public bool HasValue => Element.Values.ContainsKey(spec.Name) || spec.Default != null;
 
         private object Value
         {
@@ -548,7 +492,6 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<string, Parameter> items = new Dictionary<string, Parameter>();
 
         public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
 
         [IndexerName("Items")]
         public Parameter this[string key] => get_Item(key);
@@ -571,22 +514,5 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<Parameter> GetEnumerator() => items.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public class ParameterSet : IEnumerable<Parameter>
-    {
-        private readonly List<Parameter> items = new List<Parameter>();
-
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-
-        public bool Insert(Parameter item)
-        {
-            items.Add(item);
-            return true;
-        }
-
-        public IEnumerator<Parameter> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
 }

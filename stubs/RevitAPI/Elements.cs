@@ -42,8 +42,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double ProjectElevation => elevation;
-
         public override string Name
         {
             get { return base.Name; }
@@ -66,15 +64,6 @@ namespace Autodesk.Revit.DB
         public Reference GetPlaneReference() => new Reference(this);
     }
 
-    public enum ViewType
-    {
-        Undefined,
-        FloorPlan,
-        Elevation,
-        ThreeD,
-        Schedule
-    }
-
     public enum ViewFamily
     {
         Invalid,
@@ -90,16 +79,13 @@ namespace Autodesk.Revit.DB
         internal HashSet<int> HiddenElements = new HashSet<int>();
         private ViewDetailLevel detailLevel = ViewDetailLevel.Coarse;
 
-        internal View(Document document, ViewType viewType) : base(document)
+        internal View(Document document) : base(document)
         {
-            ViewType = viewType;
             category = Category.Get(BuiltInCategory.OST_Views);
         }
 
-        public ViewType ViewType { get; }
         public bool IsTemplate { get; internal set; }
         public bool CanBePrinted => !IsTemplate;
-        public string Title => Name;
         public SunAndShadowSettings SunAndShadowSettings => Document.LiveElements().OfType<SunAndShadowSettings>().FirstOrDefault();
 
         public ViewDetailLevel DetailLevel
@@ -139,22 +125,11 @@ namespace Autodesk.Revit.DB
             Document.MarkModified();
         }
 
-        public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId.IntegerValue);
-
         public void HideElements(ICollection<ElementId> elementIdSet)
         {
             foreach (ElementId id in elementIdSet)
             {
                 HiddenElements.Add(id.IntegerValue);
-            }
-            Document.MarkModified();
-        }
-
-        public void UnhideElements(ICollection<ElementId> elementIdSet)
-        {
-            foreach (ElementId id in elementIdSet)
-            {
-                HiddenElements.Remove(id.IntegerValue);
             }
             Document.MarkModified();
         }
@@ -176,11 +151,9 @@ namespace Autodesk.Revit.DB
 
     public class View3D : View
     {
-        internal View3D(Document document) : base(document, ViewType.ThreeD)
+        internal View3D(Document document) : base(document)
         {
         }
-
-        public bool IsPerspective => false;
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
@@ -234,15 +207,7 @@ namespace Autodesk.Revit.DB
             category = Category.Get(BuiltInCategory.OST_ReferencePoints);
         }
 
-        public XYZ Position
-        {
-            get { return position; }
-            set
-            {
-                position = value;
-                Document.MarkModified();
-            }
-        }
+        public XYZ Position => position;
     }
 
     public abstract class CurveElement : Element
@@ -282,21 +247,8 @@ namespace Autodesk.Revit.DB
 
     public class CurveByPoints : CurveElement
     {
-        private readonly List<XYZ> points;
-
-        internal CurveByPoints(Document document, Curve curve, IEnumerable<XYZ> points) : base(document, curve, ElementId.InvalidElementId)
+        internal CurveByPoints(Document document, Curve curve) : base(document, curve, ElementId.InvalidElementId)
         {
-            this.points = points.ToList();
-        }
-
-        public ReferencePointArray GetPoints()
-        {
-            ReferencePointArray array = new ReferencePointArray();
-            foreach (XYZ point in points)
-            {
-                array.Append(new ReferencePoint(Document, point));
-            }
-            return array;
         }
     }
 
@@ -326,15 +278,9 @@ namespace Autodesk.Revit.DB
 
     public class Extrusion : GenericForm
     {
-        internal Extrusion(Document document, bool isSolid, IEnumerable<Solid> solids, double end, ElementId sketchPlaneId) : base(document, isSolid, solids)
+        internal Extrusion(Document document, bool isSolid, IEnumerable<Solid> solids) : base(document, isSolid, solids)
         {
-            EndOffset = end;
-            SketchPlaneId = sketchPlaneId;
         }
-
-        internal ElementId SketchPlaneId { get; }
-        public double StartOffset => 0;
-        public double EndOffset { get; }
     }
 
     public class DirectShape : Element
@@ -345,9 +291,6 @@ namespace Autodesk.Revit.DB
         {
             this.category = category;
         }
-
-        public string ApplicationId { get; set; } = string.Empty;
-        public string ApplicationDataId { get; set; } = string.Empty;
 
         public static DirectShape CreateElement(Document document, ElementId categoryId)
         {
@@ -377,12 +320,6 @@ namespace Autodesk.Revit.DB
             Document.MarkModified();
         }
 
-        public void AppendShape(IList<GeometryObject> shape)
-        {
-            Shape = Shape.Concat(shape.OfType<Solid>()).ToList();
-            Document.MarkModified();
-        }
-
         internal override IEnumerable<Solid> OwnSolids() => Shape;
         internal override IEnumerable<ParameterSpec> Specs() => new[] { VisibleSpec };
     }
@@ -400,7 +337,6 @@ namespace Autodesk.Revit.DB
             category = Category.Get(BuiltInCategory.OST_ImportObjectStyles);
         }
 
-        public bool IsLinked => false;
         internal override IEnumerable<Solid> OwnSolids() => new[] { solid.TransformedBy(GetTransform()) };
         internal override IEnumerable<ParameterSpec> Specs() => new[] { VisibleSpec, BaseLevelSpec };
     }
@@ -416,11 +352,6 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
-        public int Shininess { get; set; }
-        public int Smoothness { get; set; } = 50;
-        public string MaterialClass { get; set; } = string.Empty;
-        public string MaterialCategory { get; set; } = string.Empty;
-        public bool UseRenderAppearanceForShading { get; set; }
 
         public Color Color
         {
@@ -456,14 +387,6 @@ namespace Autodesk.Revit.DB
             Material material = new Material(document);
             material.Name = name;
             return document.Add(material);
-        }
-
-        public Material Duplicate(string name)
-        {
-            Material copy = (Material)CloneFor(Document);
-            copy.Name = name;
-            Document.Add(copy);
-            return copy;
         }
     }
 
@@ -526,8 +449,6 @@ namespace Autodesk.Revit.DB
         public double Latitude { get; set; }
         public double Longitude { get; set; }
         public double TimeZone { get; set; }
-        public double Elevation { get; set; }
-        public string PlaceName { get; set; } = string.Empty;
     }
 
     public enum SunAndShadowType
@@ -548,7 +469,6 @@ namespace Autodesk.Revit.DB
         public SunAndShadowType SunAndShadowType { get; set; } = SunAndShadowType.StillImage;
         public bool SunriseToSunset { get; set; }
         public DateTime StartDateAndTime { get; set; } = new DateTime(2020, 6, 21, 12, 0, 0, DateTimeKind.Local);
-        public DateTime EndDateAndTime { get; set; } = new DateTime(2020, 6, 21, 12, 0, 0, DateTimeKind.Local);
     }
 
     public static class LabelUtils
@@ -559,17 +479,10 @@ namespace Autodesk.Revit.DB
             {
                 case BuiltInParameter.IS_VISIBLE_PARAM: return "Visible";
                 case BuiltInParameter.IMPORT_BASE_LEVEL: return "Base Level";
-                case BuiltInParameter.ALL_MODEL_TYPE_NAME: return "Type Name";
-                case BuiltInParameter.ALL_MODEL_FAMILY_NAME: return "Family Name";
-                case BuiltInParameter.ELEM_FAMILY_PARAM: return "Family";
-                case BuiltInParameter.LEVEL_ELEV: return "Elevation";
-                case BuiltInParameter.MATERIAL_ID_PARAM: return "Material";
                 case BuiltInParameter.FAMILY_SHARED: return "Shared";
                 default: return parameterId.ToString();
             }
         }
-
-        public static string GetLabelFor(BuiltInCategory categoryId) => Category.Get(categoryId)?.Name ?? categoryId.ToString();
     }
 
     public static class MassInstanceUtils
@@ -605,12 +518,14 @@ namespace Autodesk.Revit.DB
     {
         public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
         {
-            PlacedInstance(document, elementToMove).Location.Move(translation);
+            Instance instance = PlacedInstance(document, elementToMove);
+            instance.Placement = Transform.CreateTranslation(translation).Multiply(instance.Placement);
         }
 
         public static void RotateElement(Document document, ElementId elementToRotate, Line axis, double angle)
         {
-            PlacedInstance(document, elementToRotate).Location.Rotate(axis, angle);
+            Instance instance = PlacedInstance(document, elementToRotate);
+            instance.Placement = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin).Multiply(instance.Placement);
         }
 
         private static Instance PlacedInstance(Document document, ElementId id)

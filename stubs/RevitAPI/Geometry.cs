@@ -48,32 +48,17 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisY => new XYZ(0, 1, 0);
         public static XYZ BasisZ => new XYZ(0, 0, 1);
 
-        public XYZ Add(XYZ source) => new XYZ(X + source.X, Y + source.Y, Z + source.Z);
-        public XYZ Subtract(XYZ source) => new XYZ(X - source.X, Y - source.Y, Z - source.Z);
-        public XYZ Multiply(double value) => new XYZ(X * value, Y * value, Z * value);
-        public XYZ Divide(double value) => new XYZ(X / value, Y / value, Z / value);
-        public XYZ Negate() => new XYZ(-X, -Y, -Z);
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DotProduct(XYZ source) => X * source.X + Y * source.Y + Z * source.Z;
-        public double DistanceTo(XYZ source) => Subtract(source).GetLength();
+        public double DistanceTo(XYZ source) => (this - source).GetLength();
         public bool IsZeroLength() => GetLength() <= Tolerance;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1.0) <= Tolerance;
-
-        public XYZ CrossProduct(XYZ source)
-        {
-            return new XYZ(Y * source.Z - Z * source.Y, Z * source.X - X * source.Z, X * source.Y - Y * source.X);
-        }
+        public XYZ Negate() => new XYZ(-X, -Y, -Z);
+        public XYZ CrossProduct(XYZ source) => new XYZ(Y * source.Z - Z * source.Y, Z * source.X - X * source.Z, X * source.Y - Y * source.X);
 
         public XYZ Normalize()
         {
             double length = GetLength();
-            return length <= Tolerance ? new XYZ(X, Y, Z) : Divide(length);
-        }
-
-        public double AngleTo(XYZ source)
-        {
-            double cos = Normalize().DotProduct(source.Normalize());
-            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, cos)));
+            return length <= Tolerance ? this : this / length;
         }
 
         public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, Tolerance);
@@ -83,12 +68,12 @@ namespace Autodesk.Revit.DB
             return Math.Abs(X - source.X) <= tolerance && Math.Abs(Y - source.Y) <= tolerance && Math.Abs(Z - source.Z) <= tolerance;
         }
 
-        public static XYZ operator +(XYZ left, XYZ right) => left.Add(right);
-        public static XYZ operator -(XYZ left, XYZ right) => left.Subtract(right);
+        public static XYZ operator +(XYZ left, XYZ right) => new XYZ(left.X + right.X, left.Y + right.Y, left.Z + right.Z);
+        public static XYZ operator -(XYZ left, XYZ right) => new XYZ(left.X - right.X, left.Y - right.Y, left.Z - right.Z);
         public static XYZ operator -(XYZ source) => source.Negate();
-        public static XYZ operator *(XYZ left, double value) => left.Multiply(value);
-        public static XYZ operator *(double value, XYZ right) => right.Multiply(value);
-        public static XYZ operator /(XYZ left, double value) => left.Divide(value);
+        public static XYZ operator *(XYZ left, double value) => new XYZ(left.X * value, left.Y * value, left.Z * value);
+        public static XYZ operator *(double value, XYZ right) => right * value;
+        public static XYZ operator /(XYZ left, double value) => new XYZ(left.X / value, left.Y / value, left.Z / value);
 
         public override string ToString()
         {
@@ -134,11 +119,6 @@ namespace Autodesk.Revit.DB
             return new Transform(XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ, vector);
         }
 
-        public static Transform CreateRotation(XYZ axis, double angle)
-        {
-            return CreateRotationAtPoint(axis, angle, XYZ.Zero);
-        }
-
         public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
         {
             XYZ k = axis.Normalize();
@@ -158,9 +138,7 @@ namespace Autodesk.Revit.DB
 
         public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
 
-        public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
         public double Scale => BasisX.GetLength();
-        public bool HasReflection => Determinant < 0;
 
         public bool IsIdentity => AlmostEqual(Identity);
 
@@ -181,40 +159,15 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public Transform Inverse
-        {
-            get
-            {
-                double det = Determinant;
-                if (Math.Abs(det) < 1e-15)
-                {
-                    throw new Exceptions.InvalidOperationException("The transform is not invertible.");
-                }
-                // Rows of the inverse of the matrix whose columns are the basis vectors.
-                XYZ r0 = BasisY.CrossProduct(BasisZ) / det;
-                XYZ r1 = BasisZ.CrossProduct(BasisX) / det;
-                XYZ r2 = BasisX.CrossProduct(BasisY) / det;
-                Transform inverse = new Transform(new XYZ(r0.X, r1.X, r2.X), new XYZ(r0.Y, r1.Y, r2.Y), new XYZ(r0.Z, r1.Z, r2.Z), XYZ.Zero);
-                inverse.Origin = -inverse.OfVector(Origin);
-                return inverse;
-            }
-        }
-
-        public bool AlmostEqual(Transform right)
+        private bool AlmostEqual(Transform right)
         {
             return BasisX.IsAlmostEqualTo(right.BasisX) && BasisY.IsAlmostEqualTo(right.BasisY)
                 && BasisZ.IsAlmostEqualTo(right.BasisZ) && Origin.IsAlmostEqualTo(right.Origin);
-        }
-
-        public override string ToString()
-        {
-            return "origin " + Origin + " x " + BasisX + " y " + BasisY + " z " + BasisZ;
         }
     }
 
     public abstract class GeometryObject
     {
-        public ElementId GraphicsStyleId => ElementId.InvalidElementId;
     }
 
     public abstract class Surface
@@ -246,25 +199,6 @@ namespace Autodesk.Revit.DB
             XYZ x = n.AnyPerpendicular();
             return new Plane(origin, x, n.CrossProduct(x), n);
         }
-
-        public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3)
-        {
-            XYZ normal = (point2 - point1).CrossProduct(point3 - point1);
-            if (normal.IsZeroLength())
-            {
-                throw new Exceptions.ArgumentsInconsistentException("The points are collinear.");
-            }
-            XYZ x = (point2 - point1).Normalize();
-            XYZ n = normal.Normalize();
-            return new Plane(point1, x, n.CrossProduct(x), n);
-        }
-
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY)
-        {
-            XYZ x = basisX.Normalize();
-            XYZ y = basisY.Normalize();
-            return new Plane(origin, x, y, x.CrossProduct(y).Normalize());
-        }
     }
 
     /// <summary>A curve over a parameter range; points come from the raw parameter.</summary>
@@ -276,10 +210,8 @@ namespace Autodesk.Revit.DB
 
         public bool IsBound => bound;
         public Reference Reference { get; internal set; }
-        public double Length => Polyline(Tessellate());
 
         internal abstract XYZ PointAt(double parameter);
-        internal abstract Curve TransformedBy(Transform transform);
         internal virtual int SampleCount => 24;
 
         public XYZ Evaluate(double parameter, bool normalized)
@@ -309,7 +241,7 @@ namespace Autodesk.Revit.DB
             bound = true;
         }
 
-        public void MakeUnbound()
+        internal void MakeUnbound()
         {
             bound = false;
         }
@@ -320,8 +252,6 @@ namespace Autodesk.Revit.DB
             copy.Reference = null;
             return copy;
         }
-
-        public Curve CreateTransformed(Transform transform) => TransformedBy(transform);
 
         /// <summary>Origin: the point; BasisX and BasisY: first and second derivatives.</summary>
         public Transform ComputeDerivatives(double parameter, bool normalized)
@@ -334,17 +264,6 @@ namespace Autodesk.Revit.DB
             XYZ second = (after - at * 2 + before) / (h * h) * (scale * scale);
             XYZ third = first.CrossProduct(second);
             return new Transform(first, second, third, at);
-        }
-
-        public IList<XYZ> Tessellate()
-        {
-            int count = SampleCount;
-            List<XYZ> points = new List<XYZ>(count + 1);
-            for (int i = 0; i <= count; i++)
-            {
-                points.Add(PointAt(StartParameter + (EndParameter - StartParameter) * i / count));
-            }
-            return points;
         }
 
         internal static double Polyline(IList<XYZ> points)
@@ -394,17 +313,6 @@ namespace Autodesk.Revit.DB
 
         internal override XYZ PointAt(double parameter) => Origin + Direction * parameter;
 
-        internal override Curve TransformedBy(Transform transform)
-        {
-            Line line = (Line)Clone();
-            line.Origin = transform.OfPoint(Origin);
-            XYZ direction = transform.OfVector(Direction);
-            double scale = direction.GetLength();
-            line.Direction = direction / scale;
-            line.StartParameter = StartParameter * scale;
-            line.EndParameter = EndParameter * scale;
-            return line;
-        }
     }
 
     public class Arc : Curve
@@ -475,16 +383,6 @@ namespace Autodesk.Revit.DB
             return Center + XDirection * (Radius * Math.Cos(parameter)) + YDirection * (Radius * Math.Sin(parameter));
         }
 
-        internal override Curve TransformedBy(Transform transform)
-        {
-            Arc arc = (Arc)Clone();
-            arc.Center = transform.OfPoint(Center);
-            XYZ x = transform.OfVector(XDirection);
-            arc.Radius = Radius * x.GetLength();
-            arc.XDirection = x.Normalize();
-            arc.YDirection = transform.OfVector(YDirection).Normalize();
-            return arc;
-        }
     }
 
     public class HermiteSplineTangents
@@ -531,9 +429,7 @@ namespace Autodesk.Revit.DB
             EndParameter = periodic ? n : n - 1;
         }
 
-        public IList<XYZ> ControlPoints => points.ToList();
-        public IList<XYZ> Tangents => tangents.ToList();
-        public bool IsPeriodic { get; }
+        private bool IsPeriodic { get; }
 
         public static HermiteSpline Create(IList<XYZ> controlPoints, bool periodic)
         {
@@ -563,13 +459,6 @@ namespace Autodesk.Revit.DB
             return p0 * (2 * s3 - 3 * s2 + 1) + m0 * (s3 - 2 * s2 + s) + p1 * (-2 * s3 + 3 * s2) + m1 * (s3 - s2);
         }
 
-        internal override Curve TransformedBy(Transform transform)
-        {
-            HermiteSpline spline = (HermiteSpline)Clone();
-            spline.points = points.Select(transform.OfPoint).ToList();
-            spline.tangents = tangents.Select(transform.OfVector).ToList();
-            return spline;
-        }
     }
 
     /// <summary>A reference to an element or to a piece of its geometry.</summary>
@@ -599,17 +488,10 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => items.Count == 0;
 
         [IndexerName("Items")]
-        public T this[int index]
-        {
-            get { return items[index]; }
-            set { items[index] = value; }
-        }
+        public T this[int index] => items[index];
 
         public void Append(T item) => items.Add(item);
-        public void Insert(T item, int index) => items.Insert(index, item);
-        public void Clear() => items.Clear();
         public T get_Item(int index) => items[index];
-        public void set_Item(int index, T item) => items[index] = item;
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -668,24 +550,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double Area
-        {
-            get
-            {
-                double area = 0;
-                foreach (List<XYZ> facet in Facets)
-                {
-                    XYZ sum = XYZ.Zero;
-                    for (int i = 1; i + 1 < facet.Count; i++)
-                    {
-                        sum += (facet[i] - facet[0]).CrossProduct(facet[i + 1] - facet[0]);
-                    }
-                    area += sum.GetLength() / 2;
-                }
-                return area;
-            }
-        }
-
         internal Face TransformedBy(Transform transform)
         {
             return new Face(Facets.Select(f => f.Select(transform.OfPoint).ToList()).ToList(), BaseMaterialId);
@@ -711,7 +575,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double SurfaceArea => faces.Sum(f => f.Area);
         internal IList<Face> FaceList => faces;
 
         internal Solid TransformedBy(Transform transform)
@@ -749,10 +612,6 @@ namespace Autodesk.Revit.DB
         public IEnumerator<GeometryObject> GetEnumerator() => objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => objects.GetEnumerator();
 
-        public GeometryElement GetTransformed(Transform transform)
-        {
-            return new GeometryElement(objects.OfType<Solid>().Select(s => s.TransformedBy(transform)));
-        }
     }
 
     /// <summary>The shared geometry of a family type placed by a transform.</summary>
@@ -765,22 +624,9 @@ namespace Autodesk.Revit.DB
             this.instance = instance;
         }
 
-        public Transform Transform => instance.GetTransform();
-        public FamilySymbol Symbol => instance.Symbol;
-
-        public GeometryElement GetSymbolGeometry()
-        {
-            return new GeometryElement(Geometry.SymbolSolids(instance.Symbol, 0));
-        }
-
         public GeometryElement GetInstanceGeometry()
         {
             return new GeometryElement(Geometry.Owned(instance, instance.WorldSolids()));
-        }
-
-        public GeometryElement GetInstanceGeometry(Transform transform)
-        {
-            return new GeometryElement(Geometry.Owned(instance, instance.WorldSolids().Select(s => s.TransformedBy(transform))));
         }
     }
 
@@ -794,10 +640,6 @@ namespace Autodesk.Revit.DB
 
     public class Options
     {
-        public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public View View { get; set; }
     }
 
     /// <summary>Geometry of elements: family types (boxes, visible elements, nested instances) and shapes.</summary>

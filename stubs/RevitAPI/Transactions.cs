@@ -32,13 +32,9 @@ namespace Autodesk.Revit.DB
         }
 
         internal Document Document { get; }
-        public bool IsValidObject => true;
 
-        public string GetName() => name;
-        public void SetName(string name) => this.name = name;
-        public TransactionStatus GetStatus() => status;
+        internal string GetName() => name;
         public bool HasStarted() => status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
 
         internal TransactionStatus Begin(string name)
         {
@@ -197,8 +193,6 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        public bool IsFailureHandlingForcedModal { get; set; }
-
         public TransactionStatus Start() => Start(null);
 
         public TransactionStatus Start(string transactionName)
@@ -291,7 +285,6 @@ namespace Autodesk.Revit.DB
 
     public class FailureMessage
     {
-        private readonly List<ElementId> failingElements = new List<ElementId>();
         private string text;
 
         public FailureMessage(FailureDefinitionId id)
@@ -301,7 +294,6 @@ namespace Autodesk.Revit.DB
 
         internal FailureDefinitionId FailureDefinitionId { get; }
 
-        public FailureDefinitionId GetFailureDefinitionId() => FailureDefinitionId;
         public FailureSeverity GetSeverity() => FailureDefinition.Find(FailureDefinitionId)?.Severity ?? FailureSeverity.Warning;
 
         /// <summary>The definition's message, its "%1!s!" filled with the failure text when one is set.</summary>
@@ -320,19 +312,6 @@ namespace Autodesk.Revit.DB
         public FailureMessage SetFailureText(string failureText)
         {
             text = failureText;
-            return this;
-        }
-        public ICollection<ElementId> GetFailingElements() => failingElements.ToList();
-
-        public FailureMessage SetFailingElement(ElementId id)
-        {
-            failingElements.Add(id);
-            return this;
-        }
-
-        public FailureMessage SetFailingElements(ICollection<ElementId> idsToReport)
-        {
-            failingElements.AddRange(idsToReport);
             return this;
         }
     }

@@ -39,8 +39,6 @@ namespace Autodesk.Revit.UI
 
     public class UIDocument
     {
-        private View activeView;
-
         public UIDocument(Document document)
         {
             Document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
@@ -48,15 +46,7 @@ namespace Autodesk.Revit.UI
 
         public Document Document { get; }
 
-        public View ActiveView
-        {
-            get { return activeView ?? Document.ActiveView; }
-            set { activeView = value; }
-        }
-
-        public void RefreshActiveView()
-        {
-        }
+        public View ActiveView => Document.ActiveView;
     }
 
     public class UIApplication
@@ -74,13 +64,7 @@ namespace Autodesk.Revit.UI
         }
 
         public Application Application { get; }
-        public UIDocument ActiveUIDocument { get; private set; }
-
-        public UIDocument OpenAndActivateDocument(string fileName)
-        {
-            ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(fileName));
-            return ActiveUIDocument;
-        }
+        public UIDocument ActiveUIDocument { get; }
     }
 
     public class ExternalCommandData
@@ -91,8 +75,6 @@ namespace Autodesk.Revit.UI
         }
 
         public UIApplication Application { get; }
-        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
-        public View View => Application.ActiveUIDocument?.ActiveView;
     }
 
     /// <summary>What the application offers add-ins at start-up; it records the ribbon they build.</summary>
@@ -104,10 +86,10 @@ namespace Autodesk.Revit.UI
 
         public UIControlledApplication(Application application)
         {
-            ControlledApplication = new ControlledApplication(application);
+            Application = application;
         }
 
-        public ControlledApplication ControlledApplication { get; }
+        internal Application Application { get; }
 
         /// <summary>Tabs, panels and buttons made, one line each, for the host example to print.</summary>
         internal List<string> Made { get; } = new List<string>();
@@ -139,9 +121,6 @@ namespace Autodesk.Revit.UI
             Made.Add("panel " + tabName + " / " + panelName);
             return panel;
         }
-
-        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels(AddInsTab);
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => panels.Where(p => p.Tab == tabName).ToList();
     }
 
     public class RibbonPanel
@@ -154,16 +133,10 @@ namespace Autodesk.Revit.UI
             this.owner = owner;
             Tab = tab;
             Name = name;
-            Title = name;
         }
 
         internal string Tab { get; }
         public string Name { get; }
-        public string Title { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
-
-        public IList<RibbonItem> GetItems() => items.ToList();
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
@@ -182,10 +155,6 @@ namespace Autodesk.Revit.UI
                 + (string.IsNullOrEmpty(data.AvailabilityClassName) ? string.Empty : " (availability " + data.AvailabilityClassName + ")"));
             return button;
         }
-
-        public void AddSeparator()
-        {
-        }
     }
 
     public abstract class RibbonItemData
@@ -197,8 +166,6 @@ namespace Autodesk.Revit.UI
 
         public string Name { get; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
-        public ImageSource ToolTipImage { get; set; }
     }
 
     public abstract class ButtonData : RibbonItemData
@@ -228,46 +195,19 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonItem
     {
-        internal RibbonItem(string name, string text)
+        internal RibbonItem(string name)
         {
             Name = name;
-            ItemText = text;
         }
 
         public string Name { get; }
-        public string ItemText { get; set; }
-        public string ToolTip { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
     }
 
-    public class RibbonButton : RibbonItem
+    public class PushButton : RibbonItem
     {
-        internal RibbonButton(ButtonData data) : base(data.Name, data.Text)
+        internal PushButton(PushButtonData data) : base(data.Name)
         {
-            ToolTip = data.ToolTip;
-            Image = data.Image;
-            LargeImage = data.LargeImage;
-            ToolTipImage = data.ToolTipImage;
         }
-
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
-        public ImageSource ToolTipImage { get; set; }
-    }
-
-    public class PushButton : RibbonButton
-    {
-        internal PushButton(PushButtonData data) : base(data)
-        {
-            AssemblyName = data.AssemblyName;
-            ClassName = data.ClassName;
-            AvailabilityClassName = data.AvailabilityClassName;
-        }
-
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
-        public string AvailabilityClassName { get; set; }
     }
 
     public enum TaskDialogIcon
@@ -279,34 +219,15 @@ namespace Autodesk.Revit.UI
         TaskDialogIconShield
     }
 
-    [Flags]
-    public enum TaskDialogCommonButtons
-    {
-        None = 0,
-        Ok = 1,
-        Yes = 2,
-        No = 4,
-        Cancel = 8,
-        Retry = 16,
-        Close = 32
-    }
-
     public enum TaskDialogResult
     {
         None = 0,
         Ok = 1,
         Cancel = 2,
-        Retry = 4,
-        Yes = 6,
-        No = 7,
-        Close = 8,
-        CommandLink1 = 1001,
-        CommandLink2 = 1002,
-        CommandLink3 = 1003,
-        CommandLink4 = 1004
+        Close = 8
     }
 
-    /// <summary>A dialog that prints its title and texts to the console and answers with its default button.</summary>
+    /// <summary>A dialog that prints its title and texts to the console; it is closed at once.</summary>
     public class TaskDialog
     {
         public TaskDialog(string title)
@@ -315,51 +236,24 @@ namespace Autodesk.Revit.UI
         }
 
         public string Title { get; set; }
-        public bool TitleAutoPrefix { get; set; } = true;
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
         public string ExpandedContent { get; set; }
-        public string FooterText { get; set; }
-        public string VerificationText { get; set; }
-        public bool AllowCancellation { get; set; } = true;
         public TaskDialogIcon MainIcon { get; set; }
-        public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.None;
-        public TaskDialogResult DefaultButton { get; set; } = TaskDialogResult.None;
 
         public static TaskDialogResult Show(string title, string mainInstruction)
         {
             return new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
         }
 
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons)
-        {
-            return new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
-        }
-
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons, TaskDialogResult defaultButton)
-        {
-            return new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons, DefaultButton = defaultButton }.Show();
-        }
-
         public TaskDialogResult Show()
         {
             Console.WriteLine("[TaskDialog] " + Title);
-            foreach (string text in new[] { MainInstruction, MainContent, ExpandedContent, FooterText })
+            foreach (string text in new[] { MainInstruction, MainContent, ExpandedContent })
             {
                 if (!string.IsNullOrEmpty(text))
                 {
                     Console.WriteLine("  " + text.Replace("\n", "\n  "));
-                }
-            }
-            if (DefaultButton != TaskDialogResult.None)
-            {
-                return DefaultButton;
-            }
-            foreach (TaskDialogCommonButtons button in new[] { TaskDialogCommonButtons.Ok, TaskDialogCommonButtons.Yes, TaskDialogCommonButtons.Retry, TaskDialogCommonButtons.No, TaskDialogCommonButtons.Cancel })
-            {
-                if ((CommonButtons & button) != 0)
-                {
-                    return (TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), button.ToString());
                 }
             }
             return TaskDialogResult.Close;

@@ -51,11 +51,9 @@ namespace Autodesk.Revit.DB.Visual
 
         public string Name { get; internal set; }
         public abstract AssetPropertyType Type { get; }
-        public bool IsReadOnly => false;
         public int NumberOfConnectedProperties => connected.Count;
 
         public AssetProperty GetConnectedProperty(int index) => connected[index];
-        public IList<AssetProperty> GetAllConnectedProperties() => connected.Cast<AssetProperty>().ToList();
 
         internal void Connect(Asset asset) => connected.Add(asset);
 
@@ -88,9 +86,6 @@ namespace Autodesk.Revit.DB.Visual
         [IndexerName("Items")]
         public AssetProperty this[int index] => properties[index];
 
-        [IndexerName("Items")]
-        public AssetProperty this[string name] => FindByName(name);
-
         public AssetProperty get_Item(int index) => properties[index];
         public AssetProperty FindByName(string name) => properties.FirstOrDefault(p => p.Name == name);
 
@@ -113,7 +108,6 @@ namespace Autodesk.Revit.DB.Visual
         public override AssetPropertyType Type => AssetPropertyType.APT_Asset;
         public AssetType AssetType { get; }
         public string Title { get; internal set; }
-        public string LibraryName { get; internal set; } = string.Empty;
 
         internal Asset Copy() => (Asset)CopyProperty();
 
@@ -123,7 +117,7 @@ namespace Autodesk.Revit.DB.Visual
             List<Asset> library = new List<Asset>();
             if (assetType == AssetType.Appearance)
             {
-                Asset generic = new Asset("Generic", AssetType.Appearance) { LibraryName = "Appearance Library" };
+                Asset generic = new Asset("Generic", AssetType.Appearance);
                 generic.Add(new AssetPropertyString("UIName", "Generic"));
                 generic.Add(new AssetPropertyString("BaseSchema", "GenericSchema"));
                 generic.Add(new AssetPropertyDoubleArray4d("generic_diffuse", new[] { 0.8, 0.8, 0.8, 1.0 }));
@@ -231,21 +225,6 @@ namespace Autodesk.Revit.DB.Visual
         public override AssetPropertyType Type => AssetPropertyType.APT_DoubleArray4d;
 
         public IList<double> GetValueAsDoubles() => values.ToList();
-
-        public void SetValueAsDoubles(IList<double> value)
-        {
-            if (value == null || value.Count != 4)
-            {
-                throw new Exceptions.ArgumentException("Four values are needed.");
-            }
-            values = value.ToArray();
-        }
-
-        public Color GetValueAsColor()
-        {
-            Func<double, byte> component = v => (byte)Math.Round(Math.Max(0, Math.Min(1, v)) * 255);
-            return new Color(component(values[0]), component(values[1]), component(values[2]));
-        }
 
         public void SetValueAsColor(Color color)
         {
