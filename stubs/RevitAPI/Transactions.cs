@@ -22,6 +22,7 @@ namespace Autodesk.Revit.DB
     public abstract class TransactionBase : IDisposable
     {
         private Dictionary<int, Element> snapshot;
+        private bool modifiedBefore;
         private TransactionStatus status = TransactionStatus.Uninitialized;
         private string name;
 
@@ -47,6 +48,7 @@ namespace Autodesk.Revit.DB
                 this.name = name;
             }
             snapshot = Document.TakeSnapshot();
+            modifiedBefore = Document.IsModified;
             status = TransactionStatus.Started;
             return status;
         }
@@ -64,6 +66,7 @@ namespace Autodesk.Revit.DB
             if (!keep)
             {
                 Document.Restore(snapshot);
+                Document.IsModified = modifiedBefore;
             }
             snapshot = null;
             status = keep ? TransactionStatus.Committed : TransactionStatus.RolledBack;
