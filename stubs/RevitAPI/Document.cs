@@ -37,7 +37,6 @@ namespace Autodesk.Revit.DB
         public bool IsFamilyDocument { get; }
         public bool IsModified { get; internal set; }
         public bool IsModifiable => OpenTransaction != null;
-        internal bool IsClosed { get; private set; }
         public Settings Settings { get; } = new Settings();
         public Creation.Document Create { get; }
         public Creation.FamilyItemFactory FamilyCreate { get; }
@@ -111,7 +110,6 @@ namespace Autodesk.Revit.DB
             {
                 throw new Exceptions.InvalidOperationException("The document has an open transaction.");
             }
-            IsClosed = true;
             Application?.Forget(this);
             return true;
         }
