@@ -11,6 +11,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.Nitrogen;
+using File = System.IO.File;
 
 using log4net;
 #endregion
