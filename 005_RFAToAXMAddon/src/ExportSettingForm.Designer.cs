@@ -69,6 +69,7 @@ namespace RFAToAXMAddon
             // outputSettingGroup
             // 
             this.outputSettingGroup.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+            this.outputSettingGroup.Controls.Add(this.m_saveToA360CheckBox);
             this.outputSettingGroup.Controls.Add(this.browseContentBtn);
             this.outputSettingGroup.Controls.Add(this.label3);
             this.outputSettingGroup.Controls.Add(this.contentLibPathTextbox);

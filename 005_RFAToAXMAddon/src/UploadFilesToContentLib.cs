@@ -335,11 +335,11 @@ namespace RFAToAXMAddon
                 lock (globalFailedToUploadFileList)
                 {
                     var globalalFailedToUploadFileList = new LinkedList<string>(
-                       globalFailedToUploadFileList.Concat(failedUploadFiles)
+                       globalFailedToUploadFileList.Concat(filesTemp)
                    );
                     // Files are reported through axmfFileMap, which maps the uploaded path back to
                     // the value passed in with it; paths with no entry are skipped.
-                    foreach (var file in globalFailedToUploadFileList)
+                    foreach (var file in globalalFailedToUploadFileList)
                     {
                         string value = null;
                         if (axmfFileMap.TryGetValue(file, out value))
