@@ -30,7 +30,7 @@ namespace FormItConversion.Tests
             var families = TestFiles.All<Family>(doc).Select(f => f.Name).ToList();
             Assert.Contains("Box", families);
             Assert.Contains("Desk", families);
-            var chairs = TestFiles.All<FamilyInstance>(doc).Where(i => i.Symbol.Family.Name == "FormIt_Group_Chair").ToList();
+            var chairs = TestFiles.All<FamilyInstance>(doc).Where(i => i.Symbol.Family.Name == "FormIt_FormIt_Group_Chair").ToList();
             Assert.Equal(new[] { 0.0, 4.0 }, chairs.Select(i => i.GetTransform().Origin.X).OrderBy(x => x));
             Assert.Equal("Chair.rfa", chairs[0].Symbol.ParametersMap["FormItFamilyReference"].AsString());
             Assert.Contains(TestFiles.All<Material>(doc), m => m.Name == "FormIt-Brick" && m.Color.Red == 180);
@@ -54,6 +54,36 @@ namespace FormItConversion.Tests
             Assert.Contains(families, f => f.StartsWith("Box"));
             Assert.Contains("Desk", families);
             Assert.Equal(2, TestFiles.All<FamilyInstance>(doc).Count(i => i.Symbol.Family.Name.Contains("Chair")));
+        }
+
+        [Fact]
+        public void SecondEntryReportsAModelThatFailsToLoad()
+        {
+            Application app = new Application();
+            Document doc = TestFiles.NewProject(app);
+            string broken = Path.Combine(TestFiles.NewFolder(), "broken.axm");
+            File.WriteAllText(broken, File.ReadAllText(TestFiles.ExampleModel).Replace("f 4 1 5 8", "f 4 1 5 99"));
+            using (StreamWriter log = new StreamWriter(Path.Combine(TestFiles.NewFolder(), "import.log")))
+            {
+                Assert.Equal(AXMImportResult.Failure, new AXMImporter.AXMImporter(broken, log).importAXM(app, doc, null));
+            }
+        }
+
+        [Fact]
+        public void GroupOfAnUnknownCategoryIsBuiltFromTheDefaultTemplateAfterAFurnitureGroup()
+        {
+            Application app = new Application();
+            Document doc = TestFiles.NewProject(app);
+            string model = Path.Combine(TestFiles.NewFolder(), "plain.axm");
+            File.WriteAllText(model, File.ReadAllText(TestFiles.ExampleModel).Replace("group Desk", "group Plain\ninstance 20 0 0\n\ngroup Desk")
+                + "\nhistory Plain\ncategory Plumbing Fixtures\nface Sign\nv 0 0 0\nv 1 0 0\nv 1 0 1\nf 1 2 3\n");
+            using (StreamWriter log = new StreamWriter(Path.Combine(TestFiles.NewFolder(), "import.log")))
+            {
+                Assert.Equal(AXMImportResult.Success, new AXMImporter.AXMImporter(model, log).importAXM(app, doc, null));
+            }
+
+            FamilyInstance plain = Assert.Single(TestFiles.All<FamilyInstance>(doc), i => i.GetTransform().Origin.X == 20);
+            Assert.Equal((int)BuiltInCategory.OST_Mass, plain.Symbol.Family.FamilyCategory.Id.IntegerValue);
         }
 
         [Fact]

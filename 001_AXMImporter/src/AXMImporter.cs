@@ -44,8 +44,7 @@ namespace AXMImporter
                 return AXMImportResult.FileIsNewer;
 
             // The load result is kept and the import goes on regardless. A failed load still
-            // yields Failure at the end, unless the line that reads the non-owned objects
-            // overwrites it.
+            // yields Failure at the end.
             bool status = loadAXMFile();
 
             // The lowest level is taken before new levels are created, and every loaded family is
@@ -107,10 +106,8 @@ namespace AXMImporter
             }
 
             ArrayList allObjects=null;
-            // This result overwrites the load status. If the object list cannot be read, nothing
-            // is imported.
-            status = WSMAPI.APIGetAllNonOwnedReadOnly(m_nHistory, out allObjects);
-            if (!status)
+            // If the object list cannot be read, nothing is imported.
+            if (!WSMAPI.APIGetAllNonOwnedReadOnly(m_nHistory, out allObjects))
             {
                 return AXMImportResult.Failure;
             }
@@ -404,8 +401,9 @@ namespace AXMImporter
                             }
                             trans1.Commit();
                         }
-                        catch
+                        catch (Exception exc)
                         {
+                            Utils.logException(m_logger, exc, "associateLevelsWithElement");
                             trans1.RollBack();
                         }
                     }
@@ -446,6 +444,10 @@ namespace AXMImporter
             {
                 Utils.logException(m_logger, exc, "createLevels");
                 trans1.RollBack();
+            }
+            finally
+            {
+                trans1.Dispose();
             }
         }
     }

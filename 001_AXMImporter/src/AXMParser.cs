@@ -153,6 +153,9 @@ namespace AXMImporter
                 if (!WSMAPI.APILoadAXMFile(InitialHistory, AXMFilePath))
                 {
                     Utils.log(Logger,"Failed to load axm file: " + AXMFilePath + " into history: " + InitialHistory);
+                    // The history is deleted, so a later call can load again.
+                    WSMAPI.APIDeleteHistory(InitialHistory);
+                    InitialHistory = APIWSMConstants.APIINVALID_ID;
                     return false;
                 }
 

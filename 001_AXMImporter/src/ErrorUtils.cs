@@ -87,7 +87,8 @@ public class ErrorUtils
                         // has no leading blank line.
                         if ((messageOfDay.Length > 0) && (cmsg.Length > 0))
                             messageOfDay += "\n";
-                        messageOfDay += "* " + cmsg;
+                        if (cmsg.Length > 0)
+                            messageOfDay += "* " + cmsg;
 
                         string detail = details[index++].ToString();
                         if (detail.Length > 0)

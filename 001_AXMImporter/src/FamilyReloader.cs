@@ -161,6 +161,7 @@ namespace AXMImporter
                     }
 
                     bool Success = true;
+                    bool allInstancesSucceeded = true;
                     try 
                     {
                         string typeName = typeElement.ParametersMap["FormItFamilyType"].AsString();
@@ -170,10 +171,12 @@ namespace AXMImporter
 
                         Autodesk.Revit.DB.FamilyInstanceFilter familyInstanceFilter = new Autodesk.Revit.DB.FamilyInstanceFilter(doc,typeElement.Id);
 
-                        foreach (Autodesk.Revit.DB.FamilyInstance instance in new Autodesk.Revit.DB.FilteredElementCollector(doc).WherePasses(familyInstanceFilter))
+                        // The instances are collected before the loop changes them.
+                        foreach (Autodesk.Revit.DB.FamilyInstance instance in new Autodesk.Revit.DB.FilteredElementCollector(doc).WherePasses(familyInstanceFilter).ToElements())
                         {
-                            // Reset for each instance, so the outcome logged is that of the last
-                            // instance only.
+                            // Reset for each instance; a failure of an earlier instance is kept
+                            // in allInstancesSucceeded.
+                            allInstancesSucceeded &= Success;
                             Success = true;
 
                             bool isModifiedInsideFormIt = true;
@@ -241,6 +244,9 @@ namespace AXMImporter
                                             {
                                                 Success = false;
                                                 tr.RollBack();
+                                                // The new instance, committed before the move, is
+                                                // deleted with the replaced ones.
+                                                elementsNeedToBeDeleted.AddFirst(newInstance.Id);
                                             }
                                         }
                                     }
@@ -270,7 +276,7 @@ namespace AXMImporter
                         Success = false;
                     }
 
-                    if (!Success)
+                    if (!Success || !allInstancesSucceeded)
                     {
                         ResLog.AddFile(filePath, ResultLog.ResultLogType.InstanceChangeFailed);
                     }

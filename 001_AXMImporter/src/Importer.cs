@@ -67,6 +67,7 @@ namespace AXMImporter
                     {
                         Utils.log(m_logger, "Load WSM part of AXM file failed", false);
                         FormItAddInAnalytics.logEvent(FormItAddInAnalytics.EventCategoryTypes.ConversionProcessWarning, FormItAddInAnalytics.EventActionTypes.GetSum, "Load WSM part of AXM file failed");
+                        WSMAPI.APIDeleteAllHistories();
                         return AXMImportResult.Failure;
                     }
 

@@ -357,9 +357,17 @@ namespace AXMImporter
                         // load document into the family edit mode
                         familyDoc = App.OpenDocumentFile(rfaPath);
                         // load family back to the temporary document
-                        family = familyDoc.LoadFamily(parentDoc, new FamilyLoadOption());
-                        // Cached only after a successful load. If LoadFamily throws, the file
-                        // stays open but is not recorded.
+                        try
+                        {
+                            family = familyDoc.LoadFamily(parentDoc, new FamilyLoadOption());
+                        }
+                        catch
+                        {
+                            familyDoc.Close(false);
+                            throw;
+                        }
+                        // Cached only after a successful load; a file that fails to load is
+                        // closed.
                         LoadedRFAs[rfaPath] = new Tuple<Document, ElementId>(familyDoc, family.Id);
                     }
                     resultGroupInfo.familyDoc = familyDoc;
@@ -520,9 +528,9 @@ namespace AXMImporter
                             }
 
                             bool bIsGeneratedFromRFA = false;
-                            if (firstType.ParametersMap.Contains("bIsGeneratedFromRFA"))
+                            if (firstType.ParametersMap.Contains("IsGeneratedFromRFA"))
                             {
-                                bIsGeneratedFromRFA = (null != firstType.ParametersMap["bIsGeneratedFromRFA"]);
+                                bIsGeneratedFromRFA = firstType.ParametersMap["IsGeneratedFromRFA"].AsInteger() == 1;
                             }
                             string newFamilyName = GetPreferredFamilyName(familyGroupName, bIsGeneratedFromRFA);
                             RenameFamilyNameByPreferredName(doc, family, newFamilyName);
@@ -583,9 +591,11 @@ namespace AXMImporter
                         if ( family.FamilyCategory.Id.IntegerValue == (int)BuiltInCategory.OST_Mass )
                         {
                             // EditFamily opens a separate family document for each nested mass
-                            // family on every call.
+                            // family on every call; it is closed once walked.
                             Document subDoc = family.IsOwnerFamily ? family.Document : doc.EditFamily(family);
                             RenameFamilyNameInFamilyDocument(ref subDoc);
+                            if (!family.IsOwnerFamily)
+                                subDoc.Close(false);
                             RenameFamilyNameIfNeeded(doc, family);
                         }
                     }
@@ -642,6 +652,8 @@ namespace AXMImporter
                     
                       Document FamilyDoc = family.IsOwnerFamily ? family.Document : doc.EditFamily(family);
                       RenameFamilyNameInFamilyDocument(ref FamilyDoc);
+                      if (!family.IsOwnerFamily)
+                          FamilyDoc.Close(false);
                     }
                 }
             }
@@ -956,6 +968,7 @@ namespace AXMImporter
                         }
                         if (!bSucceedToFindType)
                         {
+                            famSymbol = null;
                             Utils.log(Logger,
                                 string.Format("CreateInstance: cannot find family type #1: {0}", resultGroupInfo.sFamilyType));
                         }
@@ -974,6 +987,7 @@ namespace AXMImporter
                         }
                         if (!bSucceedToFindType)
                         {
+                            famSymbol = null;
                             Utils.log(
                                 Logger,
                                 string.Format("CreateInstance: cannot find family type #2: {0}", resultGroupInfo.sFamilyType));
@@ -1041,6 +1055,7 @@ namespace AXMImporter
                     }
                     if (!bSucceedToFindType)
                     {
+                        famSymbol = null;
                         Utils.log(
                                 Logger,
                                 string.Format("CreateBuiltInInstance: cannot find family type: {0}", famliyTypeName));

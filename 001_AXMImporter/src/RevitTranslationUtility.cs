@@ -59,6 +59,7 @@ namespace AXMImporter
                 
                 // create the revit level
                 Level revitLevel = Level.Create(doc, levelElevation);
+                existingLevels.Add(revitLevel);
                 
                 //create a mapping
                 levelMap[node] = revitLevel.Id;

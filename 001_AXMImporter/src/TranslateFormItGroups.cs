@@ -156,10 +156,10 @@ namespace AXMImporter
                out sFamilyCategory, out sFamilyReference, out sFamilyType, out sFamilyExtraData);
          
             string templatePath = null;
-            // A category with a known template replaces the template path for this and all later
-            // groups, because the field itself is overwritten.
+            // A category with a known template replaces the default template for this group only.
+            string familyTemplatePath = this.familyTemplatePath;
             if (FamilyCategoryHelper.GetTemplatePath(sFamilyCategory, this.unitMeasure, out templatePath))
-               this.familyTemplatePath = Path.Combine(RevitHelper.RootPath, templatePath);          
+               familyTemplatePath = Path.Combine(RevitHelper.RootPath, templatePath);          
 
             bool bFoundFamilyPath = false;
             string sFamilyPathToLoadFromBuiltin = null;

@@ -72,7 +72,7 @@ namespace AXMImporter
                     if (AXMImporter_WSMUtility.isEdgeOnCircle(historyId, edgeId, out radius, out center, out normal, out sibEdges))
                     {
                         processed.AddRange(sibEdges);
-                        if (!TranslateEdgesToArcElement(revitApp, familyDoc, historyId, sibEdges, center, normal, radius, logger))
+                        if (!TranslateEdgesToArcElement(revitApp, familyDoc, historyId, sibEdges, center, normal, radius, logger, ref elemIds))
                         {
                             Utils.log(logger, "Fail to translate edge " + edgeId.ToString() + " to circle or arc", false);
                         }
@@ -222,7 +222,7 @@ namespace AXMImporter
             }
         }
 
-        private static bool TranslateEdgesToArcElement(Autodesk.Revit.ApplicationServices.Application revitApp, Document familyDoc, UInt64 historyId, ArrayList edgeIds, XYZ center, XYZ normal, double radius, StreamWriter logger)
+        private static bool TranslateEdgesToArcElement(Autodesk.Revit.ApplicationServices.Application revitApp, Document familyDoc, UInt64 historyId, ArrayList edgeIds, XYZ center, XYZ normal, double radius, StreamWriter logger, ref IList<ElementId> elemIds)
         {
             using (Transaction txArc = new Transaction(familyDoc))
             {
@@ -248,9 +248,10 @@ namespace AXMImporter
 
                     // we know the edges are ordered
                     UInt64 edgeId0 = (UInt64)edgeIds[0];
-                    // The middle edge is index count/2; for example, 5 edges give index 2. Its end
-                    // point is used as the point through which the arc passes.
-                    UInt64 edgeId1 = (UInt64)edgeIds[edgesCount / 2];
+                    // The middle edge is index (count-1)/2; for example, 2 edges give index 0 and 5
+                    // edges give index 2. Its end point is used as the point through which the arc
+                    // passes.
+                    UInt64 edgeId1 = (UInt64)edgeIds[(edgesCount - 1) / 2];
                     UInt64 edgeId2 = (UInt64)edgeIds[edgesCount - 1];
 
                     APIPoint3d startPt3d = null, dummy = null;
@@ -290,7 +291,8 @@ namespace AXMImporter
                     {
                         arc = Arc.Create(startPt, endPt, midPt);
                     }
-                    familyDoc.FamilyCreate.NewModelCurve(arc, sketchPlane);
+                    ModelCurve arc_c = familyDoc.FamilyCreate.NewModelCurve(arc, sketchPlane);
+                    elemIds.Add(arc_c.Id);
                 }
                 catch (Exception ex)
                 {
@@ -463,7 +465,7 @@ namespace AXMImporter
 
                             Form loft = familyDoc.FamilyCreate.NewLoftForm(true, profiles);
 
-                            if (null == loft && loft.Id == ElementId.InvalidElementId)
+                            if (null == loft || loft.Id == ElementId.InvalidElementId)
                             {
                                 throw new Exception("Translation Error");
                             }
@@ -1539,7 +1541,7 @@ namespace AXMImporter
                         // The true argument makes the extrusion solid, not void.
                         Extrusion extrusion = familyDoc.FamilyCreate.NewExtrusion(true, curvesArr, sketchPlane, extrusionDir.GetLength());
 
-                        if (null == extrusion && extrusion.Id == ElementId.InvalidElementId)
+                        if (null == extrusion || extrusion.Id == ElementId.InvalidElementId)
                         {
                             Utils.log(logger, "Translation error: NewExtrusion for " + bodyId.ToString() + " failed", false);
                             return false;

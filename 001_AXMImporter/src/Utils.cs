@@ -209,7 +209,7 @@ namespace AXMImporter
 
     public static void logException(StreamWriter logger, Exception ex, string functionName, bool forceOutputToConsole = false)
     {
-      log(logger, $"Exception in {functionName}: {ex.Message}", false);
+      log(logger, $"Exception in {functionName}: {ex.Message}", forceOutputToConsole);
     }
 
     public static bool IsWSMHistoryAGroupReferencedHistory(UInt64 historyID)

@@ -71,7 +71,19 @@ namespace Autodesk.Revit.DB
         public IList<Element> ToElements() => Matches().ToList();
         public ICollection<ElementId> ToElementIds() => Matches().Select(e => e.Id).ToList();
         public FilteredElementIterator GetElementIterator() => new FilteredElementIterator(Matches().ToList());
-        public IEnumerator<Element> GetEnumerator() => Matches().GetEnumerator();
+        /// <summary>As in the host, iterating stops with an exception once the document changes.</summary>
+        public IEnumerator<Element> GetEnumerator()
+        {
+            int changes = document.Changes;
+            foreach (Element element in Matches())
+            {
+                yield return element;
+                if (document.Changes != changes)
+                {
+                    throw new Exceptions.InvalidOperationException("The iterator cannot proceed due to changes made to the document.");
+                }
+            }
+        }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         private IEnumerable<Element> Matches() => document.LiveElements().Where(e => filters.All(f => f.Passes(e)));

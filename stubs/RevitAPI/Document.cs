@@ -358,7 +358,11 @@ namespace Autodesk.Revit.DB
         internal void MarkModified()
         {
             IsModified = true;
+            Changes++;
         }
+
+        /// <summary>Counts the changes made, so a collector can tell the document changed under it.</summary>
+        internal int Changes;
 
         /// <summary>A copy of every element's state, taken when a transaction starts.</summary>
         internal Dictionary<int, Element> TakeSnapshot()

@@ -31,9 +31,7 @@ namespace AXMImporter.WSMVisitor
         }
 
         familyDoc.Close(false);
-      } else {
-        // Unlike the body visitor, the dictionary is indexed directly, so a history missing from
-        // it throws KeyNotFoundException.
+      } else if (RevitHelper.FormItGroupInfosOfHistories.ContainsKey(originalHistory)) {
         FormItGroupInfo formItGroupInfo = RevitHelper.FormItGroupInfosOfHistories[originalHistory];
         Document groupDoc = formItGroupInfo.familyDoc;
 

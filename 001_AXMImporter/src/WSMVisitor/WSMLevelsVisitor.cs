@@ -29,6 +29,8 @@ namespace AXMImporter.WSMVisitor
       } catch (Exception ex) {
         Utils.logException(Logger, ex, "VisitingLevels");
         trans.RollBack();
+      } finally {
+        trans.Dispose();
       }
     }
   }
