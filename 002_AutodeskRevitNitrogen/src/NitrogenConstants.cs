@@ -156,7 +156,7 @@ namespace Autodesk.Revit.Nitrogen
             AddFileToMultiPartBody(boundaryWriter, beginBoundary, "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n", fileName, inStr);
 
             // The body is complete at this point: opening boundary, part header, file bytes and
-            // then the boundary line again.
+            // then the closing boundary line.
             request.ContentLength = memStream.Length;
 
             Stream requestStream = request.GetRequestStream();
@@ -341,16 +341,17 @@ namespace Autodesk.Revit.Nitrogen
         }
 
         /// <summary>
-        /// Writes the part header and copies the stream in 4096-byte chunks; the boundary line goes
-        /// after the bytes, and the stream is closed once it has been read.
+        /// Writes the part header and copies the stream in 4096-byte chunks; the closing boundary
+        /// line ("--" after the boundary) goes after the bytes, and the stream is closed once it
+        /// has been read.
         /// </summary>
         private static void AddFileToMultiPartBody(BinaryWriter requestWriter, string boundaryLine, string headerTemplate,
                 string filename, Stream stream)
         {
-            string contentType = "application/octetstream";
+            string contentType = "application/octet-stream";
             string fileHeader = String.Format(CultureInfo.InvariantCulture, headerTemplate, "file", filename, contentType);
             byte[] bytesOfHeader = Encoding.UTF8.GetBytes(fileHeader);
-            byte[] boundaryCloseLine = Encoding.UTF8.GetBytes(boundaryLine);
+            byte[] boundaryCloseLine = Encoding.UTF8.GetBytes(boundaryLine.TrimEnd() + "--\r\n");
 
             requestWriter.Write(bytesOfHeader);
 

@@ -53,7 +53,7 @@ namespace Autodesk.Revit.Nitrogen
             try
             {
                 string url = NitrogenRestClient.GetStoredItemUrl(StorageItemType.Folder, userId, serviceId, folderId, null);
-                StorageResponse response = NitrogenRestClient.List(AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, folderId);
+                StorageResponse response = NitrogenRestClient.List(adServiceUI, userId, serviceId, folderId);
                 if (bFindFolder)
                 {
                     if (!NitrogenRestClient.IsFolderExisted(folderName, response, out folderIdToFind))

@@ -362,10 +362,10 @@ namespace StorageServer
         }
 
         /// <summary>
-        /// Returns the bytes and file name of the body's first part. The client's body is not quite
-        /// standard: it starts with a length byte before the first delimiter (BinaryWriter writes a
-        /// string with its length) and ends with an opening delimiter instead of the closing one,
-        /// so the part runs from its header to the last "\r\n--boundary" of the body.
+        /// Returns the bytes and file name of the body's first part, which runs from its header to
+        /// the closing "\r\n--boundary--" of the body; a body without it is refused, as by
+        /// any multipart parser. Bytes before the first delimiter (the client writes a length byte
+        /// there) are the preamble and ignored.
         /// </summary>
         static byte[] ReadFilePart(Request request, out string fileName)
         {
@@ -374,7 +374,8 @@ namespace StorageServer
             byte[] delimiter = Encoding.ASCII.GetBytes("\r\n--" + boundary.Groups[1].Value);
             int first = IndexOf(body, delimiter.Skip(2).ToArray(), 0, 1);
             int headerEnd = first < 0 ? -1 : IndexOf(body, Encoding.ASCII.GetBytes("\r\n\r\n"), first, 1);
-            int end = IndexOf(body, delimiter, body.Length - delimiter.Length, -1);
+            byte[] closing = Encoding.ASCII.GetBytes("\r\n--" + boundary.Groups[1].Value + "--");
+            int end = IndexOf(body, closing, body.Length - closing.Length, -1);
             if (!boundary.Success || headerEnd < 0 || end < headerEnd + 4)
             {
                 throw new StorageException(400, "Malformed multipart body");
