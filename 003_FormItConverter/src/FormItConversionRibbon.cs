@@ -57,9 +57,11 @@ namespace FormItConverter
         private static BitmapSource GetSmallIcon(System.Drawing.Icon icon)
         {
             // Asks the icon for its 16x16 image, so a 32x32 resource still gives a small ribbon
-            // image.
-            System.Drawing.Icon smallIcon = new System.Drawing.Icon(icon, new System.Drawing.Size(16, 16));
-            return Imaging.CreateBitmapSourceFromHIcon(smallIcon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            // image. The bitmap source copies the image, so the small icon is released after.
+            using (System.Drawing.Icon smallIcon = new System.Drawing.Icon(icon, new System.Drawing.Size(16, 16)))
+            {
+                return Imaging.CreateBitmapSourceFromHIcon(smallIcon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            }
         }
     }
 

@@ -46,9 +46,8 @@ namespace MaterialWrapper
         internal static string StripNumberSuffix(string s)
         {
             // This strips a trailing numbered suffix. Example: "Brick(3)" becomes "Brick". Only
-            // the digit just before ")" is checked. A string ending in a digit and ")" but with no
-            // "(" makes LastIndexOf return -1 and Substring throw.
-            if (s.EndsWith(")", StringComparison.OrdinalIgnoreCase) && (s.Length > 1) && (s[s.Length - 2] >= '0') && (s[s.Length - 2] <= '9'))
+            // the digit just before ")" is checked; a string with no "(" is kept as it is.
+            if (s.EndsWith(")", StringComparison.OrdinalIgnoreCase) && (s.Length > 1) && (s[s.Length - 2] >= '0') && (s[s.Length - 2] <= '9') && s.Contains("("))
             {
                 return s.Substring(0, s.LastIndexOf("("));
             }
