@@ -101,4 +101,30 @@ public class UploadTests : IDisposable
         Assert.Equal(files.Select(f => Path.DirectorySeparatorChar + Path.ChangeExtension(f, ".rfa")).OrderBy(l => l), Overwritten(second));
         Assert.False(second.hasFailure());
     }
+
+    [Fact]
+    public void Upload_FolderThatCannotBeCreated_FinishesReportingItsFileFailed_AndOtherFoldersStillUpload()
+    {
+        // The cloud Content folder holds a file named "Sub", so the folder "Sub" cannot be made.
+        Directory.CreateDirectory(Path.Combine(root, "FormIt", "Content"));
+        File.WriteAllText(Path.Combine(root, "FormIt", "Content", "Sub"), "a file");
+        string[] files = { Path.Combine("Sub", "Deep", "Cabinet_Base.axmf"), Path.Combine("Zed", "Chair_Large.axmf") };
+        ResultLog log = new ResultLog(fam, content);
+        UploadFilesToContentLib upload = new UploadFilesToContentLib(content, log);
+        foreach (string f in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(content, f)));
+            File.WriteAllText(Path.Combine(content, f), f);
+            // Queued before the threads start, so the folder thread takes both in one batch.
+            upload.AddFileToUploadQueue(this, new KeyValuePair<string, string>(Path.Combine(content, f), Path.Combine(fam, Path.ChangeExtension(f, ".rfa"))));
+        }
+        upload.bIsCompletedToAddFile = true;
+        upload.Upload();
+        Assert.True(Task.Run(() => upload.WaitForUpload()).Wait(TimeSpan.FromSeconds(60)), "upload did not finish");
+        log.Save();
+
+        Assert.Equal("Zed" + Path.DirectorySeparatorChar + "Chair_Large.axmf", File.ReadAllText(Path.Combine(root, "FormIt", "Content", files[1])));
+        Assert.Equal(new[] { Path.DirectorySeparatorChar + Path.ChangeExtension(files[0], ".rfa") },
+            File.ReadAllLines(log.getPath()).SkipWhile(l => l != "The following files had problem during uploading").Skip(1).TakeWhile(l => l.Length > 0));
+    }
 }

@@ -150,12 +150,12 @@ namespace RFAToAXMAddon
                             }
 
                             string parentFolderPath = Directory.GetParent(folderPath).FullName;
-                            // The base path is seeded into folderIdMap by the constructor; any
-                            // other parent must already have been created, otherwise this indexer
-                            // throws and the whole batch is abandoned to the outer catch.
-                            string parentFolderId = folderIdMap[parentFolderPath];
-                            if (parentFolderId == null)
+                            // The base path is seeded into folderIdMap by the constructor; a folder
+                            // whose parent is not created yet waits for the next pass like a failed one.
+                            string parentFolderId = null;
+                            if (!folderIdMap.TryGetValue(parentFolderPath, out parentFolderId) || parentFolderId == null)
                             {
+                                failedCreateFolders.AddFirst(folderPath);
                                 continue;
                             }
                             string folderName = Path.GetFileName(folderPath);
@@ -218,8 +218,12 @@ namespace RFAToAXMAddon
                 }
             }
             // Upload threads use this flag to tell a still-pending folder apart from one that will
-            // never be created.
+            // never be created; they are woken to recheck it.
             createFolderHasDone = true;
+            for (int i = 0; i < THREAD_NUM; ++i)
+            {
+                resetEvent[i].Set();
+            }
         }
 
         private void UploadFiles(object threadData)
