@@ -259,6 +259,8 @@ namespace RFAToAXMAddon
                         // records the file as failed only after the folder thread has finished.
                         while (true)
                         {
+                            // Reset before the check, so a signal sent after it is kept for WaitOne.
+                            resetEvent[threadIndex].Reset();
                             readWriterLock.EnterReadLock();
                             try
                             {
@@ -289,7 +291,6 @@ namespace RFAToAXMAddon
                                 }
 
                                 //wait for createFolder thread to finish
-                                resetEvent[threadIndex].Reset();
                                 resetEvent[threadIndex].WaitOne();
                             }
                         }
