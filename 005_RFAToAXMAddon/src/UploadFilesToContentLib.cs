@@ -338,6 +338,7 @@ namespace RFAToAXMAddon
                 // The global list is shared between threads, so it is also used as the lock
                 // guarding the result log writes.
                 lock (globalFailedToUploadFileList)
+                lock (axmfFileMap)
                 {
                     var globalalFailedToUploadFileList = new LinkedList<string>(
                        globalFailedToUploadFileList.Concat(filesTemp)
