@@ -30,11 +30,11 @@ public class ConversionTests : IDisposable
         File.WriteAllLines(path, new[] { "category " + category, "box 0 0 0 2 2 3" }.Concat(types.Select(t => "type " + t)));
     }
 
-    static string Convert(string fam, string output)
+    static string Convert(string fam, string output, bool recursive = true)
     {
         ResultLog log = new ResultLog(fam, output);
         string template = Path.Combine(Path.GetDirectoryName(typeof(RFAToAXMGenerator).Assembly.Location), "RFAToAXMAddonTemplate", "default.rte");
-        new RFAToAXMGenerator(fam, output, true, log).Generator(new Autodesk.Revit.ApplicationServices.Application(), null, template);
+        new RFAToAXMGenerator(fam, output, recursive, log).Generator(new Autodesk.Revit.ApplicationServices.Application(), null, template);
         log.Save();
         return File.ReadAllText(log.getPath());
     }
@@ -79,6 +79,18 @@ public class ConversionTests : IDisposable
         Assert.Equal("Base", type);
         Assert.EndsWith("Cabinet.rfa", reference);
         WSMAPI.APIDeleteHistory(history);
+    }
+
+    [Fact]
+    public void Generator_NotRecursive_LeavesSubfoldersOut()
+    {
+        Family(Path.Combine(fam, "Chair.rfa"), "Furniture", "Large");
+        Family(Path.Combine(fam, "Sub", "Cabinet.rfa"), "Casework", "Base");
+
+        Convert(fam, output, false);
+
+        Assert.Equal(new[] { Rel("Chair_Large.axmf") },
+            Directory.GetFiles(output, "*.axmf", SearchOption.AllDirectories).Select(f => f.Substring(output.Length)).ToArray());
     }
 
     [Fact]

@@ -211,10 +211,10 @@ namespace RFAToAXMAddon
                     }
 
                     //// Need to iterate sub directories
+                    if (!recursive) return null;
                     foreach (DirectoryInfo subDir in dir.GetDirectories())
                     {
-                        // The recursive flag is passed down but never read, so subfolders are
-                        // always visited.
+                        // The recursive flag is passed down, so each level checks it.
                         Generator_Imp(doc, Path.Combine(rfaPath, subDir.Name), Path.Combine(outputPath, subDir.Name), recursive);
                         if (cancled) return string.Empty; ;
                     }
