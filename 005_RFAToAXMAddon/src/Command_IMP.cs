@@ -131,6 +131,7 @@ namespace RFAToAXMAddon
                     logger.Error("Generate AXMF Error", ex);
                     FormItAddInAnalytics.logException(ex);
                     success = false;
+                    result = Result.Failed;
                 }
                 finally
                 {
@@ -162,6 +163,7 @@ namespace RFAToAXMAddon
                 logger.Error("Conversion Error", ex);
                 FormItAddInAnalytics.logException(ex);
                 success = false;
+                result = Result.Failed;
             }
 
             if (resultLog != null)
@@ -173,8 +175,8 @@ namespace RFAToAXMAddon
             ConversionResultForm form = new ConversionResultForm(resultLog.getPath(), success && !resultLog.hasFailure());
             form.ShowDialog();
 
-            // result is never changed from Succeeded in this method, so the success event is
-            // logged even when conversion failed.
+            // result is Failed when conversion or upload threw; files that failed one by one
+            // are told in the result log.
             if (result == Result.Succeeded)
             {
                 FormItAddInAnalytics.logEvent(FormItAddInAnalytics.EventCategoryTypes.SystemActionSuccess, FormItAddInAnalytics.EventActionTypes.LoadFamilyFromFile, "File Conversion Successful.");
