@@ -169,11 +169,11 @@ namespace RFAToAXMAddon
             if (resultLog != null)
             {
                 resultLog.Save();
-            }
 
-            // Show result message
-            ConversionResultForm form = new ConversionResultForm(resultLog.getPath(), success && !resultLog.hasFailure());
-            form.ShowDialog();
+                // Show result message
+                ConversionResultForm form = new ConversionResultForm(resultLog.getPath(), success && !resultLog.hasFailure());
+                form.ShowDialog();
+            }
 
             // result is Failed when conversion or upload threw; files that failed one by one
             // are told in the result log.
