@@ -195,7 +195,7 @@ namespace RFAToAXMAddon
                     // Whatever still failed after the last pass is kept for the whole run rather
                     // than retried again.
                     globalFailedToCreateFolderList = new LinkedList<string>(
-                        globalFailedToCreateFolderList.Concat(failedCreateFolders)
+                        globalFailedToCreateFolderList.Concat(createFoldersQueue)
                     );
 
                     // Stops only once adding is finished and no new files arrived since the batch
