@@ -313,6 +313,10 @@ namespace RFAToAXMAddon
                                     // return overwritten file
                                     overwrittenFiles.AddFirst(filePath);
                                 }
+                                else
+                                {
+                                    failedUploadFiles.AddFirst(filePath);
+                                }
                             }
                             else
                             {
