@@ -49,9 +49,9 @@ namespace RFAToAXMAddon
             {
                 // A path already in a list is not added to it again. The same path can still
                 // appear under several types.
-                if( !list.Contains(filePath))
+                lock(list)
                 {
-                    lock(list)
+                    if( !list.Contains(filePath))
                     {
                         list.AddLast(filePath);
                     }
