@@ -85,11 +85,17 @@ namespace RFAToAXMAddon
                 }
                 doc = app.NewProjectDocument(projectTemplate);
             }
-            string result = Generator_Imp(doc, rootRfaPath, outputPath, recursive);
-
-            if (flag)
+            string result = null;
+            try
             {
-                doc.Close(false);
+                result = Generator_Imp(doc, rootRfaPath, outputPath, recursive);
+            }
+            finally
+            {
+                if (flag)
+                {
+                    doc.Close(false);
+                }
             }
             return result;
         }
