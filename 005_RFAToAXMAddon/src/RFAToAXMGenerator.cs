@@ -386,6 +386,7 @@ namespace RFAToAXMAddon
             // Get a snapshot image for the family type.
             string imageFileName = Path.Combine(pathForPreviewImageAndFamilyInformation, getPreviewImageName(pathForPreviewImageAndFamilyInformation, familySymbol.Name));
             printImage.Save(imageFileName, System.Drawing.Imaging.ImageFormat.Png);
+            printImage.Dispose();
             #endregion//GenerateImage
 
             #region Generate axm(by user trigger)
