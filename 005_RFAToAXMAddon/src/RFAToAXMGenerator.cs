@@ -407,6 +407,7 @@ namespace RFAToAXMAddon
             // The SAT path is rebuilt from the temp folder, so it must match the satFolder used
             // when exporting.
             bool conversionSuccessful = generator.Generate(System.IO.Path.Combine(System.IO.Path.GetTempPath(), satName), System.IO.Path.Combine(outputPath, axmName), fi, imageFileName);
+            File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), satName));
 
             if (conversionSuccessful)
             {
