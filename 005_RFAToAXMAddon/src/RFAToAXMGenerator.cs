@@ -85,11 +85,17 @@ namespace RFAToAXMAddon
                 }
                 doc = app.NewProjectDocument(projectTemplate);
             }
-            string result = Generator_Imp(doc, rootRfaPath, outputPath, recursive);
-
-            if (flag)
+            string result = null;
+            try
             {
-                doc.Close(false);
+                result = Generator_Imp(doc, rootRfaPath, outputPath, recursive);
+            }
+            finally
+            {
+                if (flag)
+                {
+                    doc.Close(false);
+                }
             }
             return result;
         }
@@ -211,10 +217,10 @@ namespace RFAToAXMAddon
                     }
 
                     //// Need to iterate sub directories
+                    if (!recursive) return null;
                     foreach (DirectoryInfo subDir in dir.GetDirectories())
                     {
-                        // The recursive flag is passed down but never read, so subfolders are
-                        // always visited.
+                        // The recursive flag is passed down, so each level checks it.
                         Generator_Imp(doc, Path.Combine(rfaPath, subDir.Name), Path.Combine(outputPath, subDir.Name), recursive);
                         if (cancled) return string.Empty; ;
                     }
@@ -380,6 +386,7 @@ namespace RFAToAXMAddon
             // Get a snapshot image for the family type.
             string imageFileName = Path.Combine(pathForPreviewImageAndFamilyInformation, getPreviewImageName(pathForPreviewImageAndFamilyInformation, familySymbol.Name));
             printImage.Save(imageFileName, System.Drawing.Imaging.ImageFormat.Png);
+            printImage.Dispose();
             #endregion//GenerateImage
 
             #region Generate axm(by user trigger)
@@ -400,6 +407,7 @@ namespace RFAToAXMAddon
             // The SAT path is rebuilt from the temp folder, so it must match the satFolder used
             // when exporting.
             bool conversionSuccessful = generator.Generate(System.IO.Path.Combine(System.IO.Path.GetTempPath(), satName), System.IO.Path.Combine(outputPath, axmName), fi, imageFileName);
+            File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), satName));
 
             if (conversionSuccessful)
             {

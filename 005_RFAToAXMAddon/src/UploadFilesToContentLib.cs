@@ -150,12 +150,12 @@ namespace RFAToAXMAddon
                             }
 
                             string parentFolderPath = Directory.GetParent(folderPath).FullName;
-                            // The base path is seeded into folderIdMap by the constructor; any
-                            // other parent must already have been created, otherwise this indexer
-                            // throws and the whole batch is abandoned to the outer catch.
-                            string parentFolderId = folderIdMap[parentFolderPath];
-                            if (parentFolderId == null)
+                            // The base path is seeded into folderIdMap by the constructor; a folder
+                            // whose parent is not created yet waits for the next pass like a failed one.
+                            string parentFolderId = null;
+                            if (!folderIdMap.TryGetValue(parentFolderPath, out parentFolderId) || parentFolderId == null)
                             {
+                                failedCreateFolders.AddFirst(folderPath);
                                 continue;
                             }
                             string folderName = Path.GetFileName(folderPath);
@@ -195,7 +195,7 @@ namespace RFAToAXMAddon
                     // Whatever still failed after the last pass is kept for the whole run rather
                     // than retried again.
                     globalFailedToCreateFolderList = new LinkedList<string>(
-                        globalFailedToCreateFolderList.Concat(failedCreateFolders)
+                        globalFailedToCreateFolderList.Concat(createFoldersQueue)
                     );
 
                     // Stops only once adding is finished and no new files arrived since the batch
@@ -218,8 +218,12 @@ namespace RFAToAXMAddon
                 }
             }
             // Upload threads use this flag to tell a still-pending folder apart from one that will
-            // never be created.
+            // never be created; they are woken to recheck it.
             createFolderHasDone = true;
+            for (int i = 0; i < THREAD_NUM; ++i)
+            {
+                resetEvent[i].Set();
+            }
         }
 
         private void UploadFiles(object threadData)
@@ -255,6 +259,8 @@ namespace RFAToAXMAddon
                         // records the file as failed only after the folder thread has finished.
                         while (true)
                         {
+                            // Reset before the check, so a signal sent after it is kept for WaitOne.
+                            resetEvent[threadIndex].Reset();
                             readWriterLock.EnterReadLock();
                             try
                             {
@@ -285,7 +291,6 @@ namespace RFAToAXMAddon
                                 }
 
                                 //wait for createFolder thread to finish
-                                resetEvent[threadIndex].Reset();
                                 resetEvent[threadIndex].WaitOne();
                             }
                         }
@@ -307,6 +312,10 @@ namespace RFAToAXMAddon
                                 {
                                     // return overwritten file
                                     overwrittenFiles.AddFirst(filePath);
+                                }
+                                else
+                                {
+                                    failedUploadFiles.AddFirst(filePath);
                                 }
                             }
                             else
@@ -333,6 +342,7 @@ namespace RFAToAXMAddon
                 // The global list is shared between threads, so it is also used as the lock
                 // guarding the result log writes.
                 lock (globalFailedToUploadFileList)
+                lock (axmfFileMap)
                 {
                     var globalalFailedToUploadFileList = new LinkedList<string>(
                        globalFailedToUploadFileList.Concat(filesTemp)
