@@ -17,6 +17,14 @@ namespace FormItConversion.Tests
             }
         }
 
+        private static AXMImportResult ImportThroughSecondEntry(Application app, Document doc, string model)
+        {
+            using (StreamWriter log = new StreamWriter(Path.Combine(TestFiles.NewFolder(), "import.log")))
+            {
+                return new AXMImporter.AXMImporter(model, log).importAXM(app, doc, null);
+            }
+        }
+
         [Fact]
         public void ImporterBuildsLevelsSiteFamiliesInstancesAndMaterials()
         {
@@ -41,13 +49,7 @@ namespace FormItConversion.Tests
         {
             Application app = new Application();
             Document doc = TestFiles.NewProject(app);
-            AXMImportResult result;
-            using (StreamWriter log = new StreamWriter(Path.Combine(TestFiles.NewFolder(), "import.log")))
-            {
-                result = new AXMImporter.AXMImporter(TestFiles.ExampleModel, log).importAXM(app, doc, null);
-            }
-
-            Assert.Equal(AXMImportResult.Success, result);
+            Assert.Equal(AXMImportResult.Success, ImportThroughSecondEntry(app, doc, TestFiles.ExampleModel));
             Assert.Contains(TestFiles.All<Level>(doc), l => l.Elevation == 10.0);
             // Names are made unique across the imports of the process: "Box", then "Box1"...
             var families = TestFiles.All<Family>(doc).Select(f => f.Name).ToList();
@@ -63,10 +65,7 @@ namespace FormItConversion.Tests
             Document doc = TestFiles.NewProject(app);
             string broken = Path.Combine(TestFiles.NewFolder(), "broken.axm");
             File.WriteAllText(broken, File.ReadAllText(TestFiles.ExampleModel).Replace("f 4 1 5 8", "f 4 1 5 99"));
-            using (StreamWriter log = new StreamWriter(Path.Combine(TestFiles.NewFolder(), "import.log")))
-            {
-                Assert.Equal(AXMImportResult.Failure, new AXMImporter.AXMImporter(broken, log).importAXM(app, doc, null));
-            }
+            Assert.Equal(AXMImportResult.Failure, ImportThroughSecondEntry(app, doc, broken));
         }
 
         [Fact]
@@ -77,10 +76,7 @@ namespace FormItConversion.Tests
             string model = Path.Combine(TestFiles.NewFolder(), "plain.axm");
             File.WriteAllText(model, File.ReadAllText(TestFiles.ExampleModel).Replace("group Desk", "group Plain\ninstance 20 0 0\n\ngroup Desk")
                 + "\nhistory Plain\ncategory Plumbing Fixtures\nface Sign\nv 0 0 0\nv 1 0 0\nv 1 0 1\nf 1 2 3\n");
-            using (StreamWriter log = new StreamWriter(Path.Combine(TestFiles.NewFolder(), "import.log")))
-            {
-                Assert.Equal(AXMImportResult.Success, new AXMImporter.AXMImporter(model, log).importAXM(app, doc, null));
-            }
+            Assert.Equal(AXMImportResult.Success, ImportThroughSecondEntry(app, doc, model));
 
             FamilyInstance plain = Assert.Single(TestFiles.All<FamilyInstance>(doc), i => i.GetTransform().Origin.X == 20);
             Assert.Equal((int)BuiltInCategory.OST_Mass, plain.Symbol.Family.FamilyCategory.Id.IntegerValue);
