@@ -208,12 +208,12 @@ namespace RFAToAXMAddon
                     {
                         // The cancel button stops both generation and upload. The upload handler
                         // is attached only when uploading was requested.
-                        progressForm.cancelButtonEvent += generator.cancleClicked;
+                        progressForm.cancelButtonEvent += generator.cancelClicked;
                     }
 
                     if(contentLib != null)
                     {
-                        progressForm.cancelButtonEvent += contentLib.cancleClicked;
+                        progressForm.cancelButtonEvent += contentLib.cancelClicked;
                     }
 
                     // The generator raises this event on the Revit thread, so the form's handler
@@ -252,7 +252,7 @@ namespace RFAToAXMAddon
             progressFormShown = true;
         }
 
-        private void cancleClicked()
+        private void cancelClicked()
         {
             MessageBox.Show("cancel button clicked");
             logger.Info("cancel button clicked");

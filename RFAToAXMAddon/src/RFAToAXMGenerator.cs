@@ -29,7 +29,7 @@ namespace RFAToAXMAddon
         /// This is written by the progress-form thread and read by the conversion loops, so it is
         /// checked only between files and family types.
         /// </summary>
-        private bool cancled = false;
+        private bool canceled = false;
 
         private string rootRfaPath;
         private string outputPath;
@@ -56,9 +56,9 @@ namespace RFAToAXMAddon
         /// <summary>
         /// This function handles the progress bar's "cancel" button click event and cancels generation process
         /// </summary>
-        public void cancleClicked()
+        public void cancelClicked()
         {
-            cancled = true;
+            canceled = true;
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace RFAToAXMAddon
                     ExportOneFile(doc, rfaPath, outputPath);
                     // Cancellation returns an empty string while normal completion returns null,
                     // but Command_IMP ignores the return value.
-                    if (cancled) return string.Empty;
+                    if (canceled) return string.Empty;
                 }
                 // The path specified is a folder, iterate sub-folders
                 else if (Directory.Exists(rfaPath))
@@ -213,7 +213,7 @@ namespace RFAToAXMAddon
                     foreach (FileInfo file in dir.GetFiles(rfaPattern, SearchOption.TopDirectoryOnly))
                     {
                         ExportOneFile(doc, Path.Combine(rfaPath, file.Name), outputPath);
-                        if (cancled) return string.Empty;
+                        if (canceled) return string.Empty;
                     }
 
                     //// Need to iterate sub directories
@@ -222,7 +222,7 @@ namespace RFAToAXMAddon
                     {
                         // The recursive flag is passed down, so each level checks it.
                         Generator_Imp(doc, Path.Combine(rfaPath, subDir.Name), Path.Combine(outputPath, subDir.Name), recursive);
-                        if (cancled) return string.Empty; ;
+                        if (canceled) return string.Empty; ;
                     }
                 }
             }
@@ -284,7 +284,7 @@ namespace RFAToAXMAddon
 
                     foreach (ElementId symbolId in revitFamily.GetFamilySymbolIds())
                     {
-                        if (cancled)
+                        if (canceled)
                         {
                             // A cancel stops the remaining types of this family. The types already
                             // converted still count toward the combined result.

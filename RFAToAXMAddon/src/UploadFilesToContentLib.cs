@@ -451,7 +451,7 @@ namespace RFAToAXMAddon
         /// Clears only pending uploads; files already taken by a thread still upload. Setting the
         /// completion flag lets every thread exit once its queue is empty.
         /// </summary>
-        public void cancleClicked()
+        public void cancelClicked()
         {
             canceled = true;
             lock (filesToUploadLock)
