@@ -130,10 +130,10 @@ namespace RFAToAXMAddon
         /// </summary>
         public string getFamilyLibraryPath()
         {
-            var pathes = ConfigurationHelper.Read();
-            if (!string.IsNullOrEmpty(pathes.FamilyLibraryPath))
+            var paths = ConfigurationHelper.Read();
+            if (!string.IsNullOrEmpty(paths.FamilyLibraryPath))
             {
-                return pathes.FamilyLibraryPath;
+                return paths.FamilyLibraryPath;
             }
 
             IDictionary<string, string> Libs = revitApp.GetLibraryPaths();
@@ -152,11 +152,11 @@ namespace RFAToAXMAddon
         /// </summary>
         public string getContentLibraryPath()
         {
-            var pathes = ConfigurationHelper.Read();
+            var paths = ConfigurationHelper.Read();
 
-            if (!string.IsNullOrEmpty(pathes.ContentLibraryPath))
+            if (!string.IsNullOrEmpty(paths.ContentLibraryPath))
             {
-                return pathes.ContentLibraryPath;
+                return paths.ContentLibraryPath;
             }
 
             return "C:\\FormIt\\Contents";

@@ -301,7 +301,7 @@ namespace RFAToAXMAddon
                             // Output is named "Family_Type.axmf". If that name is taken, a numeric
                             // suffix is added, for example "Chair_Large_1.axmf".
                             string axmFName = getAxmfName(outputPath, symbol.FamilyName + "_" + symbol.Name);
-                            bool conversionSuccessfula = false;
+                            bool conversionSuccessful = false;
 
                             using (TransactionGroup tgFolder = new TransactionGroup(doc))
                             {
@@ -309,7 +309,7 @@ namespace RFAToAXMAddon
                                 CreateFamilyInstance(doc, symbol);
                                 if (ExportToSat(doc, satFolder, satName))
                                 {
-                                    conversionSuccessfula = true;
+                                    conversionSuccessful = true;
                                 }
                                 else
                                 {
@@ -321,10 +321,10 @@ namespace RFAToAXMAddon
                             }
                             
                             //export sat to axm, addon tool executes in 32-bit process, use folder for tmp path
-                            if (conversionSuccessfula)
+                            if (conversionSuccessful)
                             {
-                                conversionSuccessfula = ExportSatToAXM(rfaPath, outputPath, revitFamily, symbol, satName, axmFName, false);
-                                if(!conversionSuccessfula)
+                                conversionSuccessful = ExportSatToAXM(rfaPath, outputPath, revitFamily, symbol, satName, axmFName, false);
+                                if(!conversionSuccessful)
                                 {
                                     logger.Error("Export SAT to AXM failed: " + axmFName);
                                 }
@@ -333,10 +333,10 @@ namespace RFAToAXMAddon
                             //the generate result is combined according to all types of the family
                             if (result == GeneratorResult.NONE)
                             {
-                                result = (conversionSuccessfula) ? GeneratorResult.Success : GeneratorResult.Fail;
+                                result = (conversionSuccessful) ? GeneratorResult.Success : GeneratorResult.Fail;
                             }
-                            else if ((conversionSuccessfula && result == GeneratorResult.Fail) ||
-                                (!conversionSuccessfula && result == GeneratorResult.Success))
+                            else if ((conversionSuccessful && result == GeneratorResult.Fail) ||
+                                (!conversionSuccessful && result == GeneratorResult.Success))
                             {
                                 result = GeneratorResult.PartiallySuccess;
                             }
@@ -456,17 +456,17 @@ namespace RFAToAXMAddon
         /// <returns>.sat file name</returns>
         private string getSatName(string path, string familyName)
         {
-            return getUniqeName(path, familyName, ".sat");
+            return getUniqueName(path, familyName, ".sat");
         }
 
         private string getAxmfName(string path, string familyName)
         {
-            return getUniqeName(path, familyName, ".axmf");
+            return getUniqueName(path, familyName, ".axmf");
         }
 
         private string getPreviewImageName(string path, string familyName)
         {
-            return getUniqeName(path, familyName, ".png");
+            return getUniqueName(path, familyName, ".png");
         }
 
         /// <summary>
@@ -477,7 +477,7 @@ namespace RFAToAXMAddon
         /// <returns>.cate file name</returns>
         private string getCategoryFileName(string path, string familyName)
         {
-            return getUniqeName(path, familyName, ".cate");
+            return getUniqueName(path, familyName, ".cate");
         }
 
         /// <summary>
@@ -488,7 +488,7 @@ namespace RFAToAXMAddon
         /// <returns>.refe file name</returns>
         private string getReferenceFileName(string path, string familyName)
         {
-            return getUniqeName(path, familyName, ".refe");
+            return getUniqueName(path, familyName, ".refe");
         }
 
         /// <summary>
@@ -499,10 +499,10 @@ namespace RFAToAXMAddon
         /// <returns>.type file name</returns>
         private string getTypeFileName(string path, string familyName)
         {
-            return getUniqeName(path, familyName, ".type");
+            return getUniqueName(path, familyName, ".type");
         }
 
-        private string getUniqeName(string path, string familyName, string extension)
+        private string getUniqueName(string path, string familyName, string extension)
         {
             // Characters that are invalid in file names are removed. A name made only of such
             // characters becomes just the extension.

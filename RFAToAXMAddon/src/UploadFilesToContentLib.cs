@@ -21,7 +21,7 @@ namespace RFAToAXMAddon
     {
         private const int THREAD_NUM = 5;
         private System.Threading.AutoResetEvent[] resetEvent = new System.Threading.AutoResetEvent[THREAD_NUM];
-        private object liveworkerThreadLock = new object();
+        private object liveWorkerThreadLock = new object();
         /// <summary>
         /// Counts worker threads still running; the last one to exit sets uploadFileIsDone.
         /// </summary>
@@ -344,12 +344,12 @@ namespace RFAToAXMAddon
                 lock (globalFailedToUploadFileList)
                 lock (axmfFileMap)
                 {
-                    var globalalFailedToUploadFileList = new LinkedList<string>(
+                    var allFailedUploadFiles = new LinkedList<string>(
                        globalFailedToUploadFileList.Concat(filesTemp)
                    );
                     // Files are reported through axmfFileMap, which maps the uploaded path back to
                     // the value passed in with it; paths with no entry are skipped.
-                    foreach (var file in globalalFailedToUploadFileList)
+                    foreach (var file in allFailedUploadFiles)
                     {
                         string value = null;
                         if (axmfFileMap.TryGetValue(file, out value))
@@ -380,7 +380,7 @@ namespace RFAToAXMAddon
                 }
             }
             // The last thread to leave signals uploadFileIsDone, releasing WaitForUpload.
-            lock (liveworkerThreadLock)
+            lock (liveWorkerThreadLock)
             {
                 --liveWorkerThread;
 
