@@ -136,11 +136,11 @@ namespace RFAToAXMAddon
                 return paths.FamilyLibraryPath;
             }
 
-            IDictionary<string, string> Libs = revitApp.GetLibraryPaths();
+            IDictionary<string, string> libraryPaths = revitApp.GetLibraryPaths();
 
-            if (Libs.ContainsKey("Imperial Library"))
+            if (libraryPaths.ContainsKey("Imperial Library"))
             {
-                return Libs["Imperial Library"];
+                return libraryPaths["Imperial Library"];
             } 
 
             return string.Empty;
@@ -326,9 +326,9 @@ namespace RFAToAXMAddon
                     }
                 }
             }
-            catch (Exception s)
+            catch (Exception ex)
             {
-                MessageBox.Show(s.Message);
+                MessageBox.Show(ex.Message);
             }
 
             return number;

@@ -35,7 +35,7 @@ namespace RFAToAXMAddon
             }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void cancelButton_Click(object sender, EventArgs e)
         {
             // Subscribers are notified before the form closes.
             if (cancelButtonEvent != null)

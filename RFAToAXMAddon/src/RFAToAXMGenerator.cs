@@ -72,12 +72,12 @@ namespace RFAToAXMAddon
         /// <seealso cref="Application.NewProjectDocument"/>
         public string Generator(Autodesk.Revit.ApplicationServices.Application app, Document doc, string projectTemplate)
         {
-            bool flag = false;
+            bool closeDocument = false;
             // With no document supplied, a temporary project is created from the template and then
             // closed without saving.
             if (doc == null)
             {
-                flag = true;
+                closeDocument = true;
                 if (!File.Exists(projectTemplate))
                 {
                     // A missing template fails the whole run before any file is processed.
@@ -92,7 +92,7 @@ namespace RFAToAXMAddon
             }
             finally
             {
-                if (flag)
+                if (closeDocument)
                 {
                     doc.Close(false);
                 }
@@ -303,9 +303,9 @@ namespace RFAToAXMAddon
                             string axmFName = getAxmfName(outputPath, symbol.FamilyName + "_" + symbol.Name);
                             bool conversionSuccessful = false;
 
-                            using (TransactionGroup tgFolder = new TransactionGroup(doc))
+                            using (TransactionGroup tgType = new TransactionGroup(doc))
                             {
-                                tgFolder.Start();
+                                tgType.Start();
                                 CreateFamilyInstance(doc, symbol);
                                 if (ExportToSat(doc, satFolder, satName))
                                 {
@@ -317,7 +317,7 @@ namespace RFAToAXMAddon
                                 }
                                 // The placed instance and the view changes are rolled back so the
                                 // next type is exported into a clean document.
-                                tgFolder.RollBack();
+                                tgType.RollBack();
                             }
                             
                             //export sat to axm, addon tool executes in 32-bit process, use folder for tmp path

@@ -74,13 +74,13 @@ namespace RFAToAXMAddon
         {
             MemoryStream stream = new MemoryStream();
             bitmap.Save(stream, ImageFormat.Bmp);
-            BitmapImage smallImgSource = new BitmapImage();
-            smallImgSource.BeginInit();
+            BitmapImage imageSource = new BitmapImage();
+            imageSource.BeginInit();
             stream.Seek(0, SeekOrigin.Begin);
-            smallImgSource.StreamSource = stream;
-            smallImgSource.EndInit();
+            imageSource.StreamSource = stream;
+            imageSource.EndInit();
 
-            return smallImgSource;
+            return imageSource;
         }
 
         /// <summary>

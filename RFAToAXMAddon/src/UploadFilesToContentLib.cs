@@ -113,9 +113,9 @@ namespace RFAToAXMAddon
                     // is usually attempted after its parent in the same pass.
                     SortedSet<string> allFoldersNeedToBeCreated = new SortedSet<string>();
 
-                    foreach (string filePathUpperCase in filesTemp)
+                    foreach (string filePath in filesTemp)
                     {
-                        string folder = filePathUpperCase;
+                        string folder = filePath;
 
                         int i = 0;
                         while (i < 30)
@@ -229,7 +229,7 @@ namespace RFAToAXMAddon
         private void UploadFiles(object threadData)
         {
             int threadIndex = (threadData as ThreadParams).threadIndex;
-            int nRetryCount = 3;
+            int maxRetryCount = 3;
             while (true)
             {
                 LinkedList<string> filesTemp = null;
@@ -247,12 +247,12 @@ namespace RFAToAXMAddon
                 int i = 0;
                 // Up to four passes (i from 0 to 3); each pass retries only the files that failed
                 // in the previous one.
-                while (filesTemp.Count != 0 && i <= nRetryCount)
+                while (filesTemp.Count != 0 && i <= maxRetryCount)
                 {
                     foreach (var filePath in filesTemp)
                     {
                         //Step1: Check file parent if it was created or not
-                        string fileDirFilePath = Directory.GetParent(filePath).FullName;
+                        string parentFolderPath = Directory.GetParent(filePath).FullName;
                         string parentFolderId = null;
                         bool parentFolderMissing = false;
                         // Blocks this file until its parent folder id is known; gives up and
@@ -264,9 +264,9 @@ namespace RFAToAXMAddon
                             readWriterLock.EnterReadLock();
                             try
                             {
-                                if (folderIdMap.ContainsKey(fileDirFilePath))
+                                if (folderIdMap.ContainsKey(parentFolderPath))
                                 {
-                                    parentFolderId = folderIdMap[fileDirFilePath];
+                                    parentFolderId = folderIdMap[parentFolderPath];
                                 }
                             }
                             finally
