@@ -114,7 +114,7 @@ namespace RFAToAXMAddon
                 {
                     // export .rfa files to .axm files
                     string template = Path.Combine(Path.GetDirectoryName(typeof(Command_IMP).Assembly.Location), "RFAToAXMAddonTemplate", "default.rte");
-                    String ret = generator.Generator(commandData.Application.Application, null, template);
+                    generator.Generator(commandData.Application.Application, null, template);
 
                     if (uploadToContentLib != null)
                     {

@@ -188,8 +188,7 @@ namespace RFAToAXMAddon
             // The source folder must already exist, so no new-folder button is offered. The
             // destination dialog allows one because OK creates a missing destination.
             selectFolderDlg.ShowNewFolderButton = false;
-            DialogResult result = selectFolderDlg.ShowDialog();
-            if (result == DialogResult.OK)
+            if (selectFolderDlg.ShowDialog() == DialogResult.OK)
             {
                 familyLibPathTextBox.Text = selectFolderDlg.SelectedPath;
             }
@@ -199,8 +198,7 @@ namespace RFAToAXMAddon
         {
             FolderBrowserDialog selectFolderDlg = new FolderBrowserDialog();
             selectFolderDlg.SelectedPath = contentLibPathTextbox.Text;
-            DialogResult result = selectFolderDlg.ShowDialog();
-            if (result == DialogResult.OK)
+            if (selectFolderDlg.ShowDialog() == DialogResult.OK)
             {
                 contentLibPathTextbox.Text = selectFolderDlg.SelectedPath;
             }
@@ -313,8 +311,7 @@ namespace RFAToAXMAddon
 
                         // Only files matching the pattern are passed on. Each recursive call on a
                         // file path takes the File.Exists branch and adds at most 1.
-                        FileInfo[] infos = dirInfo.GetFiles(searchPattern, SearchOption.TopDirectoryOnly);
-                        foreach (FileInfo info in infos)
+                        foreach (FileInfo info in dirInfo.GetFiles(searchPattern, SearchOption.TopDirectoryOnly))
                         {
                             number += this.getConvertibleFileNumber(info.FullName, searchPattern);
                         }
@@ -337,7 +334,7 @@ namespace RFAToAXMAddon
         private void saveToA360CheckBoxCheckedChanged(object sender, EventArgs e)
         {
             // The sender is compared, so only this checkbox updates the flag.
-            if ((sender as CheckBox) == m_saveToA360CheckBox)
+            if (sender == m_saveToA360CheckBox)
             {
                 saveToA360 = m_saveToA360CheckBox.Checked;
             } 

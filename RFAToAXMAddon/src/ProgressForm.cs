@@ -26,8 +26,7 @@ namespace RFAToAXMAddon
             // blocks the caller until it is done.
             if (this.progressBar1.InvokeRequired)
             {
-                RFAToAXMGenerator.FileGenerateFinishDelegate del = new RFAToAXMGenerator.FileGenerateFinishDelegate(OneFileGenerateFinish);
-                this.Invoke(del);
+                this.Invoke(new RFAToAXMGenerator.FileGenerateFinishDelegate(OneFileGenerateFinish));
             }
             else
             {

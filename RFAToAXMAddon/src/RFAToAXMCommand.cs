@@ -25,8 +25,7 @@ namespace RFAToAXMAddon
         {
             // All the work is delegated to Command_IMP, so this command and SketchUpToAXMCommand
             // run exactly the same flow.
-            Command_IMP cmd = new Command_IMP();
-            return cmd.Execute(commandData, ref message, elements);
+            return new Command_IMP().Execute(commandData, ref message, elements);
         }
 
         #endregion

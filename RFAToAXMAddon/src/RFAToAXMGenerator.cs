@@ -152,9 +152,7 @@ namespace RFAToAXMAddon
                 return GeneratorResult.NotSupported;
             }
 
-            GeneratorResult conversionResult = GeneratorResult.Success;
-
-            conversionResult = ExportRfaFile(doc, filePath, outputPath);
+            GeneratorResult conversionResult = ExportRfaFile(doc, filePath, outputPath);
 
             //Add to log
             if (conversionResult == GeneratorResult.Fail || conversionResult == GeneratorResult.NONE || conversionResult == GeneratorResult.PartiallySuccess)
@@ -222,7 +220,7 @@ namespace RFAToAXMAddon
                     {
                         // The recursive flag is passed down, so each level checks it.
                         Generator_Imp(doc, Path.Combine(rfaPath, subDir.Name), Path.Combine(outputPath, subDir.Name), recursive);
-                        if (canceled) return string.Empty; ;
+                        if (canceled) return string.Empty;
                     }
                 }
             }

@@ -69,8 +69,7 @@ namespace RFAToAXMAddon
             {
                 StreamWriter sw = new StreamWriter(getPath(), false);
                 sw.WriteLine("RESULT");
-                string resultString = "Conversion from RFA to AXMF is ";
-                sw.WriteLine(resultString + getResultString());
+                sw.WriteLine("Conversion from RFA to AXMF is " + getResultString());
                 sw.WriteLine();
 
                 sw.WriteLine("DETAIL INFO");

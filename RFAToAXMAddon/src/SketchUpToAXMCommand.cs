@@ -21,8 +21,7 @@ namespace RFAToAXMAddon
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
             // Same entry point as RFAToAXMCommand. Nothing here is specific to SketchUp.
-            Command_IMP cmd = new Command_IMP();
-            return cmd.Execute(commandData, ref message, elements);
+            return new Command_IMP().Execute(commandData, ref message, elements);
         }
 
         #endregion
