@@ -439,10 +439,10 @@ namespace Autodesk.Revit.Nitrogen
             {
                 return null;
             }
-            string query = SignUrl(adServiceUI, url, method, param, ParsingMode.Url);
+            string authorization = SignUrl(adServiceUI, url, method, param, ParsingMode.Url);
 
             HttpWebRequest request = HttpWebRequest.Create(GetUrlWithParameter(url, param)) as HttpWebRequest;
-            request.Headers["Authorization"] = query;
+            request.Headers["Authorization"] = authorization;
 
             switch (method)
             {
