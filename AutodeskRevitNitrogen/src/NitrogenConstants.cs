@@ -261,8 +261,7 @@ namespace Autodesk.Revit.Nitrogen
             XmlSerializer deserializer = new XmlSerializer(typeof(Response));
             // Throws if the response body is not XML of the Response type, including an empty
             // body.
-            Response realResponse = (Response)deserializer.Deserialize(response.GetResponseStream());
-            storageResponse.Response = realResponse;
+            storageResponse.Response = (Response)deserializer.Deserialize(response.GetResponseStream());
 
             return storageResponse;
         }

@@ -52,7 +52,6 @@ namespace Autodesk.Revit.Nitrogen
 
             try
             {
-                string url = NitrogenRestClient.GetStoredItemUrl(StorageItemType.Folder, userId, serviceId, folderId, null);
                 StorageResponse response = NitrogenRestClient.List(adServiceUI, userId, serviceId, folderId);
                 if (bFindFolder)
                 {
