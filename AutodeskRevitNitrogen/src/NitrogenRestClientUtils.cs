@@ -46,21 +46,21 @@ namespace Autodesk.Revit.Nitrogen
             fileOrFolderId = null;
             return false;
         }
-        private static bool FindFolderOrFile(string folderName, AdWebServicesBaseUI adServiceUI, string userId, string serviceId, string folderId, bool bFindFolder, out string folderIdToFind)
+        private static bool FindFolderOrFile(string itemName, AdWebServicesBaseUI adServiceUI, string userId, string serviceId, string folderId, bool bFindFolder, out string itemIdToFind)
         {
-            folderIdToFind = null;
+            itemIdToFind = null;
 
             try
             {
                 StorageResponse response = NitrogenRestClient.List(adServiceUI, userId, serviceId, folderId);
                 if (bFindFolder)
                 {
-                    if (!NitrogenRestClient.IsFolderExisted(folderName, response, out folderIdToFind))
+                    if (!NitrogenRestClient.IsFolderExisted(itemName, response, out itemIdToFind))
                         return false;
                 }
                 else
                 {
-                    if (!NitrogenRestClient.IsFileExisted(folderName, response, out folderIdToFind))
+                    if (!NitrogenRestClient.IsFileExisted(itemName, response, out itemIdToFind))
                         return false;
                 }
             }
@@ -68,7 +68,7 @@ namespace Autodesk.Revit.Nitrogen
             {
                 return false;
             }
-            if (folderIdToFind == null)
+            if (itemIdToFind == null)
                 return false;
             return true;
         }
