@@ -134,7 +134,7 @@ namespace Autodesk.Revit.Nitrogen
             request.Method = "POST";
             request.KeepAlive = true;
             // -1 means no timeout, so a slow upload waits as long as the connection stays open.
-            request.Timeout = -1;
+            request.Timeout = System.Threading.Timeout.Infinite;
             // With Expect100Continue off the body is sent right away, without waiting for the
             // server's 100 Continue reply first.
             request.ServicePoint.Expect100Continue = false;
@@ -195,7 +195,7 @@ namespace Autodesk.Revit.Nitrogen
             request.ContentType = "multipart/form-data; boundary=" + boundary;
             request.Method = "PUT";
             request.KeepAlive = true;
-            request.Timeout = -1;
+            request.Timeout = System.Threading.Timeout.Infinite;
             request.ServicePoint.Expect100Continue = false;
             request.AllowWriteStreamBuffering = false;
 
@@ -234,7 +234,7 @@ namespace Autodesk.Revit.Nitrogen
         {
             string url = GetStoredItemUrl(StorageItemType.File, userId, serviceId, folderId, null);
             HttpWebRequest request = CreateWebRequest(adServiceUI, url, HttpMethod.Post);
-            request.Headers.Add("x-ads-name", System.Web.HttpUtility.UrlEncode(fileName));
+            request.Headers.Add(NitrogenConstants.X_ADS_NAME, System.Web.HttpUtility.UrlEncode(fileName));
 
             request.KeepAlive = true;
             return HandleRequest(ref request);
