@@ -44,11 +44,11 @@ namespace MaterialWrapper
             APIMaterialData data;
             if (!WSMAPI.APIGetMaterialDataReadOnly(historyId, materialId, out data))
             {
-                Module1.Log(logger, "CreateRevitMaterial: can't read material " + materialId + " of history " + historyId, false);
+                MaterialUtils.Log(logger, "CreateRevitMaterial: can't read material " + materialId + " of history " + historyId, false);
                 return ElementId.InvalidElementId;
             }
 
-            string name = formitPrefix + Module1.RemovePrefix(data.sName, formitPrefix);
+            string name = formitPrefix + MaterialUtils.RemovePrefix(data.sName, formitPrefix);
             Color color = new Color(data.nRed, data.nGreen, data.nBlue);
             int transparency = (int)Math.Round(data.dTransparency * 100);
             var key = Tuple.Create(doc, name + "|" + data.nRed + "," + data.nGreen + "," + data.nBlue + "|" + transparency);
@@ -62,7 +62,7 @@ namespace MaterialWrapper
             // colour and transparency are the same.
             foreach (Material existing in new FilteredElementCollector(doc).OfClass(typeof(Material)))
             {
-                if (Module1.StringsEqual(Module1.StripNumberSuffix(existing.Name), name, true) && SameColor(existing.Color, color) && existing.Transparency == transparency)
+                if (MaterialUtils.StringsEqual(MaterialUtils.StripNumberSuffix(existing.Name), name, true) && SameColor(existing.Color, color) && existing.Transparency == transparency)
                 {
                     s_materialCache[key] = existing.Id;
                     return existing.Id;
@@ -71,7 +71,7 @@ namespace MaterialWrapper
 
             // Otherwise a new material gets the first free name: "FormIt-Brick", "FormIt-Brick(2)"...
             string uniqueName = name;
-            for (int n = 2; Module1.FindMaterialByName(doc, uniqueName) != ElementId.InvalidElementId; ++n)
+            for (int n = 2; MaterialUtils.FindMaterialByName(doc, uniqueName) != ElementId.InvalidElementId; ++n)
             {
                 uniqueName = name + "(" + n + ")";
             }
@@ -90,7 +90,7 @@ namespace MaterialWrapper
         public static ElementId GetOrCreateDefaultMaterial(Document projectDoc, Document familyDoc, StreamWriter logger)
         {
             Document doc = familyDoc ?? projectDoc;
-            ElementId id = Module1.FindMaterialByName(doc, formitDefaultName);
+            ElementId id = MaterialUtils.FindMaterialByName(doc, formitDefaultName);
             if (id != ElementId.InvalidElementId)
             {
                 return id;
@@ -104,10 +104,10 @@ namespace MaterialWrapper
         /// </summary>
         public static void PaintFamilyInstance(Document doc, FamilyInstance familyInstance, ElementId materialId)
         {
-            Module1.EnsureInstanceGeometry(familyInstance);
+            MaterialUtils.EnsureInstanceGeometry(familyInstance);
             foreach (GeometryObject geomObj in GetSolids(familyInstance))
             {
-                Module1.PaintDefaultFaces(doc, familyInstance, geomObj, materialId);
+                MaterialUtils.PaintDefaultFaces(doc, familyInstance, geomObj, materialId);
             }
         }
 
@@ -117,10 +117,10 @@ namespace MaterialWrapper
         /// </summary>
         public static void RemovePaint(Document doc, FamilyInstance familyInstance)
         {
-            Module1.EnsureInstanceGeometry(familyInstance);
+            MaterialUtils.EnsureInstanceGeometry(familyInstance);
             foreach (GeometryObject geomObj in GetSolids(familyInstance))
             {
-                Module1.RemoveFormItPaint(doc, familyInstance, geomObj);
+                MaterialUtils.RemoveFormItPaint(doc, familyInstance, geomObj);
             }
         }
 
@@ -171,7 +171,7 @@ namespace MaterialWrapper
                 material.Transparency = transparency;
 
                 Visual.Asset genericAsset = doc.Application.GetAssets(Visual.AssetType.Appearance).First(a => a.Name == "Generic");
-                AppearanceAssetElement assetElement = Module1.CreateOrUpdateAppearanceAsset(doc, name, genericAsset);
+                AppearanceAssetElement assetElement = MaterialUtils.CreateOrUpdateAppearanceAsset(doc, name, genericAsset);
                 using (Visual.AppearanceAssetEditScope editScope = new Visual.AppearanceAssetEditScope(doc))
                 {
                     Visual.Asset asset = editScope.Start(assetElement.Id);
@@ -185,7 +185,7 @@ namespace MaterialWrapper
             }
             catch (Exception e)
             {
-                Module1.Log(logger, "CreateMaterial " + name + ": " + e.Message, false);
+                MaterialUtils.Log(logger, "CreateMaterial " + name + ": " + e.Message, false);
                 if (t != null && t.HasStarted())
                 {
                     t.RollBack();

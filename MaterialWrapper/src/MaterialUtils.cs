@@ -5,7 +5,7 @@ using Visual = Autodesk.Revit.DB.Visual;
 
 namespace MaterialWrapper
 {
-    internal class Module1
+    internal class MaterialUtils
     {
         internal static void EnsureInstanceGeometry(FamilyInstance famInst)
         {
