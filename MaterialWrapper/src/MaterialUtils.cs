@@ -71,7 +71,7 @@ namespace MaterialWrapper
         {
             // An id of -1 counts as default because it is read as a face with no material
             // assigned. For any other id that is not a material, the result is false.
-            bool bLibraryMaterial = (nMaterialElementId == -1);
+            bool bDefaultMaterial = (nMaterialElementId == -1);
             Material rvtMat = doc.GetElement(new ElementId(nMaterialElementId)) as Material;
 
             if (null != rvtMat)
@@ -79,10 +79,10 @@ namespace MaterialWrapper
                 string formitDefaultName = "FormIt Default";
                 // Only a case-insensitive exact match on this name counts, so "FormIt Default(2)"
                 // does not.
-                bLibraryMaterial = (0 == string.Compare(rvtMat.Name, formitDefaultName, true));
+                bDefaultMaterial = (0 == string.Compare(rvtMat.Name, formitDefaultName, true));
             }
 
-            return bLibraryMaterial;
+            return bDefaultMaterial;
         }
 
         internal static bool PaintDefaultFaces(Document doc, FamilyInstance famInst, GeometryObject geomObj, ElementId materialElementId)
@@ -115,7 +115,7 @@ namespace MaterialWrapper
 
         internal static bool IsFormItMaterial(Document doc, int nMaterialElementId)
         {
-            bool bLibraryMaterial = (nMaterialElementId == -1);
+            bool bFormItMaterial = (nMaterialElementId == -1);
             Material rvtMat = doc.GetElement(new ElementId(nMaterialElementId)) as Material;
 
             if (null != rvtMat)
@@ -124,10 +124,10 @@ namespace MaterialWrapper
                 string formitDefaultName = "FormIt Default";
                 // This is wider than IsDefaultMaterial, because any name starting with the prefix
                 // also counts.
-                bLibraryMaterial = (0 == string.Compare(rvtMat.Name, formitDefaultName, true)) || rvtMat.Name.StartsWith(formitPrefix, StringComparison.OrdinalIgnoreCase);
+                bFormItMaterial = (0 == string.Compare(rvtMat.Name, formitDefaultName, true)) || rvtMat.Name.StartsWith(formitPrefix, StringComparison.OrdinalIgnoreCase);
             }
 
-            return bLibraryMaterial;
+            return bFormItMaterial;
         }
 
         internal static bool RemoveFormItPaint(Document doc, FamilyInstance famInst, GeometryObject geomObj)
