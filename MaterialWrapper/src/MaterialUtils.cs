@@ -89,11 +89,11 @@ namespace MaterialWrapper
         {
             // The return value is true whenever the geometry is a solid, even if no face was
             // painted. Callers use it to tell whether a solid was processed.
-            bool bRevertStaticToInstance = false;
+            bool bSolidProcessed = false;
             Solid solid = geomObj as Solid;
             if (solid != null)
             {
-                bRevertStaticToInstance = true;
+                bSolidProcessed = true;
                 foreach (Face face in solid.Faces)
                 {
                     if (IsDefaultMaterial(doc, face.MaterialElementId.IntegerValue))
@@ -110,7 +110,7 @@ namespace MaterialWrapper
                     }
                 }
             }
-            return bRevertStaticToInstance;
+            return bSolidProcessed;
         }
 
         internal static bool IsFormItMaterial(Document doc, int nMaterialElementId)
@@ -132,11 +132,11 @@ namespace MaterialWrapper
 
         internal static bool RemoveFormItPaint(Document doc, FamilyInstance famInst, GeometryObject geomObj)
         {
-            bool bRevertStaticToInstance = false;
+            bool bSolidProcessed = false;
             Solid solid = geomObj as Solid;
             if (solid != null)
             {
-                bRevertStaticToInstance = true;
+                bSolidProcessed = true;
                 foreach (Face face in solid.Faces)
                 {
                     if (IsFormItMaterial(doc, face.MaterialElementId.IntegerValue))
@@ -153,7 +153,7 @@ namespace MaterialWrapper
                     }
                 }
             }
-            return bRevertStaticToInstance;
+            return bSolidProcessed;
         }
 
         internal static string GetAssetLibraryPath(string root, string version)
