@@ -230,8 +230,7 @@ namespace MaterialWrapper
             // extension and the same embedded checksum.
             if (HaveSameImageExtension(s1, s2))
             {
-                string s2Tail = GetImageChecksum(s2);
-                return (0 == string.Compare(GetImageChecksum(s1), s2Tail, true));
+                return (0 == string.Compare(GetImageChecksum(s1), GetImageChecksum(s2), true));
             }
             return false;
         }
@@ -418,9 +417,8 @@ namespace MaterialWrapper
 
             for (int i = 0; i < a.Size; ++i)
             {
-                Visual.AssetProperty pDoc;
                 Visual.AssetProperty p = a[i];
-                pDoc = aDoc[i];
+                Visual.AssetProperty pDoc = aDoc[i];
 
                 if (p.Type != pDoc.Type)
                     return false;
@@ -438,10 +436,9 @@ namespace MaterialWrapper
 
         internal static AppearanceAssetElement CreateOrUpdateAppearanceAsset(Document doc, string name, Visual.Asset asset)
         {
-            AppearanceAssetElement appAsset;
             // An asset element with the same name is overwritten in place, so the caller's name
             // decides reuse, not the result of AssetsMatch.
-            appAsset = AppearanceAssetElement.GetAppearanceAssetElementByName(doc, name);
+            AppearanceAssetElement appAsset = AppearanceAssetElement.GetAppearanceAssetElementByName(doc, name);
             if (null != appAsset)
             {
                 appAsset.SetRenderingAsset(asset);
