@@ -105,7 +105,7 @@ namespace MaterialWrapper
         public static void PaintFamilyInstance(Document doc, FamilyInstance familyInstance, ElementId materialId)
         {
             MaterialUtils.EnsureInstanceGeometry(familyInstance);
-            foreach (GeometryObject geomObj in GetSolids(familyInstance))
+            foreach (GeometryObject geomObj in GetGeometryObjects(familyInstance))
             {
                 MaterialUtils.PaintDefaultFaces(doc, familyInstance, geomObj, materialId);
             }
@@ -118,7 +118,7 @@ namespace MaterialWrapper
         public static void RemovePaint(Document doc, FamilyInstance familyInstance)
         {
             MaterialUtils.EnsureInstanceGeometry(familyInstance);
-            foreach (GeometryObject geomObj in GetSolids(familyInstance))
+            foreach (GeometryObject geomObj in GetGeometryObjects(familyInstance))
             {
                 MaterialUtils.RemoveFormItPaint(doc, familyInstance, geomObj);
             }
@@ -137,7 +137,7 @@ namespace MaterialWrapper
             return c1 != null && c1.IsValid && c1.Red == c2.Red && c1.Green == c2.Green && c1.Blue == c2.Blue;
         }
 
-        private static IEnumerable<GeometryObject> GetSolids(FamilyInstance familyInstance)
+        private static IEnumerable<GeometryObject> GetGeometryObjects(FamilyInstance familyInstance)
         {
             foreach (GeometryObject geomObj in familyInstance.get_Geometry(new Options()))
             {
