@@ -34,10 +34,10 @@ namespace Autodesk.Revit.Nitrogen
     public class NitrogenRestClient
     {
         static string CONSUMERKEY_STAGING;
-        static string CONSUMERSECRET_STAGING;
+        static string CONSUMERSECRETE_STAGING;
 
         static string CONSUMERKEY;
-        static string CONSUMERSECRET;
+        static string CONSUMERSECRETE;
 
         /// <summary>
         /// Always false, so every URL is built on ProductionStorageLocation and signed with the
@@ -52,12 +52,12 @@ namespace Autodesk.Revit.Nitrogen
         /// Must run before any request, since SignUrl reads these statics and they stay null until
         /// this is called.
         /// </summary>
-        public static void initialize(string stagingConsumerKey, string stagingConsumerSecret, string consumerKey, string consumerSecret)
+        public static void initialize(string stagingConsumerKey, string stagingConsumerSecret, string consumerKey, string consumerSecretkey)
         {
             CONSUMERKEY = consumerKey;
-            CONSUMERSECRET = consumerSecret;
+            CONSUMERSECRETE = consumerSecretkey;
             CONSUMERKEY_STAGING = stagingConsumerKey;
-            CONSUMERSECRET_STAGING = stagingConsumerSecret;
+            CONSUMERSECRETE_STAGING = stagingConsumerSecret;
             NitrogenConstants.ProductionStorageLocation = Environment.GetEnvironmentVariable("NITROGEN_STORAGE_LOCATION") ?? NitrogenConstants.ProductionStorageLocation;
         }
 
@@ -424,7 +424,7 @@ namespace Autodesk.Revit.Nitrogen
             
 
             System.String key = (IsUsingStaging() ? CONSUMERKEY_STAGING : CONSUMERKEY);
-            System.String secret = (IsUsingStaging() ? CONSUMERSECRET_STAGING : CONSUMERSECRET);
+            System.String secret = (IsUsingStaging() ? CONSUMERSECRETE_STAGING : CONSUMERSECRETE);
             // The signature covers the URL and parameters, so the request has to be sent to the
             // same URL with the same parameters, which CreateWebRequest does.
             return adServiceUI.SignRequest(url, param, method, mode, key, secret);
