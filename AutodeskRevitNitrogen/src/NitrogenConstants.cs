@@ -134,7 +134,7 @@ namespace Autodesk.Revit.Nitrogen
             request.Method = "POST";
             request.KeepAlive = true;
             // -1 means no timeout, so a slow upload waits as long as the connection stays open.
-            request.Timeout = -1;
+            request.Timeout = System.Threading.Timeout.Infinite;
             // With Expect100Continue off the body is sent right away, without waiting for the
             // server's 100 Continue reply first.
             request.ServicePoint.Expect100Continue = false;
@@ -195,7 +195,7 @@ namespace Autodesk.Revit.Nitrogen
             request.ContentType = "multipart/form-data; boundary=" + boundary;
             request.Method = "PUT";
             request.KeepAlive = true;
-            request.Timeout = -1;
+            request.Timeout = System.Threading.Timeout.Infinite;
             request.ServicePoint.Expect100Continue = false;
             request.AllowWriteStreamBuffering = false;
 
@@ -234,7 +234,7 @@ namespace Autodesk.Revit.Nitrogen
         {
             string url = GetStoredItemUrl(StorageItemType.File, userId, serviceId, folderId, null);
             HttpWebRequest request = CreateWebRequest(adServiceUI, url, HttpMethod.Post);
-            request.Headers.Add("x-ads-name", System.Web.HttpUtility.UrlEncode(fileName));
+            request.Headers.Add(NitrogenConstants.X_ADS_NAME, System.Web.HttpUtility.UrlEncode(fileName));
 
             request.KeepAlive = true;
             return HandleRequest(ref request);
@@ -261,8 +261,7 @@ namespace Autodesk.Revit.Nitrogen
             XmlSerializer deserializer = new XmlSerializer(typeof(Response));
             // Throws if the response body is not XML of the Response type, including an empty
             // body.
-            Response realResponse = (Response)deserializer.Deserialize(response.GetResponseStream());
-            storageResponse.Response = realResponse;
+            storageResponse.Response = (Response)deserializer.Deserialize(response.GetResponseStream());
 
             return storageResponse;
         }
@@ -439,10 +438,10 @@ namespace Autodesk.Revit.Nitrogen
             {
                 return null;
             }
-            string query = SignUrl(adServiceUI, url, method, param, ParsingMode.Url);
+            string authorization = SignUrl(adServiceUI, url, method, param, ParsingMode.Url);
 
             HttpWebRequest request = HttpWebRequest.Create(GetUrlWithParameter(url, param)) as HttpWebRequest;
-            request.Headers["Authorization"] = query;
+            request.Headers["Authorization"] = authorization;
 
             switch (method)
             {

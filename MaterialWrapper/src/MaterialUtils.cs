@@ -5,7 +5,7 @@ using Visual = Autodesk.Revit.DB.Visual;
 
 namespace MaterialWrapper
 {
-    internal class Module1
+    internal class MaterialUtils
     {
         internal static void EnsureInstanceGeometry(FamilyInstance famInst)
         {
@@ -71,7 +71,7 @@ namespace MaterialWrapper
         {
             // An id of -1 counts as default because it is read as a face with no material
             // assigned. For any other id that is not a material, the result is false.
-            bool bLibraryMaterial = (nMaterialElementId == -1);
+            bool bDefaultMaterial = (nMaterialElementId == -1);
             Material rvtMat = doc.GetElement(new ElementId(nMaterialElementId)) as Material;
 
             if (null != rvtMat)
@@ -79,21 +79,21 @@ namespace MaterialWrapper
                 string formitDefaultName = "FormIt Default";
                 // Only a case-insensitive exact match on this name counts, so "FormIt Default(2)"
                 // does not.
-                bLibraryMaterial = (0 == string.Compare(rvtMat.Name, formitDefaultName, true));
+                bDefaultMaterial = (0 == string.Compare(rvtMat.Name, formitDefaultName, true));
             }
 
-            return bLibraryMaterial;
+            return bDefaultMaterial;
         }
 
         internal static bool PaintDefaultFaces(Document doc, FamilyInstance famInst, GeometryObject geomObj, ElementId materialElementId)
         {
             // The return value is true whenever the geometry is a solid, even if no face was
             // painted. Callers use it to tell whether a solid was processed.
-            bool bRevertStaticToInstance = false;
+            bool bSolidProcessed = false;
             Solid solid = geomObj as Solid;
             if (solid != null)
             {
-                bRevertStaticToInstance = true;
+                bSolidProcessed = true;
                 foreach (Face face in solid.Faces)
                 {
                     if (IsDefaultMaterial(doc, face.MaterialElementId.IntegerValue))
@@ -110,12 +110,12 @@ namespace MaterialWrapper
                     }
                 }
             }
-            return bRevertStaticToInstance;
+            return bSolidProcessed;
         }
 
         internal static bool IsFormItMaterial(Document doc, int nMaterialElementId)
         {
-            bool bLibraryMaterial = (nMaterialElementId == -1);
+            bool bFormItMaterial = (nMaterialElementId == -1);
             Material rvtMat = doc.GetElement(new ElementId(nMaterialElementId)) as Material;
 
             if (null != rvtMat)
@@ -124,19 +124,19 @@ namespace MaterialWrapper
                 string formitDefaultName = "FormIt Default";
                 // This is wider than IsDefaultMaterial, because any name starting with the prefix
                 // also counts.
-                bLibraryMaterial = (0 == string.Compare(rvtMat.Name, formitDefaultName, true)) || rvtMat.Name.StartsWith(formitPrefix, StringComparison.OrdinalIgnoreCase);
+                bFormItMaterial = (0 == string.Compare(rvtMat.Name, formitDefaultName, true)) || rvtMat.Name.StartsWith(formitPrefix, StringComparison.OrdinalIgnoreCase);
             }
 
-            return bLibraryMaterial;
+            return bFormItMaterial;
         }
 
         internal static bool RemoveFormItPaint(Document doc, FamilyInstance famInst, GeometryObject geomObj)
         {
-            bool bRevertStaticToInstance = false;
+            bool bSolidProcessed = false;
             Solid solid = geomObj as Solid;
             if (solid != null)
             {
-                bRevertStaticToInstance = true;
+                bSolidProcessed = true;
                 foreach (Face face in solid.Faces)
                 {
                     if (IsFormItMaterial(doc, face.MaterialElementId.IntegerValue))
@@ -153,7 +153,7 @@ namespace MaterialWrapper
                     }
                 }
             }
-            return bRevertStaticToInstance;
+            return bSolidProcessed;
         }
 
         internal static string GetAssetLibraryPath(string root, string version)
@@ -230,8 +230,7 @@ namespace MaterialWrapper
             // extension and the same embedded checksum.
             if (HaveSameImageExtension(s1, s2))
             {
-                string s2Tail = GetImageChecksum(s2);
-                return (0 == string.Compare(GetImageChecksum(s1), s2Tail, true));
+                return (0 == string.Compare(GetImageChecksum(s1), GetImageChecksum(s2), true));
             }
             return false;
         }
@@ -418,9 +417,8 @@ namespace MaterialWrapper
 
             for (int i = 0; i < a.Size; ++i)
             {
-                Visual.AssetProperty pDoc;
                 Visual.AssetProperty p = a[i];
-                pDoc = aDoc[i];
+                Visual.AssetProperty pDoc = aDoc[i];
 
                 if (p.Type != pDoc.Type)
                     return false;
@@ -438,10 +436,9 @@ namespace MaterialWrapper
 
         internal static AppearanceAssetElement CreateOrUpdateAppearanceAsset(Document doc, string name, Visual.Asset asset)
         {
-            AppearanceAssetElement appAsset;
             // An asset element with the same name is overwritten in place, so the caller's name
             // decides reuse, not the result of AssetsMatch.
-            appAsset = AppearanceAssetElement.GetAppearanceAssetElementByName(doc, name);
+            AppearanceAssetElement appAsset = AppearanceAssetElement.GetAppearanceAssetElementByName(doc, name);
             if (null != appAsset)
             {
                 appAsset.SetRenderingAsset(asset);
