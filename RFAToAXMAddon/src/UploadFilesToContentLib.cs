@@ -70,16 +70,16 @@ namespace RFAToAXMAddon
                     return;
                 }
                 string folderId = null;
-                if (!NitrogenRestClientUtils.DoesFileOrFolderExist(formItName, AdWebServicesBaseUI.GetInstance(), "@me", "my", out folderId))
+                if (!NitrogenRestClientUtils.DoesFileOrFolderExist(formItName, AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, out folderId))
                 {
-                    NitrogenRestClientUtils.CreateFolder(formItName, AdWebServicesBaseUI.GetInstance(), "@me", "my", "@root", null, out folderId);
+                    NitrogenRestClientUtils.CreateFolder(formItName, AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, NitrogenConstants.ROOT_FOLDER, null, out folderId);
                 }
                 // The Content folder is looked up or created only when the FormIt folder id is
                 // known; otherwise contentLibFolderId stays null and Upload refuses to run.
                 if (folderId != null &&
-                    !NitrogenRestClientUtils.DoesFileOrFolderExist(formItName + "/" + contentLibName, AdWebServicesBaseUI.GetInstance(), "@me", "my", out contentLibFolderId))
+                    !NitrogenRestClientUtils.DoesFileOrFolderExist(formItName + "/" + contentLibName, AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, out contentLibFolderId))
                 {
-                    NitrogenRestClientUtils.CreateFolder(contentLibName, AdWebServicesBaseUI.GetInstance(), "@me", "my", folderId, null, out contentLibFolderId);
+                    NitrogenRestClientUtils.CreateFolder(contentLibName, AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, folderId, null, out contentLibFolderId);
                 }
             }
             catch (Exception ex)
@@ -160,8 +160,8 @@ namespace RFAToAXMAddon
                             }
                             string folderName = Path.GetFileName(folderPath);
                             string folderId = null;
-                            if (NitrogenRestClientUtils.FindFolder(folderName, AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, out folderId)
-                                || NitrogenRestClientUtils.CreateFolder(folderName, AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, null, out folderId))
+                            if (NitrogenRestClientUtils.FindFolder(folderName, AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, parentFolderId, out folderId)
+                                || NitrogenRestClientUtils.CreateFolder(folderName, AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, parentFolderId, null, out folderId))
                             {
                                 readWriterLock.EnterWriteLock();
                                 try
@@ -305,9 +305,9 @@ namespace RFAToAXMAddon
                             string fileId = null;
                             // An existing file of the same name is replaced and reported as
                             // overwritten rather than uploaded as a second copy.
-                            if (NitrogenRestClientUtils.FindFile(Path.GetFileName(filePath), AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, out fileId))
+                            if (NitrogenRestClientUtils.FindFile(Path.GetFileName(filePath), AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, parentFolderId, out fileId))
                             {
-                                var response = NitrogenRestClient.UpdateFile(AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, filePath, fileId, null);
+                                var response = NitrogenRestClient.UpdateFile(AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, parentFolderId, filePath, fileId, null);
                                 if (response.Response.Files.Length == 1)
                                 {
                                     // return overwritten file
@@ -322,7 +322,7 @@ namespace RFAToAXMAddon
                             {
                                 // A response carrying anything other than exactly one file counts
                                 // as a failure and is retried.
-                                if (NitrogenRestClient.UploadFile(AdWebServicesBaseUI.GetInstance(), "@me", "my", parentFolderId, filePath, null).Response.Files.Length != 1)
+                                if (NitrogenRestClient.UploadFile(AdWebServicesBaseUI.GetInstance(), NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, parentFolderId, filePath, null).Response.Files.Length != 1)
                                 {
                                     failedUploadFiles.AddFirst(filePath);
                                 }
