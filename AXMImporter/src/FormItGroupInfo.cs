@@ -13,7 +13,7 @@ namespace AXMImporter
         public UInt64 historyId;
         public Document familyDoc;
         public bool bIsGeneratedFromRFA;
-        public bool bIsGeneratedFromBuilinRFA;
+        public bool bIsGeneratedFromBuiltinRFA;
         public string sFamilyCategory;
         public string sFamilyReference;
         public string sFamilyType;
@@ -22,25 +22,25 @@ namespace AXMImporter
         public string m_rfaPath;
         public ElementId m_familyId;
 
-        public FormItGroupInfo(UInt64 historyId, Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuilinRFA)
-            : this(historyId, familyDoc, bIsGeneratedFromRFA, bIsGeneratedFromBuilinRFA, string.Empty, string.Empty, string.Empty, string.Empty)
+        public FormItGroupInfo(UInt64 historyId, Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuiltinRFA)
+            : this(historyId, familyDoc, bIsGeneratedFromRFA, bIsGeneratedFromBuiltinRFA, string.Empty, string.Empty, string.Empty, string.Empty)
         {
         }
 
-        public FormItGroupInfo(UInt64 historyId, Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuilinRFA,
+        public FormItGroupInfo(UInt64 historyId, Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuiltinRFA,
                                string sFamilyCategory, string sFamilyReference, string sFamilyType, string sFamilyExtraData)
-            : this(historyId, familyDoc, bIsGeneratedFromRFA, bIsGeneratedFromBuilinRFA, sFamilyCategory, sFamilyReference, sFamilyType, sFamilyExtraData, false, null, null)
+            : this(historyId, familyDoc, bIsGeneratedFromRFA, bIsGeneratedFromBuiltinRFA, sFamilyCategory, sFamilyReference, sFamilyType, sFamilyExtraData, false, null, null)
         {
         }
 
-        public FormItGroupInfo(UInt64 historyId, Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuilinRFA,
+        public FormItGroupInfo(UInt64 historyId, Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuiltinRFA,
                                string sFamilyCategory, string sFamilyReference, string sFamilyType, string sFamilyExtraData,
                                bool bSucceedToLoadBuiltinRFA, string rfaPath, ElementId familyId)
         {
             this.historyId = historyId;
             this.familyDoc = familyDoc;
             this.bIsGeneratedFromRFA = bIsGeneratedFromRFA;
-            this.bIsGeneratedFromBuilinRFA = bIsGeneratedFromBuilinRFA;
+            this.bIsGeneratedFromBuiltinRFA = bIsGeneratedFromBuiltinRFA;
             this.sFamilyCategory = sFamilyCategory;
             this.sFamilyReference = sFamilyReference;
             this.sFamilyType = sFamilyType;

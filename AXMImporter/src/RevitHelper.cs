@@ -294,14 +294,14 @@ namespace AXMImporter
             try
             {
                 bool bIsGeneratedFromRFA = false;
-                bool bIsGeneratedFromBuilinRFA = false;
+                bool bIsGeneratedFromBuiltinRFA = false;
                 string sFamilyCategory = string.Empty;
                 string sFamilyReference = string.Empty;
                 string sFamilyType = string.Empty;
                 string sFamilyExtraData = string.Empty;
 
                 // Query the group's family information
-                bool bSucceedToGetFamilyInfo = WSMAPI.APIGetRevitFamilyInformation(groupHistoryID, out bIsGeneratedFromRFA, out bIsGeneratedFromBuilinRFA,
+                bool bSucceedToGetFamilyInfo = WSMAPI.APIGetRevitFamilyInformation(groupHistoryID, out bIsGeneratedFromRFA, out bIsGeneratedFromBuiltinRFA,
                     out sFamilyCategory, out sFamilyReference, out sFamilyType, out sFamilyExtraData);
 
                 string familyTemplatePath = GetFamilyTemplatePath(sFamilyCategory, isMetric);
@@ -314,7 +314,7 @@ namespace AXMImporter
 
                 bool bSucceedToLoadBuiltinRFA = false;
                 string rfaPath = null;
-                if (bSucceedToGetFamilyInfo && bIsGeneratedFromBuilinRFA)
+                if (bSucceedToGetFamilyInfo && bIsGeneratedFromBuiltinRFA)
                 {
                     // get the rfa path of the built-in family according to its name
                     rfaPath = GetFamilyPath(sFamilyReference, isMetric);
@@ -327,7 +327,7 @@ namespace AXMImporter
                 FormItGroupInfo resultGroupInfo = new FormItGroupInfo(groupHistoryID,
                                                                         null,
                                                                         bIsGeneratedFromRFA,
-                                                                        bIsGeneratedFromBuilinRFA,
+                                                                        bIsGeneratedFromBuiltinRFA,
                                                                         sFamilyCategory,
                                                                         sFamilyReference,
                                                                         sFamilyType,
@@ -742,7 +742,7 @@ namespace AXMImporter
         //   FormItFamilyReference: FormIt tool reference name, for mass family, this will be empty string ("")
         //   FormItFamilyType: the FormIt type string. Normally we will generate the FamilyType name based on this value. However, otherwise the group bIsFromFormIt360=0, we may also use generated group name to generated the family type
         //   FormItFamilyExtraData: because Reference is not detailed enough, we have to store some extra data sometimes. It's empty if not used
-        public string CreateNewFamilyType(Autodesk.Revit.DB.Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuilinRFA,
+        public string CreateNewFamilyType(Autodesk.Revit.DB.Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuiltinRFA,
                                            string sFamilyCategory, string sFamilyReference, string sFamilyType, string sFamilyExtraData)
         {
             // Adds a new family type and returns its name. Returns an empty string when there is
@@ -793,7 +793,7 @@ namespace AXMImporter
 
                             paramName = "IsGeneratedFromBuiltinRFA";
                             ownerParam = Mgr.AddParameter(paramName, paramGroup, paramType, bIsInstance);
-                            Mgr.Set(ownerParam, bIsGeneratedFromBuilinRFA ? 1 : 0);
+                            Mgr.Set(ownerParam, bIsGeneratedFromBuiltinRFA ? 1 : 0);
 
                             paramName = "FormItFamilyReference";
                             paramType = ParameterType.Text;
@@ -900,7 +900,7 @@ namespace AXMImporter
             // An instance is hosted only when the group is built-in and its file actually loaded.
             // The family then comes from the id cached by CreateFamilyDocumentForGroup instead of
             // being loaded again.
-            Boolean bUsingHostedInstance = resultGroupInfo.bIsGeneratedFromBuilinRFA && resultGroupInfo.bSucceedToLoadBuiltinRFA;
+            Boolean bUsingHostedInstance = resultGroupInfo.bIsGeneratedFromBuiltinRFA && resultGroupInfo.bSucceedToLoadBuiltinRFA;
 
             // Create material in Revit
             Autodesk.Revit.DB.ElementId MaterialElementId = Autodesk.Revit.DB.ElementId.InvalidElementId;
@@ -1002,7 +1002,7 @@ namespace AXMImporter
 
             Autodesk.Revit.DB.Transform trans = AXMImporter_WSMUtility.ConvertWSMTransformToRevitTransform(instanceTransform);
 
-            Autodesk.Revit.DB.ElementId newInstId = CreateInstForExistingGroup(instanceParentDoc, famSymbol, resultGroupInfo.bIsGeneratedFromBuilinRFA, trans, MaterialElementId.IntegerValue);
+            Autodesk.Revit.DB.ElementId newInstId = CreateInstForExistingGroup(instanceParentDoc, famSymbol, resultGroupInfo.bIsGeneratedFromBuiltinRFA, trans, MaterialElementId.IntegerValue);
 
             if (Autodesk.Revit.DB.ElementId.InvalidElementId == newInstId)
             {

@@ -296,7 +296,7 @@ namespace AXMImporter
       /// Adds type parameters marking the family as coming from FormIt. Every step shares one
       /// transaction, so any failure rolls back all of them.
       /// </summary>
-      private void AddParametersIntoFamilyDocument(Document familyDoc,bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuilinRFA, String sFamilyCategory, String sFamilyReference, String sFamilyType, string sFamilyExtraData)
+      private void AddParametersIntoFamilyDocument(Document familyDoc,bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuiltinRFA, String sFamilyCategory, String sFamilyReference, String sFamilyType, string sFamilyExtraData)
       {
          FamilyManager familyManager = familyDoc.FamilyManager;
 
@@ -342,7 +342,7 @@ namespace AXMImporter
 
                   labelUrl = "IsGeneratedFromBuiltinRFA";
                   var pFIsGeneratedFromBuiltinRFAile = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
-                  familyManager.Set(pFIsGeneratedFromBuiltinRFAile, bIsGeneratedFromBuilinRFA?1:0);  
+                  familyManager.Set(pFIsGeneratedFromBuiltinRFAile, bIsGeneratedFromBuiltinRFA?1:0);  
 
                   labelUrl = "FormItFamilyReference";
                   paramType = ParameterType.Text;
@@ -437,7 +437,7 @@ namespace AXMImporter
                FamilySymbol fs = null;
                // A group counts as built-in only if its source was a built-in RFA and that file
                // actually opened.
-               bool bIsGeneratedFromBuiltinRFA = info.bIsGeneratedFromBuilinRFA && info.bSucceedToLoadBuiltinRFA;             
+               bool bIsGeneratedFromBuiltinRFA = info.bIsGeneratedFromBuiltinRFA && info.bSucceedToLoadBuiltinRFA;             
                
                using (Transaction transaction = new Transaction(parentDoc))
                {

@@ -57,14 +57,14 @@ namespace AXMImporter.WSMVisitor
 
           // Families built from a built-in file keep their own types, so no type or visibility
           // link is made here.
-          if (bSuccess && !formItGroupInfo.bIsGeneratedFromBuilinRFA) {
+          if (bSuccess && !formItGroupInfo.bIsGeneratedFromBuiltinRFA) {
             string familyTypeName = string.Empty;
             // One family type per instance path, so copies of a group at different paths can show
             // different geometry.
             if (!RevitHelper.TransformManager.GetFamilyTypeName(instancestr, ref familyTypeName)) {
               familyTypeName = RevitHelper.CreateNewFamilyType(groupDoc,
                                                                    formItGroupInfo.bIsGeneratedFromRFA,
-                                                                    formItGroupInfo.bIsGeneratedFromBuilinRFA,
+                                                                    formItGroupInfo.bIsGeneratedFromBuiltinRFA,
                                                                     formItGroupInfo.sFamilyCategory,
                                                                     formItGroupInfo.sFamilyReference,
                                                                     formItGroupInfo.sFamilyType,

@@ -50,7 +50,7 @@ namespace AXMImporter.WSMVisitor
             if (!RevitHelper.TransformManager.GetFamilyTypeName(instancestr, ref familyTypeName)) {
               familyTypeName = RevitHelper.CreateNewFamilyType(groupDoc,
                                                                formItGroupInfo.bIsGeneratedFromRFA,
-                                                               formItGroupInfo.bIsGeneratedFromBuilinRFA,
+                                                               formItGroupInfo.bIsGeneratedFromBuiltinRFA,
                                                                formItGroupInfo.sFamilyCategory,
                                                                formItGroupInfo.sFamilyReference,
                                                                formItGroupInfo.sFamilyType,

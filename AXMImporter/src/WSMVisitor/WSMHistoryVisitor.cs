@@ -59,7 +59,7 @@ namespace AXMImporter.WSMVisitor
       // Selection of parent history - generated from group creation
       foreach (var item in instancesData) {
         // Built-in families that failed to load produce no instances and no error here.
-        if (formItGroupInfo.bIsGeneratedFromBuilinRFA) {
+        if (formItGroupInfo.bIsGeneratedFromBuiltinRFA) {
           if (formItGroupInfo.bSucceedToLoadBuiltinRFA) {
             IList<ElementId> elementIds = new List<ElementId>();
             RevitHelper.CreateBuiltinInstance(history, item.RelativeTransform, formItGroupInfo.sFamilyType, ref elementIds);
@@ -111,7 +111,7 @@ namespace AXMImporter.WSMVisitor
               parentHistoryFamilyTypeName = RevitHelper.CreateNewFamilyType(
                   parentFormItFamilyDocument,
                   parentFormItGroupInfo.bIsGeneratedFromRFA,
-                  parentFormItGroupInfo.bIsGeneratedFromBuilinRFA,
+                  parentFormItGroupInfo.bIsGeneratedFromBuiltinRFA,
                   parentFormItGroupInfo.sFamilyCategory,
                   parentFormItGroupInfo.sFamilyReference,
                   parentFormItGroupInfo.sFamilyType,
