@@ -324,11 +324,11 @@ namespace AXMImporter
                   return;
                }
 
-               string labelUrl = "IsFromFormIt360";
-               BuiltInParameterGroup bInCstmgrp = BuiltInParameterGroup.PG_IFC;
+               string paramName = "IsFromFormIt360";
+               BuiltInParameterGroup paramGroup = BuiltInParameterGroup.PG_IFC;
                bool isInstanceParam = false;
                ParameterType paramType = ParameterType.Integer;
-               var pIsFromFormIt360 = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+               var pIsFromFormIt360 = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                // The Integer parameter holds a flag, 1 meaning true.
                familyManager.Set(pIsFromFormIt360, 1);   //YES, it is true
 
@@ -336,29 +336,29 @@ namespace AXMImporter
                // leave the text parameters unset.
                if (bIsGeneratedFromRFA)
                {
-                  labelUrl = "IsGeneratedFromRFA";
-                  var pIsGeneratedFromRFA = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+                  paramName = "IsGeneratedFromRFA";
+                  var pIsGeneratedFromRFA = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                   familyManager.Set(pIsGeneratedFromRFA, bIsGeneratedFromRFA?1:0);  
 
-                  labelUrl = "IsGeneratedFromBuiltinRFA";
-                  var pFIsGeneratedFromBuiltinRFAile = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
-                  familyManager.Set(pFIsGeneratedFromBuiltinRFAile, bIsGeneratedFromBuiltinRFA?1:0);  
+                  paramName = "IsGeneratedFromBuiltinRFA";
+                  var pIsGeneratedFromBuiltinRFA = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
+                  familyManager.Set(pIsGeneratedFromBuiltinRFA, bIsGeneratedFromBuiltinRFA?1:0);  
 
-                  labelUrl = "FormItFamilyReference";
+                  paramName = "FormItFamilyReference";
                   paramType = ParameterType.Text;
-                  var pUniqueIdFFI = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+                  var pFamilyReference = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                   if (!string.IsNullOrEmpty(sFamilyReference))
-                     familyManager.Set(pUniqueIdFFI, sFamilyReference);
+                     familyManager.Set(pFamilyReference, sFamilyReference);
 
-                  labelUrl = "FormItFamilyType";
-                  var pTypeNameFFI = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+                  paramName = "FormItFamilyType";
+                  var pFamilyType = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                   if (!string.IsNullOrEmpty(sFamilyType))
-                     familyManager.Set(pTypeNameFFI, sFamilyType);
+                     familyManager.Set(pFamilyType, sFamilyType);
 
-                  labelUrl = "FormItFamilyExtraData";
-                  var pTypeDataFFI = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+                  paramName = "FormItFamilyExtraData";
+                  var pFamilyExtraData = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                   if (!string.IsNullOrEmpty(sFamilyExtraData))
-                     familyManager.Set(pTypeDataFFI, sFamilyExtraData);
+                     familyManager.Set(pFamilyExtraData, sFamilyExtraData);
                }
                transaction.Commit();
             }
