@@ -43,7 +43,7 @@ namespace AXMImporter
       /// </summary>
       public Dictionary<UInt64, ElementId> topLevelGroupInstancesMap { get; set; }
 
-      private string assemblyPathWithoutExt { get; set; }
+      private string assemblyDirectory { get; set; }
 
       
       public TranslateFormItGroups(Autodesk.Revit.ApplicationServices.Application revitApp, Document revitDoc, string familyTemplatePath, UnitMeasure unitMeasure, StreamWriter logger)
@@ -58,7 +58,7 @@ namespace AXMImporter
          this.logger = logger;
 
          string loc = typeof(TranslateFormItGroups).Assembly.Location;
-         this.assemblyPathWithoutExt = System.IO.Directory.GetParent(loc).FullName;
+         this.assemblyDirectory = System.IO.Directory.GetParent(loc).FullName;
       }
 
       private void Cleanup()
@@ -114,8 +114,7 @@ namespace AXMImporter
 
          if (count == 1)
          {
-            var arrReads = existingGroupInfos.ToArray();
-            resultGroupInfo = arrReads[0];
+            resultGroupInfo = existingGroupInfos.ToArray()[0];
             return true;
          }
 
@@ -134,8 +133,8 @@ namespace AXMImporter
          if (parentDoc == null)
             return false;
 
-         ArrayList nonOwnedEdgeIds = null;
-         if (!WSMAPI.APIGetAllNonOwnedReadOnly(groupHistoryID, out nonOwnedEdgeIds))
+         ArrayList nonOwnedObjectIds = null;
+         if (!WSMAPI.APIGetAllNonOwnedReadOnly(groupHistoryID, out nonOwnedObjectIds))
             return false;
 
          ArrayList nonOwnedEdges = new ArrayList();
@@ -227,7 +226,7 @@ namespace AXMImporter
                      
                // Solids are translated directly; non-owned edges and faces are only collected here
                // and translated together once the loop ends.
-               foreach (UInt64 id in nonOwnedEdgeIds)
+               foreach (UInt64 id in nonOwnedObjectIds)
                {
                   APIWSMConstants.APIObjectType type;
                   if (!WSMAPI.APIGetObjectTypeReadOnly(groupHistoryID, id, out type))
@@ -449,13 +448,13 @@ namespace AXMImporter
                      // chosen. With no match, fs is left at the last symbol checked.
                      if (bIsGeneratedFromBuiltinRFA)
                      {
-                        bool bTypeFounded = false;
+                        bool bTypeFound = false;
                         foreach (ElementId sid in ids)
                         {
                            fs = parentDoc.GetElement(sid) as FamilySymbol;
                            if (fs.Name == info.sFamilyType)
                            {
-                              bTypeFounded = true;
+                              bTypeFound = true;
                               break;
                            }
                         }
@@ -580,7 +579,7 @@ namespace AXMImporter
                famSymbol.Activate();
                RevitAPIUtils.GetLowestLevel(parentDoc);
                // The instance is made at the origin and then moved by the full transform.
-               FamilyInstance famInstance = RevitAPIUtils.CreateFamilyInstance(parentDoc, famSymbol, newInstHostLevel, XYZ.Zero, logger, -1) as FamilyInstance;
+               FamilyInstance famInstance = RevitAPIUtils.CreateFamilyInstance(parentDoc, famSymbol, newInstHostLevel, XYZ.Zero, logger, -1);
 
                if (newInstHostLevel != null)
                {   
