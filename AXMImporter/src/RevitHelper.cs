@@ -38,7 +38,7 @@ namespace AXMImporter
         /// </summary>
         public Dictionary<ulong, ulong> HistoryToParentHistory { get; set; } = null;
 
-        // Hash key could be RAF file path, and value is a tuple for family document and ElementId
+        // Hash key could be RFA file path, and value is a tuple for family document and ElementId
         //    ElementId is the family element
         private Dictionary<String, Tuple<Document,ElementId>> LoadedRFAs { get; set; }
 
@@ -215,9 +215,9 @@ namespace AXMImporter
 
             // Check to see if this is a floor-level
             string propertyValue = null;
-            bool bAreLevelsReentrant = false;
-            bool bSucceedToGetProperties = WSMAPI.APIGetObjectPropertiesReadOnly(historyId, bodyId, out propertyValue, out bAreLevelsReentrant);
-            if (!(bSucceedToGetProperties && bAreLevelsReentrant))
+            bool bReportAreaByLevel = false;
+            bool bSucceedToGetProperties = WSMAPI.APIGetObjectPropertiesReadOnly(historyId, bodyId, out propertyValue, out bReportAreaByLevel);
+            if (!(bSucceedToGetProperties && bReportAreaByLevel))
                 return;
 
             // Get the levels associated with the object.
@@ -278,16 +278,16 @@ namespace AXMImporter
             // rebuilt.
             if( FormItGroupInfosOfHistories.ContainsKey(groupHistoryID))
             {
-                bool bNeedToRecreateBuiltinRFA = !FormItGroupInfosOfHistories[groupHistoryID].bSucceedToLoadBuiltinRFA;
+                bool bCanReuseFamilyDocument = !FormItGroupInfosOfHistories[groupHistoryID].bSucceedToLoadBuiltinRFA;
                 
-                if (!bNeedToRecreateBuiltinRFA)
+                if (!bCanReuseFamilyDocument)
                 {
                     family = parentDoc.GetElement(FormItGroupInfosOfHistories[groupHistoryID].m_familyId) as Family;
                     if (null != family)
-                        bNeedToRecreateBuiltinRFA = true;
+                        bCanReuseFamilyDocument = true;
                 }
 
-                if (bNeedToRecreateBuiltinRFA)
+                if (bCanReuseFamilyDocument)
                     return FormItGroupInfosOfHistories[groupHistoryID].familyDoc;
             }
 
@@ -431,9 +431,9 @@ namespace AXMImporter
             // We must make sure the name of family is unique among all families in one document.
             // If the family name is generated from RFA, we use the FormItTool name 
             // as the preferred name which is much better than using generated family name.
-            const String reserverDPrefix = "FormIt_";
-            String FormItPreferredPrefix = reserverDPrefix + "Group_";
-            string preferedFamilyName = string.IsNullOrEmpty(familyReference)
+            const String reservedPrefix = "FormIt_";
+            String FormItPreferredPrefix = reservedPrefix + "Group_";
+            string preferredFamilyName = string.IsNullOrEmpty(familyReference)
                 ? FormItPreferredPrefix
                 : FormItPreferredPrefix + Path.GetFileNameWithoutExtension(familyReference);
 
@@ -443,11 +443,11 @@ namespace AXMImporter
             if (isGeneratedFromRFA)
             {
                 // the unique family name must have a prefix "FormIt"
-                uniqueName = ObjectNameGenerator.Instance.getUniqueName(Doc.Title, reserverDPrefix + preferedFamilyName, false);
+                uniqueName = ObjectNameGenerator.Instance.getUniqueName(Doc.Title, reservedPrefix + preferredFamilyName, false);
             }
             else
             {
-                uniqueName = ObjectNameGenerator.Instance.getUniqueName(Doc.Title, preferedFamilyName, false);
+                uniqueName = ObjectNameGenerator.Instance.getUniqueName(Doc.Title, preferredFamilyName, false);
             }
             return uniqueName;
         }
@@ -827,7 +827,7 @@ namespace AXMImporter
                     newFamilyTypeName = newFamilyType.Name;
                     // Each type gets its own Yes/No visibility parameter named after the type.
                     // With types A and new type B, "BVisible" is 0 for A and 1 for B.
-                    string visibilityParamName = GeneratVisibilityParameterName(preferredName);
+                    string visibilityParamName = GenerateVisibilityParameterName(preferredName);
                     FamilyParameter paramVisibility = Mgr.AddParameter(visibilityParamName, BuiltInParameterGroup.PG_VISIBILITY, ParameterType.YesNo, false);
 
                     // reset all visibility parameters of this family to zero
@@ -868,7 +868,7 @@ namespace AXMImporter
         }
 
         // Visibility parameter name will contains familyType name, not the FamilyType private parameter name
-        private string GeneratVisibilityParameterName(string familyTypeName)
+        private string GenerateVisibilityParameterName(string familyTypeName)
         {
             // Must give the same format as GetVisibilityParameterNameByFamilyTypeName, because
             // callers look the parameter up by that name.
@@ -1023,7 +1023,7 @@ namespace AXMImporter
         /// Places an instance of a built-in family that was already loaded for originalHistory.
         /// Returns false, and logs, when the history has no parent entry or the placement fails.
         /// </summary>
-        public bool CreateBuiltinInstance(ulong originalHistory, APITransf3d trans, string famliyTypeName, ref IList<Autodesk.Revit.DB.ElementId> elemIds)
+        public bool CreateBuiltinInstance(ulong originalHistory, APITransf3d trans, string familyTypeName, ref IList<Autodesk.Revit.DB.ElementId> elemIds)
         {
             // make sure the original history is in the relationship map
             if( !HistoryToParentHistory.ContainsKey(originalHistory))
@@ -1047,7 +1047,7 @@ namespace AXMImporter
                     foreach (ElementId id in symbols)
                     {
                         famSymbol = instanceParentDoc.GetElement(id) as FamilySymbol;
-                        if (famSymbol.Name == famliyTypeName)
+                        if (famSymbol.Name == familyTypeName)
                         {
                             bSucceedToFindType = true;
                             break;
@@ -1058,7 +1058,7 @@ namespace AXMImporter
                         famSymbol = null;
                         Utils.log(
                                 Logger,
-                                string.Format("CreateBuiltInInstance: cannot find family type: {0}", famliyTypeName));
+                                string.Format("CreateBuiltInInstance: cannot find family type: {0}", familyTypeName));
                     }
                 }
                 catch (Exception e)
