@@ -63,13 +63,13 @@ namespace AXMImporter
 
             UnitMeasure units = reader.GetUnitMeasure();
 
-            string templatePathFromXML = null;
+            string templatePath = null;
 
             // The family template is picked by the file's units. Without a template no mass family
             // can be built, so the import stops here.
-            if (FamilyCategoryHelper.GetTemplatePath("", units, out templatePathFromXML))
+            if (FamilyCategoryHelper.GetTemplatePath("", units, out templatePath))
             {
-                m_familyTemplatePath = Path.Combine(RevitHelper.RootPath, templatePathFromXML); 
+                m_familyTemplatePath = Path.Combine(RevitHelper.RootPath, templatePath); 
             } else
             {
                 Utils.log(m_logger, "Can't find family template path for Mass(default) category");
@@ -125,10 +125,10 @@ namespace AXMImporter
                 {
                     // Each non-owned body gets its own family. Loose edges and faces are gathered
                     // instead, and each kind is batched into one shared family after the loop.
-                    Document newFamilyDoc = RevitAPIUtils.CreateFamilyDocument(revitApp, doc, m_familyTemplatePath, false, /*bCloseExisting*/ m_logger);
+                    Document newFamilyDoc = RevitAPIUtils.CreateFamilyDocument(revitApp, doc, m_familyTemplatePath, false, m_logger);
                     string newName = ObjectNameGenerator.Instance.getNonOwnedName(docTitle, m_nHistory, objectId);
-                    IList<ElementId> materialIds = new List<ElementId>();
-                    bool status2 = TranslateUtils.TranslateBody(revitApp, doc, newFamilyDoc, m_nHistory, objectId, newName, "", m_logger, ref materialIds);
+                    IList<ElementId> elementIds = new List<ElementId>();
+                    bool status2 = TranslateUtils.TranslateBody(revitApp, doc, newFamilyDoc, m_nHistory, objectId, newName, "", m_logger, ref elementIds);
                     ElementId instanceId = ElementId.InvalidElementId;
                     if (status2)
                     {
@@ -160,11 +160,11 @@ namespace AXMImporter
             }
             if (nonOwnedEdges.Count > 0)
             {
-                Document newFamilyDoc = RevitAPIUtils.CreateFamilyDocument(revitApp, doc, m_familyTemplatePath, false, /*bCloseExisting*/ m_logger);
-                IList<ElementId> materialIds = new List<ElementId>();
+                Document newFamilyDoc = RevitAPIUtils.CreateFamilyDocument(revitApp, doc, m_familyTemplatePath, false, m_logger);
+                IList<ElementId> elementIds = new List<ElementId>();
                 // Edges and faces pass a null name, so their families keep whatever name the
                 // family document carries.
-                bool status2 = TranslateUtils.TranslateNonownedEdges(revitApp, newFamilyDoc, m_nHistory, nonOwnedEdges, m_logger, ref materialIds);
+                bool status2 = TranslateUtils.TranslateNonownedEdges(revitApp, newFamilyDoc, m_nHistory, nonOwnedEdges, m_logger, ref elementIds);
                 ElementId instanceId = ElementId.InvalidElementId;
                 if (status2)
                 {
@@ -174,10 +174,10 @@ namespace AXMImporter
             }
             if (nonOwnedFaces.Count > 0)
             {
-                Document newFamilyDoc = RevitAPIUtils.CreateFamilyDocument(revitApp, doc, m_familyTemplatePath, false, /*bCloseExisting*/ m_logger);
+                Document newFamilyDoc = RevitAPIUtils.CreateFamilyDocument(revitApp, doc, m_familyTemplatePath, false, m_logger);
                 ElementId instanceId = ElementId.InvalidElementId;
-                IList<ElementId> materialIds = new List<ElementId>();
-                bool status2 = TranslateUtils.TranslateNonownedFaces(doc, newFamilyDoc, m_nHistory, nonOwnedFaces, m_logger, ref materialIds);
+                IList<ElementId> elementIds = new List<ElementId>();
+                bool status2 = TranslateUtils.TranslateNonownedFaces(doc, newFamilyDoc, m_nHistory, nonOwnedFaces, m_logger, ref elementIds);
                 if (status2)
                 {
                     instanceId = loadFamilyToDoc(doc, newFamilyDoc, refLevel.GetPlaneReference(), null, m_logger);
@@ -374,11 +374,11 @@ namespace AXMImporter
             }
 
             string properties = null;
-            bool materialIdValid = false;
-            bool status = WSMAPI.APIGetObjectPropertiesReadOnly(m_nHistory, bodyId, out properties, out materialIdValid);
-            // Levels are read only when the object's properties were read and report a valid
-            // material id.
-            if (status && materialIdValid)
+            bool reportAreaByLevel = false;
+            bool status = WSMAPI.APIGetObjectPropertiesReadOnly(m_nHistory, bodyId, out properties, out reportAreaByLevel);
+            // Levels are read only when the object's properties were read and the object reports its
+            // area by level.
+            if (status && reportAreaByLevel)
             {
                 ArrayList levelIds = new ArrayList();
                 if (WSMAPI.APIGetObjectLevelsReadOnly(m_nHistory, bodyId, levelIds) && levelIds.Count > 0)
