@@ -30,7 +30,7 @@ namespace AXMImporter
         /// <summary>
         /// The AXM file forward compatibility version
         /// </summary>
-        public ulong FileForwardCompatibiltyVersion { get; set; }
+        public ulong FileForwardCompatibilityVersion { get; set; }
 
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace AXMImporter
 
             FileMajorVersion = Reader.GetFileMajorVersion();
 
-            FileForwardCompatibiltyVersion = Reader.GetFileForwardCompatibilityVersion();
+            FileForwardCompatibilityVersion = Reader.GetFileForwardCompatibilityVersion();
 
             IsMetric = Reader.GetUnitMeasure() == UnitMeasure.Metric;
 
@@ -181,7 +181,7 @@ namespace AXMImporter
         public void StartVisit()
         {
              // Both transforms start as identity, so the main history is visited untransformed.
-             string mainPath = ConcateInstanceOfHistoryPath(string.Empty, APIWSMConstants.APIINVALID_ID, InitialHistory);
+             string mainPath = ConcatInstanceOfHistoryPath(string.Empty, APIWSMConstants.APIINVALID_ID, InitialHistory);
 
             Visit(InitialHistory, APIWSMConstants.APIINVALID_ID, mainPath, new APITransf3d(),new APITransf3d());
         }
@@ -193,9 +193,9 @@ namespace AXMImporter
         private void Visit(ulong history,ulong instanceReferredFrom, string instanceOfHistoryPath, APITransf3d parentInsTrans, APITransf3d insTrans)
         {
             bool isMainHistory = instanceReferredFrom == APIWSMConstants.APIINVALID_ID;
-            bool isReferedByGroup = Utils.IsWSMHistoryAGroupReferencedHistory(history);
+            bool isReferencedByGroup = Utils.IsWSMHistoryAGroupReferencedHistory(history);
 
-            if (!isMainHistory && !isReferedByGroup)
+            if (!isMainHistory && !isReferencedByGroup)
             {
               Utils.log(Logger,"Visiting a history which is not the main history or referenced by a group: " + history);
                 return ;
@@ -203,9 +203,9 @@ namespace AXMImporter
 
              // Histories that came from a built-in family are not walked, so their contents are
              // neither visited nor added to the transform manager.
-             if (isReferedByGroup)
+             if (isReferencedByGroup)
             {
-                 if (IsWSMHistoryGenereatedFromBuiltinRevitRFA(history))
+                 if (IsWSMHistoryGeneratedFromBuiltinRevitRFA(history))
                  {
                      return;
                  }
@@ -307,7 +307,7 @@ namespace AXMImporter
                                  continue;
                              }
 
-                             string newPath = ConcateInstanceOfHistoryPath(instanceOfHistoryPath,insId,subHistory);//Assume one instance id is corresponding to one history id
+                             string newPath = ConcatInstanceOfHistoryPath(instanceOfHistoryPath,insId,subHistory);//Assume one instance id is corresponding to one history id
                              bool isInsWSMTransTrivial = TransformManager.IsTrivial(insTransWSM);
                              // When the full placement of this instance is identity, its geometry
                              // sits in place and can act as, or reuse, a family type benchmark.
@@ -315,15 +315,15 @@ namespace AXMImporter
                              TransformManager.Add(newPath,subHistory, isFinalTransTrivialAndInstanceMayContainBenchmarkGeo);
 
                              //To see whether the instance has the same history as family type benchmark 
-                             string benchmarkPath = string.Empty;
+                             string benchmarkFamilyTypeName = string.Empty;
                              if (isFinalTransTrivialAndInstanceMayContainBenchmarkGeo)
                              {
                                  // When a trivially placed benchmark already exists for this
                                  // history, this instance reuses its family type and the
                                  // sub-history is not visited again.
-                                 if (TransformManager.FindTrivialBenchmark(subHistory, ref benchmarkPath))
+                                 if (TransformManager.FindTrivialBenchmark(subHistory, ref benchmarkFamilyTypeName))
                                  {
-                                     TransformManager.SetFamilyTypeName(newPath, benchmarkPath);
+                                     TransformManager.SetFamilyTypeName(newPath, benchmarkFamilyTypeName);
                                      insDatas.Add(new InstanceDataForCreateInstance(instanceOfHistoryPath, newPath, insId, isInsWSMTransTrivial, insTransWSM));
                                  }
                                  else
@@ -432,7 +432,7 @@ namespace AXMImporter
         /// Visits a temporary copy of the objects, transformed by finalTrans, so the source history
         /// is never changed; the copy is deleted afterwards on the paths that reach the end.
         /// </summary>
-        private void AcceptVisitObjectsWithTranslatedGeometry(ulong history, ulong instance, APITransf3d finalTrans, ArrayList objects, CallVisitor callVistor)
+        private void AcceptVisitObjectsWithTranslatedGeometry(ulong history, ulong instance, APITransf3d finalTrans, ArrayList objects, CallVisitor callVisitor)
         {
             // Empty input makes no copy and calls no visitor.
             if (objects.Count == 0)
@@ -457,7 +457,7 @@ namespace AXMImporter
             // geometry as it was.
             if (TransformManager.IsTrivial(finalTrans) || WSMAPI.APITransformObjects(cpHistory, objects, finalTrans))
             {
-                callVistor(history, cpHistory, instance, objects, oriObjects);
+                callVisitor(history, cpHistory, instance, objects, oriObjects);
             }
             else
             {
@@ -508,21 +508,21 @@ namespace AXMImporter
         #endregion
 
         /// <summary>
-        /// True only when the family information can be read and says the history relates to a
-        /// family; a failed read counts as not family-related.
+        /// True only when the family information can be read and says the history was generated
+        /// from a built-in family file; a failed read counts as not.
         /// </summary>
-        private bool IsWSMHistoryGenereatedFromBuiltinRevitRFA(ulong groupHistoryID)
+        private bool IsWSMHistoryGeneratedFromBuiltinRevitRFA(ulong groupHistoryID)
         {
-            bool isFamilyResourceRender = false;
+            bool isGeneratedFromRFA = false;
 
-            bool isFamilyRelated = false;
+            bool isGeneratedFromBuiltinRFA = false;
             string categoryName = string.Empty;
             string familyName = string.Empty;
             string typeName = string.Empty;
-            string sharedParameterFile = string.Empty;
+            string extraData = string.Empty;
 
-              return WSMAPI.APIGetRevitFamilyInformation(groupHistoryID, out isFamilyResourceRender,out isFamilyRelated,out categoryName,out familyName,out typeName,out sharedParameterFile)&&
-                isFamilyRelated;
+              return WSMAPI.APIGetRevitFamilyInformation(groupHistoryID, out isGeneratedFromRFA,out isGeneratedFromBuiltinRFA,out categoryName,out familyName,out typeName,out extraData)&&
+                isGeneratedFromBuiltinRFA;
          }
 
         /// <summary>
@@ -532,7 +532,7 @@ namespace AXMImporter
         /// <param name="instanceID">instance ID used in current history</param>
         /// <param name="historyID">current history ID</param>
         /// <returns>A unify string</returns>
-        private static string ConcateInstanceOfHistoryPath(string prePath, ulong instanceID, ulong historyID)
+        private static string ConcatInstanceOfHistoryPath(string prePath, ulong instanceID, ulong historyID)
         {
             // A null prefix is treated as empty, so the path starts at the instance part.
             if(prePath == null)

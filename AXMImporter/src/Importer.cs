@@ -42,7 +42,7 @@ namespace AXMImporter
 
                 // check version
                 if (axmParser.FileMajorVersion > APIWSMConstants.APIAXM_VERSION_WITH_FORWARD_COMPATIBILITY &&
-                    axmParser.FileForwardCompatibiltyVersion > APIWSMConstants.APIAXM_FORWARD_COMPATIBILITY_VERSION)
+                    axmParser.FileForwardCompatibilityVersion > APIWSMConstants.APIAXM_FORWARD_COMPATIBILITY_VERSION)
                 {
                     Utils.log(m_logger, "Input file is newer than newest version that AXM importer can support", false);
                     FormItAddInAnalytics.logEvent(FormItAddInAnalytics.EventCategoryTypes.ConversionProcessWarning, FormItAddInAnalytics.EventActionTypes.GetSum, "Input file is newer than newest version that AXM importer can support");
