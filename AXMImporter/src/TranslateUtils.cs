@@ -546,9 +546,9 @@ namespace AXMImporter
             // The body counts as a sphere when every face is on one sphere, or when all but one
             // face is and the remaining face is a full circle. The second case is the flat cap of
             // a hemisphere.
-            bool isFormElementSphere1 = ((foundFullCircle && numberofSphereFaces == faceIds.Count - 1));
-            bool isFormElementSphere2 = ((numberofSphereFaces == faceIds.Count));
-            if (isFormElementSphere1 || isFormElementSphere2)
+            bool isHemisphere = ((foundFullCircle && numberofSphereFaces == faceIds.Count - 1));
+            bool isFullSphere = ((numberofSphereFaces == faceIds.Count));
+            if (isHemisphere || isFullSphere)
             {
                 // a sphere of rotation
                 // X is dir to set ref plane width = min(X, Y) -> (X), max(Y->Z) -> start profile, min(Y->-Z) = end profile
@@ -580,18 +580,18 @@ namespace AXMImporter
                         arrProfile.Append(arc1.GeometryCurve.Reference);
 
                         // If it's not a full sphere... move along the path
-                        if (isFormElementSphere1)
+                        if (isHemisphere)
                         {
                             // For a hemisphere the profile is closed by the diameter line. The
                             // half turn (π) then sweeps a solid half sphere, while the open arc of
                             // a full sphere turns through 2π.
                             Line line2 = Line.CreateBound(minZ, minX);
-                            ModelCurve arc2 = familyDoc.FamilyCreate.NewModelCurve(line2, sketchPlane);
-                            arrProfile.Append(arc2.GeometryCurve.Reference);
+                            ModelCurve diameterCurve = familyDoc.FamilyCreate.NewModelCurve(line2, sketchPlane);
+                            arrProfile.Append(diameterCurve.GeometryCurve.Reference);
                         }
 
                         double startAngle = 0.0;
-                        double endAngle = (isFormElementSphere1) ? Math.PI : 2 * Math.PI;
+                        double endAngle = (isHemisphere) ? Math.PI : 2 * Math.PI;
                         // Rotate the profile to generate the sphere.
 
                         IList<Form> forms = familyDoc.FamilyCreate.NewRevolveForms(true, arrProfile, pathToRotateProfileAbout, startAngle, endAngle);
@@ -770,7 +770,7 @@ namespace AXMImporter
                     ArrayList coedgeIds2 = null;
                     AXMImporter_WSMUtility.getCoedgeIdsFromFace(historyId, connectedFace, out coedgeIds2);
 
-                    bool besFrom1 = false;
+                    bool foundStartPoint = false;
                     for (int coedgeIdx = 0; coedgeIdx < coedgeIds2.Count; coedgeIdx++)
                     {
                         UInt64 coedgeId = (UInt64)coedgeIds2[coedgeIdx];
@@ -783,7 +783,7 @@ namespace AXMImporter
                             // get the prime - this is where the sweep is applied
                             UInt64 prevCoedgeId = AXMImporter_WSMUtility.getPrevCoedge(historyId, coedgeId);
                             AXMImporter_WSMUtility.getCoedgeStartPoint(historyId, prevCoedgeId, out faceInfo.p2);
-                            besFrom1 = true;
+                            foundStartPoint = true;
                         }
                         else if (faceId2 == faceInfo.f2)
                         {
@@ -791,10 +791,10 @@ namespace AXMImporter
                             AXMImporter_WSMUtility.getCoedgeStartPoint(historyId, coedgeId, out faceInfo.p2);
                             UInt64 prevCoedgeId = AXMImporter_WSMUtility.getPrevCoedge(historyId, coedgeId);
                             AXMImporter_WSMUtility.getCoedgeStartPoint(historyId, prevCoedgeId, out faceInfo.p1);
-                            besFrom1 = true;
+                            foundStartPoint = true;
                         }
 
-                        if (besFrom1)
+                        if (foundStartPoint)
                         {
                             // got it
                             faceInfo.hasPreferredStartPoint = true;
@@ -1256,28 +1256,28 @@ namespace AXMImporter
                     // Check if edges are self intersecting in which case they cannot form an outer boundary of a solid
                     for (int edgeIdx = 0; edgeIdx < edgeIds.Count; ++edgeIdx)
                     {
-                        ArrayList edgeIdsOnEdge = null;
-                        if (!WSMAPI.APIGetObjectsByTypeReadOnly(historyId, (UInt64)edgeIds[edgeIdx], APIWSMConstants.APIObjectType.APICoedge, out edgeIdsOnEdge, true))
+                        ArrayList coedgeIdsOnEdge = null;
+                        if (!WSMAPI.APIGetObjectsByTypeReadOnly(historyId, (UInt64)edgeIds[edgeIdx], APIWSMConstants.APIObjectType.APICoedge, out coedgeIdsOnEdge, true))
                         {
                             return false;
                         }
                         // More than two coedges on one edge means a non-manifold edge, which
                         // cannot bound a solid. The shared edge map is then rebuilt face by face,
                         // and the result is built as an open shell.
-                        if (2 < edgeIdsOnEdge.Count)
+                        if (2 < coedgeIdsOnEdge.Count)
                         {
                             needToRebuildMap = true;
                             solidOuterBoundary = false;
                             break;
                         }
-                        if (2 == edgeIdsOnEdge.Count)
+                        if (2 == coedgeIdsOnEdge.Count)
                         {
                             bool direction1 = true, direction2 = true;
-                            if (!WSMAPI.APIGetCoedgeDirectionReadOnly(historyId, (UInt64)edgeIdsOnEdge[0], out direction1))
+                            if (!WSMAPI.APIGetCoedgeDirectionReadOnly(historyId, (UInt64)coedgeIdsOnEdge[0], out direction1))
                             {
                                 return false;
                             }
-                            if (!WSMAPI.APIGetCoedgeDirectionReadOnly(historyId, (UInt64)edgeIdsOnEdge[1], out direction2))
+                            if (!WSMAPI.APIGetCoedgeDirectionReadOnly(historyId, (UInt64)coedgeIdsOnEdge[1], out direction2))
                             {
                                 return false;
                             }
@@ -1294,7 +1294,7 @@ namespace AXMImporter
                         // An edge with a single coedge is a boundary edge, so the shape is open.
                         // Unlike the two cases above, the shared edge map is still valid, so there
                         // is no break and no rebuild.
-                        if (1 == edgeIdsOnEdge.Count)
+                        if (1 == coedgeIdsOnEdge.Count)
                         {
                             solidOuterBoundary = false;
                         }
