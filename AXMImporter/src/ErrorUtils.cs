@@ -76,7 +76,7 @@ public class ErrorUtils
                     ArrayList customerMsgs = s_errorMapCustomerMsgs[keyCombo];
                     string logOneErrorMsg = logID(keyCombo.Item1, keyCombo.Item2, keyCombo.Item3, " ") + ":";
 
-                    string messageOfDay = "";
+                    string combinedCustomerMsg = "";
                     int index = 0;
                     // vals, details and customerMsgs are read by the same index, so all three
                     // lists must always grow together.
@@ -85,10 +85,10 @@ public class ErrorUtils
                         string cmsg = customerMsgs[index].ToString();
                         // A newline goes in only between entries, so the first customer message
                         // has no leading blank line.
-                        if ((messageOfDay.Length > 0) && (cmsg.Length > 0))
-                            messageOfDay += "\n";
+                        if ((combinedCustomerMsg.Length > 0) && (cmsg.Length > 0))
+                            combinedCustomerMsg += "\n";
                         if (cmsg.Length > 0)
-                            messageOfDay += "* " + cmsg;
+                            combinedCustomerMsg += "* " + cmsg;
 
                         string detail = details[index++].ToString();
                         if (detail.Length > 0)
@@ -98,7 +98,7 @@ public class ErrorUtils
                     detailedMessage += logOneErrorMsg;
 
                     string customerMsg = errID(keyCombo.Item1, keyCombo.Item2, keyCombo.Item3);
-                    dialogTitle += messageOfDay + "\n" + customerMsg;
+                    dialogTitle += combinedCustomerMsg + "\n" + customerMsg;
 
                     string failureMsgStr = "";
 
@@ -107,9 +107,9 @@ public class ErrorUtils
                     if (!fcdSet) // without diagnostics, the failure lists the customer messages
                     {
                         failureMsgStr = customerMsg;
-                        if (messageOfDay.Length > 0)
+                        if (combinedCustomerMsg.Length > 0)
                         {
-                            failureMsgStr = messageOfDay + "\n" + customerMsg;
+                            failureMsgStr = combinedCustomerMsg + "\n" + customerMsg;
                         }
                     }
                     else // with diagnostics, the failure lists the detailed log messages
