@@ -38,11 +38,11 @@ namespace AXMImporter
         public string getNonOwnedName(string projectTitle, ulong nHistory, ulong nonOwnedId)
         {
             string objectName = null;
-            bool heal;
+            bool reportAreaByLevel;
 
             // The name read from the modelling history is recorded like any other, so later
             // duplicates of it get an index.
-            WSMDotNetWrapper.WSMAPI.APIGetObjectPropertiesReadOnly(nHistory, nonOwnedId, out objectName, out heal);
+            WSMDotNetWrapper.WSMAPI.APIGetObjectPropertiesReadOnly(nHistory, nonOwnedId, out objectName, out reportAreaByLevel);
 
             return getUniqueName(projectTitle, objectName, false);
         }

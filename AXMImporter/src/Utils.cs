@@ -214,12 +214,12 @@ namespace AXMImporter
 
     public static bool IsWSMHistoryAGroupReferencedHistory(UInt64 historyID)
     {
-      List<Tuple<UInt64, UInt64>> hasherGroupIDInstanceIDPairs = null;
-      if (!WSMDotNetWrapper.WSMAPI.APIGetHistoryReferencingGroupsReadOnly(historyID, out hasherGroupIDInstanceIDPairs)) {
+      List<Tuple<UInt64, UInt64>> groupIDInstanceIDPairs = null;
+      if (!WSMDotNetWrapper.WSMAPI.APIGetHistoryReferencingGroupsReadOnly(historyID, out groupIDInstanceIDPairs)) {
         return false;
       }
 
-      return hasherGroupIDInstanceIDPairs != null && hasherGroupIDInstanceIDPairs.Count > 0;
+      return groupIDInstanceIDPairs != null && groupIDInstanceIDPairs.Count > 0;
     }
 
     /// <summary>
