@@ -180,8 +180,7 @@ namespace AXMImporter
         // helper functions
         private static Autodesk.Revit.DB.Plane CreatePlaneByNormalAndOrigin(Autodesk.Revit.ApplicationServices.Application app, XYZ normal, XYZ origin)
         {
-            var plane = Autodesk.Revit.DB.Plane.CreateByNormalAndOrigin(normal, origin);
-            return plane;
+            return Autodesk.Revit.DB.Plane.CreateByNormalAndOrigin(normal, origin);
         }
 
         private static bool TranslateEdgeToLineElement(Autodesk.Revit.ApplicationServices.Application revitApp, Document familyDoc, UInt64 historyId, UInt64 edgeId, StreamWriter logger, ref IList<ElementId> elemIds)
