@@ -179,7 +179,7 @@ namespace AXMImporter
                             allInstancesSucceeded &= Success;
                             Success = true;
 
-                            bool isModifiedInsideFormIt = true;
+                            bool shouldReplaceInstance = true;
                             if (!forceReload)
                             {
                                 // Without forceReload, the instance is changed only when the flag
@@ -188,20 +188,20 @@ namespace AXMImporter
                                 var scaledOrRotatedList = instance.GetParameters(RevitHelper.GetScaledOrRotatedParameterName());
                                 if (scaledOrRotatedList.Count > 0)
                                 {
-                                    isModifiedInsideFormIt = scaledOrRotatedList[0].AsInteger() == 0;
+                                    shouldReplaceInstance = scaledOrRotatedList[0].AsInteger() == 0;
                                 }
                             }
 
-                            if (isModifiedInsideFormIt)
+                            if (shouldReplaceInstance)
                             {
-                                Autodesk.Revit.DB.Transform originalTransfrom = instance.GetTransform();
+                                Autodesk.Revit.DB.Transform originalTransform = instance.GetTransform();
 
                                 Autodesk.Revit.DB.Level originalLevel = null;
                                 // Instances at an elevation other than zero are recreated on a
                                 // level at that height rather than having their type changed.
-                                if (!Utils.almostZero(originalTransfrom.Origin.Z))
+                                if (!Utils.almostZero(originalTransform.Origin.Z))
                                 {
-                                    RevitAPIUtils.createLevelIfNotExist(doc, originalTransfrom.Origin.Z, out originalLevel);
+                                    RevitAPIUtils.createLevelIfNotExist(doc, originalTransform.Origin.Z, out originalLevel);
                                 }
 
                                 if (originalLevel != null)
@@ -230,8 +230,8 @@ namespace AXMImporter
                                             tr.Start("move Family instance");
                                             // Z is set to 0 because the level already supplies the
                                             // height; keeping it would count the elevation twice.
-                                            originalTransfrom.Origin = new Autodesk.Revit.DB.XYZ(originalTransfrom.Origin.X, originalTransfrom.Origin.Y, 0);
-                                            if (RevitAPIUtils.MoveFamilyInstance(newInstance, originalTransfrom))
+                                            originalTransform.Origin = new Autodesk.Revit.DB.XYZ(originalTransform.Origin.X, originalTransform.Origin.Y, 0);
+                                            if (RevitAPIUtils.MoveFamilyInstance(newInstance, originalTransform))
                                             {
                                                 tr.Commit();
 
