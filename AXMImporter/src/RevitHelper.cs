@@ -392,8 +392,7 @@ namespace AXMImporter
                             {
                                 t.Start("Add Scaled or Rotated instance parameter");
                                 FamilyManager FamMgr = familyDoc.FamilyManager;
-                                string ScaledOrRotatedParam = RevitHelper.GetScaledOrRotatedParameterName();
-                                FamMgr.AddParameter(ScaledOrRotatedParam, BuiltInParameterGroup.PG_GENERAL, ParameterType.YesNo, true);
+                                FamMgr.AddParameter(RevitHelper.GetScaledOrRotatedParameterName(), BuiltInParameterGroup.PG_GENERAL, ParameterType.YesNo, true);
                                 t.Commit();
                             }
                             catch (Exception e)

@@ -57,8 +57,7 @@ namespace AXMImporter
          this.topLevelGroupInstancesMap = new Dictionary<UInt64, ElementId>();
          this.logger = logger;
 
-         string loc = typeof(TranslateFormItGroups).Assembly.Location;
-         this.assemblyDirectory = System.IO.Directory.GetParent(loc).FullName;
+         this.assemblyDirectory = System.IO.Directory.GetParent(typeof(TranslateFormItGroups).Assembly.Location).FullName;
       }
 
       private void Cleanup()
