@@ -144,7 +144,7 @@ namespace AXMImporter
         /// </summary>
         public ElementId LoadFamilyToDoc(Autodesk.Revit.DB.Document familyDoc, Reference reference, String name /*could be NULL*/, StreamWriter logger)
         {
-            ElementId newFamilyId = ElementId.InvalidElementId;
+            ElementId newInstanceId = ElementId.InvalidElementId;
 
             Family newFamily = null;
             try
@@ -182,7 +182,7 @@ namespace AXMImporter
 
                             // for the generated FormItGeneratedFaceType 
                             // we need to return a type that has a geometry
-                            newFamilyId = Utils.createNewFamilyInstance(Doc, famSymbol);
+                            newInstanceId = Utils.createNewFamilyInstance(Doc, famSymbol);
                         }
                         t.Commit();
                     }
@@ -194,7 +194,7 @@ namespace AXMImporter
                 }
             }
 
-            return newFamilyId;
+            return newInstanceId;
         }
 
 
