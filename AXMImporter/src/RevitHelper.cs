@@ -38,7 +38,7 @@ namespace AXMImporter
         /// </summary>
         public Dictionary<ulong, ulong> HistoryToParentHistory { get; set; } = null;
 
-        // Hash key could be RAF file path, and value is a tuple for family document and ElementId
+        // Hash key could be RFA file path, and value is a tuple for family document and ElementId
         //    ElementId is the family element
         private Dictionary<String, Tuple<Document,ElementId>> LoadedRFAs { get; set; }
 
@@ -144,7 +144,7 @@ namespace AXMImporter
         /// </summary>
         public ElementId LoadFamilyToDoc(Autodesk.Revit.DB.Document familyDoc, Reference reference, String name /*could be NULL*/, StreamWriter logger)
         {
-            ElementId newFamilyId = ElementId.InvalidElementId;
+            ElementId newInstanceId = ElementId.InvalidElementId;
 
             Family newFamily = null;
             try
@@ -182,7 +182,7 @@ namespace AXMImporter
 
                             // for the generated FormItGeneratedFaceType 
                             // we need to return a type that has a geometry
-                            newFamilyId = Utils.createNewFamilyInstance(Doc, famSymbol);
+                            newInstanceId = Utils.createNewFamilyInstance(Doc, famSymbol);
                         }
                         t.Commit();
                     }
@@ -194,7 +194,7 @@ namespace AXMImporter
                 }
             }
 
-            return newFamilyId;
+            return newInstanceId;
         }
 
 
@@ -215,9 +215,9 @@ namespace AXMImporter
 
             // Check to see if this is a floor-level
             string propertyValue = null;
-            bool bAreLevelsReentrant = false;
-            bool bSucceedToGetProperties = WSMAPI.APIGetObjectPropertiesReadOnly(historyId, bodyId, out propertyValue, out bAreLevelsReentrant);
-            if (!(bSucceedToGetProperties && bAreLevelsReentrant))
+            bool bReportAreaByLevel = false;
+            bool bSucceedToGetProperties = WSMAPI.APIGetObjectPropertiesReadOnly(historyId, bodyId, out propertyValue, out bReportAreaByLevel);
+            if (!(bSucceedToGetProperties && bReportAreaByLevel))
                 return;
 
             // Get the levels associated with the object.
@@ -278,30 +278,30 @@ namespace AXMImporter
             // rebuilt.
             if( FormItGroupInfosOfHistories.ContainsKey(groupHistoryID))
             {
-                bool bNeedToRecreateBuiltinRFA = !FormItGroupInfosOfHistories[groupHistoryID].bSucceedToLoadBuiltinRFA;
+                bool bCanReuseFamilyDocument = !FormItGroupInfosOfHistories[groupHistoryID].bSucceedToLoadBuiltinRFA;
                 
-                if (!bNeedToRecreateBuiltinRFA)
+                if (!bCanReuseFamilyDocument)
                 {
                     family = parentDoc.GetElement(FormItGroupInfosOfHistories[groupHistoryID].m_familyId) as Family;
                     if (null != family)
-                        bNeedToRecreateBuiltinRFA = true;
+                        bCanReuseFamilyDocument = true;
                 }
 
-                if (bNeedToRecreateBuiltinRFA)
+                if (bCanReuseFamilyDocument)
                     return FormItGroupInfosOfHistories[groupHistoryID].familyDoc;
             }
 
             try
             {
                 bool bIsGeneratedFromRFA = false;
-                bool bIsGeneratedFromBuilinRFA = false;
+                bool bIsGeneratedFromBuiltinRFA = false;
                 string sFamilyCategory = string.Empty;
                 string sFamilyReference = string.Empty;
                 string sFamilyType = string.Empty;
                 string sFamilyExtraData = string.Empty;
 
                 // Query the group's family information
-                bool bSucceedToGetFamilyInfo = WSMAPI.APIGetRevitFamilyInformation(groupHistoryID, out bIsGeneratedFromRFA, out bIsGeneratedFromBuilinRFA,
+                bool bSucceedToGetFamilyInfo = WSMAPI.APIGetRevitFamilyInformation(groupHistoryID, out bIsGeneratedFromRFA, out bIsGeneratedFromBuiltinRFA,
                     out sFamilyCategory, out sFamilyReference, out sFamilyType, out sFamilyExtraData);
 
                 string familyTemplatePath = GetFamilyTemplatePath(sFamilyCategory, isMetric);
@@ -314,7 +314,7 @@ namespace AXMImporter
 
                 bool bSucceedToLoadBuiltinRFA = false;
                 string rfaPath = null;
-                if (bSucceedToGetFamilyInfo && bIsGeneratedFromBuilinRFA)
+                if (bSucceedToGetFamilyInfo && bIsGeneratedFromBuiltinRFA)
                 {
                     // get the rfa path of the built-in family according to its name
                     rfaPath = GetFamilyPath(sFamilyReference, isMetric);
@@ -327,7 +327,7 @@ namespace AXMImporter
                 FormItGroupInfo resultGroupInfo = new FormItGroupInfo(groupHistoryID,
                                                                         null,
                                                                         bIsGeneratedFromRFA,
-                                                                        bIsGeneratedFromBuilinRFA,
+                                                                        bIsGeneratedFromBuiltinRFA,
                                                                         sFamilyCategory,
                                                                         sFamilyReference,
                                                                         sFamilyType,
@@ -392,8 +392,7 @@ namespace AXMImporter
                             {
                                 t.Start("Add Scaled or Rotated instance parameter");
                                 FamilyManager FamMgr = familyDoc.FamilyManager;
-                                string ScaledOrRotatedParam = RevitHelper.GetScaledOrRotatedParameterName();
-                                FamMgr.AddParameter(ScaledOrRotatedParam, BuiltInParameterGroup.PG_GENERAL, ParameterType.YesNo, true);
+                                FamMgr.AddParameter(RevitHelper.GetScaledOrRotatedParameterName(), BuiltInParameterGroup.PG_GENERAL, ParameterType.YesNo, true);
                                 t.Commit();
                             }
                             catch (Exception e)
@@ -431,9 +430,9 @@ namespace AXMImporter
             // We must make sure the name of family is unique among all families in one document.
             // If the family name is generated from RFA, we use the FormItTool name 
             // as the preferred name which is much better than using generated family name.
-            const String reserverDPrefix = "FormIt_";
-            String FormItPreferredPrefix = reserverDPrefix + "Group_";
-            string preferedFamilyName = string.IsNullOrEmpty(familyReference)
+            const String reservedPrefix = "FormIt_";
+            String FormItPreferredPrefix = reservedPrefix + "Group_";
+            string preferredFamilyName = string.IsNullOrEmpty(familyReference)
                 ? FormItPreferredPrefix
                 : FormItPreferredPrefix + Path.GetFileNameWithoutExtension(familyReference);
 
@@ -443,11 +442,11 @@ namespace AXMImporter
             if (isGeneratedFromRFA)
             {
                 // the unique family name must have a prefix "FormIt"
-                uniqueName = ObjectNameGenerator.Instance.getUniqueName(Doc.Title, reserverDPrefix + preferedFamilyName, false);
+                uniqueName = ObjectNameGenerator.Instance.getUniqueName(Doc.Title, reservedPrefix + preferredFamilyName, false);
             }
             else
             {
-                uniqueName = ObjectNameGenerator.Instance.getUniqueName(Doc.Title, preferedFamilyName, false);
+                uniqueName = ObjectNameGenerator.Instance.getUniqueName(Doc.Title, preferredFamilyName, false);
             }
             return uniqueName;
         }
@@ -742,7 +741,7 @@ namespace AXMImporter
         //   FormItFamilyReference: FormIt tool reference name, for mass family, this will be empty string ("")
         //   FormItFamilyType: the FormIt type string. Normally we will generate the FamilyType name based on this value. However, otherwise the group bIsFromFormIt360=0, we may also use generated group name to generated the family type
         //   FormItFamilyExtraData: because Reference is not detailed enough, we have to store some extra data sometimes. It's empty if not used
-        public string CreateNewFamilyType(Autodesk.Revit.DB.Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuilinRFA,
+        public string CreateNewFamilyType(Autodesk.Revit.DB.Document familyDoc, bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuiltinRFA,
                                            string sFamilyCategory, string sFamilyReference, string sFamilyType, string sFamilyExtraData)
         {
             // Adds a new family type and returns its name. Returns an empty string when there is
@@ -793,7 +792,7 @@ namespace AXMImporter
 
                             paramName = "IsGeneratedFromBuiltinRFA";
                             ownerParam = Mgr.AddParameter(paramName, paramGroup, paramType, bIsInstance);
-                            Mgr.Set(ownerParam, bIsGeneratedFromBuilinRFA ? 1 : 0);
+                            Mgr.Set(ownerParam, bIsGeneratedFromBuiltinRFA ? 1 : 0);
 
                             paramName = "FormItFamilyReference";
                             paramType = ParameterType.Text;
@@ -827,7 +826,7 @@ namespace AXMImporter
                     newFamilyTypeName = newFamilyType.Name;
                     // Each type gets its own Yes/No visibility parameter named after the type.
                     // With types A and new type B, "BVisible" is 0 for A and 1 for B.
-                    string visibilityParamName = GeneratVisibilityParameterName(preferredName);
+                    string visibilityParamName = GenerateVisibilityParameterName(preferredName);
                     FamilyParameter paramVisibility = Mgr.AddParameter(visibilityParamName, BuiltInParameterGroup.PG_VISIBILITY, ParameterType.YesNo, false);
 
                     // reset all visibility parameters of this family to zero
@@ -868,7 +867,7 @@ namespace AXMImporter
         }
 
         // Visibility parameter name will contains familyType name, not the FamilyType private parameter name
-        private string GeneratVisibilityParameterName(string familyTypeName)
+        private string GenerateVisibilityParameterName(string familyTypeName)
         {
             // Must give the same format as GetVisibilityParameterNameByFamilyTypeName, because
             // callers look the parameter up by that name.
@@ -900,7 +899,7 @@ namespace AXMImporter
             // An instance is hosted only when the group is built-in and its file actually loaded.
             // The family then comes from the id cached by CreateFamilyDocumentForGroup instead of
             // being loaded again.
-            Boolean bUsingHostedInstance = resultGroupInfo.bIsGeneratedFromBuilinRFA && resultGroupInfo.bSucceedToLoadBuiltinRFA;
+            Boolean bUsingHostedInstance = resultGroupInfo.bIsGeneratedFromBuiltinRFA && resultGroupInfo.bSucceedToLoadBuiltinRFA;
 
             // Create material in Revit
             Autodesk.Revit.DB.ElementId MaterialElementId = Autodesk.Revit.DB.ElementId.InvalidElementId;
@@ -1002,7 +1001,7 @@ namespace AXMImporter
 
             Autodesk.Revit.DB.Transform trans = AXMImporter_WSMUtility.ConvertWSMTransformToRevitTransform(instanceTransform);
 
-            Autodesk.Revit.DB.ElementId newInstId = CreateInstForExistingGroup(instanceParentDoc, famSymbol, resultGroupInfo.bIsGeneratedFromBuilinRFA, trans, MaterialElementId.IntegerValue);
+            Autodesk.Revit.DB.ElementId newInstId = CreateInstForExistingGroup(instanceParentDoc, famSymbol, resultGroupInfo.bIsGeneratedFromBuiltinRFA, trans, MaterialElementId.IntegerValue);
 
             if (Autodesk.Revit.DB.ElementId.InvalidElementId == newInstId)
             {
@@ -1023,7 +1022,7 @@ namespace AXMImporter
         /// Places an instance of a built-in family that was already loaded for originalHistory.
         /// Returns false, and logs, when the history has no parent entry or the placement fails.
         /// </summary>
-        public bool CreateBuiltinInstance(ulong originalHistory, APITransf3d trans, string famliyTypeName, ref IList<Autodesk.Revit.DB.ElementId> elemIds)
+        public bool CreateBuiltinInstance(ulong originalHistory, APITransf3d trans, string familyTypeName, ref IList<Autodesk.Revit.DB.ElementId> elemIds)
         {
             // make sure the original history is in the relationship map
             if( !HistoryToParentHistory.ContainsKey(originalHistory))
@@ -1047,7 +1046,7 @@ namespace AXMImporter
                     foreach (ElementId id in symbols)
                     {
                         famSymbol = instanceParentDoc.GetElement(id) as FamilySymbol;
-                        if (famSymbol.Name == famliyTypeName)
+                        if (famSymbol.Name == familyTypeName)
                         {
                             bSucceedToFindType = true;
                             break;
@@ -1058,7 +1057,7 @@ namespace AXMImporter
                         famSymbol = null;
                         Utils.log(
                                 Logger,
-                                string.Format("CreateBuiltInInstance: cannot find family type: {0}", famliyTypeName));
+                                string.Format("CreateBuiltInInstance: cannot find family type: {0}", familyTypeName));
                     }
                 }
                 catch (Exception e)

@@ -43,7 +43,7 @@ namespace AXMImporter
       /// </summary>
       public Dictionary<UInt64, ElementId> topLevelGroupInstancesMap { get; set; }
 
-      private string assemblyPathWithoutExt { get; set; }
+      private string assemblyDirectory { get; set; }
 
       
       public TranslateFormItGroups(Autodesk.Revit.ApplicationServices.Application revitApp, Document revitDoc, string familyTemplatePath, UnitMeasure unitMeasure, StreamWriter logger)
@@ -57,8 +57,7 @@ namespace AXMImporter
          this.topLevelGroupInstancesMap = new Dictionary<UInt64, ElementId>();
          this.logger = logger;
 
-         string loc = typeof(TranslateFormItGroups).Assembly.Location;
-         this.assemblyPathWithoutExt = System.IO.Directory.GetParent(loc).FullName;
+         this.assemblyDirectory = System.IO.Directory.GetParent(typeof(TranslateFormItGroups).Assembly.Location).FullName;
       }
 
       private void Cleanup()
@@ -114,8 +113,7 @@ namespace AXMImporter
 
          if (count == 1)
          {
-            var arrReads = existingGroupInfos.ToArray();
-            resultGroupInfo = arrReads[0];
+            resultGroupInfo = existingGroupInfos.ToArray()[0];
             return true;
          }
 
@@ -134,8 +132,8 @@ namespace AXMImporter
          if (parentDoc == null)
             return false;
 
-         ArrayList nonOwnedEdgeIds = null;
-         if (!WSMAPI.APIGetAllNonOwnedReadOnly(groupHistoryID, out nonOwnedEdgeIds))
+         ArrayList nonOwnedObjectIds = null;
+         if (!WSMAPI.APIGetAllNonOwnedReadOnly(groupHistoryID, out nonOwnedObjectIds))
             return false;
 
          ArrayList nonOwnedEdges = new ArrayList();
@@ -227,7 +225,7 @@ namespace AXMImporter
                      
                // Solids are translated directly; non-owned edges and faces are only collected here
                // and translated together once the loop ends.
-               foreach (UInt64 id in nonOwnedEdgeIds)
+               foreach (UInt64 id in nonOwnedObjectIds)
                {
                   APIWSMConstants.APIObjectType type;
                   if (!WSMAPI.APIGetObjectTypeReadOnly(groupHistoryID, id, out type))
@@ -296,7 +294,7 @@ namespace AXMImporter
       /// Adds type parameters marking the family as coming from FormIt. Every step shares one
       /// transaction, so any failure rolls back all of them.
       /// </summary>
-      private void AddParametersIntoFamilyDocument(Document familyDoc,bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuilinRFA, String sFamilyCategory, String sFamilyReference, String sFamilyType, string sFamilyExtraData)
+      private void AddParametersIntoFamilyDocument(Document familyDoc,bool bIsGeneratedFromRFA, bool bIsGeneratedFromBuiltinRFA, String sFamilyCategory, String sFamilyReference, String sFamilyType, string sFamilyExtraData)
       {
          FamilyManager familyManager = familyDoc.FamilyManager;
 
@@ -324,11 +322,11 @@ namespace AXMImporter
                   return;
                }
 
-               string labelUrl = "IsFromFormIt360";
-               BuiltInParameterGroup bInCstmgrp = BuiltInParameterGroup.PG_IFC;
+               string paramName = "IsFromFormIt360";
+               BuiltInParameterGroup paramGroup = BuiltInParameterGroup.PG_IFC;
                bool isInstanceParam = false;
                ParameterType paramType = ParameterType.Integer;
-               var pIsFromFormIt360 = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+               var pIsFromFormIt360 = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                // The Integer parameter holds a flag, 1 meaning true.
                familyManager.Set(pIsFromFormIt360, 1);   //YES, it is true
 
@@ -336,29 +334,29 @@ namespace AXMImporter
                // leave the text parameters unset.
                if (bIsGeneratedFromRFA)
                {
-                  labelUrl = "IsGeneratedFromRFA";
-                  var pIsGeneratedFromRFA = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+                  paramName = "IsGeneratedFromRFA";
+                  var pIsGeneratedFromRFA = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                   familyManager.Set(pIsGeneratedFromRFA, bIsGeneratedFromRFA?1:0);  
 
-                  labelUrl = "IsGeneratedFromBuiltinRFA";
-                  var pFIsGeneratedFromBuiltinRFAile = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
-                  familyManager.Set(pFIsGeneratedFromBuiltinRFAile, bIsGeneratedFromBuilinRFA?1:0);  
+                  paramName = "IsGeneratedFromBuiltinRFA";
+                  var pIsGeneratedFromBuiltinRFA = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
+                  familyManager.Set(pIsGeneratedFromBuiltinRFA, bIsGeneratedFromBuiltinRFA?1:0);  
 
-                  labelUrl = "FormItFamilyReference";
+                  paramName = "FormItFamilyReference";
                   paramType = ParameterType.Text;
-                  var pUniqueIdFFI = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+                  var pFamilyReference = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                   if (!string.IsNullOrEmpty(sFamilyReference))
-                     familyManager.Set(pUniqueIdFFI, sFamilyReference);
+                     familyManager.Set(pFamilyReference, sFamilyReference);
 
-                  labelUrl = "FormItFamilyType";
-                  var pTypeNameFFI = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+                  paramName = "FormItFamilyType";
+                  var pFamilyType = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                   if (!string.IsNullOrEmpty(sFamilyType))
-                     familyManager.Set(pTypeNameFFI, sFamilyType);
+                     familyManager.Set(pFamilyType, sFamilyType);
 
-                  labelUrl = "FormItFamilyExtraData";
-                  var pTypeDataFFI = familyManager.AddParameter(labelUrl, bInCstmgrp, paramType, isInstanceParam);
+                  paramName = "FormItFamilyExtraData";
+                  var pFamilyExtraData = familyManager.AddParameter(paramName, paramGroup, paramType, isInstanceParam);
                   if (!string.IsNullOrEmpty(sFamilyExtraData))
-                     familyManager.Set(pTypeDataFFI, sFamilyExtraData);
+                     familyManager.Set(pFamilyExtraData, sFamilyExtraData);
                }
                transaction.Commit();
             }
@@ -437,7 +435,7 @@ namespace AXMImporter
                FamilySymbol fs = null;
                // A group counts as built-in only if its source was a built-in RFA and that file
                // actually opened.
-               bool bIsGeneratedFromBuiltinRFA = info.bIsGeneratedFromBuilinRFA && info.bSucceedToLoadBuiltinRFA;             
+               bool bIsGeneratedFromBuiltinRFA = info.bIsGeneratedFromBuiltinRFA && info.bSucceedToLoadBuiltinRFA;             
                
                using (Transaction transaction = new Transaction(parentDoc))
                {
@@ -449,13 +447,13 @@ namespace AXMImporter
                      // chosen. With no match, fs is left at the last symbol checked.
                      if (bIsGeneratedFromBuiltinRFA)
                      {
-                        bool bTypeFounded = false;
+                        bool bTypeFound = false;
                         foreach (ElementId sid in ids)
                         {
                            fs = parentDoc.GetElement(sid) as FamilySymbol;
                            if (fs.Name == info.sFamilyType)
                            {
-                              bTypeFounded = true;
+                              bTypeFound = true;
                               break;
                            }
                         }
@@ -580,7 +578,7 @@ namespace AXMImporter
                famSymbol.Activate();
                RevitAPIUtils.GetLowestLevel(parentDoc);
                // The instance is made at the origin and then moved by the full transform.
-               FamilyInstance famInstance = RevitAPIUtils.CreateFamilyInstance(parentDoc, famSymbol, newInstHostLevel, XYZ.Zero, logger, -1) as FamilyInstance;
+               FamilyInstance famInstance = RevitAPIUtils.CreateFamilyInstance(parentDoc, famSymbol, newInstHostLevel, XYZ.Zero, logger, -1);
 
                if (newInstHostLevel != null)
                {   
