@@ -23,10 +23,10 @@ namespace RFAToAXMAddon
 
             try
             {
-                FileSecurity rules = File.GetAccessControl(filePath);
+                FileSecurity security = File.GetAccessControl(filePath);
                 // Both explicit and inherited rules are included, with identities as SIDs so they
                 // compare directly with identity.Groups and User.Value.
-                AuthorizationRuleCollection collection = rules.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
+                AuthorizationRuleCollection collection = security.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
                 return IsAccessAllowedUnderRulesUsingIdentity(FileSystemRights.Read, collection, WindowsIdentity.GetCurrent());
             }
             catch (PlatformNotSupportedException)
@@ -50,8 +50,8 @@ namespace RFAToAXMAddon
 
             try
             {
-                DirectorySecurity rules = Directory.GetAccessControl(directoryPath);
-                AuthorizationRuleCollection collection = rules.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
+                DirectorySecurity security = Directory.GetAccessControl(directoryPath);
+                AuthorizationRuleCollection collection = security.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
                 return IsAccessAllowedUnderRulesUsingIdentity(FileSystemRights.Read, collection, WindowsIdentity.GetCurrent());
             }
             catch (PlatformNotSupportedException)
@@ -75,8 +75,8 @@ namespace RFAToAXMAddon
 
             try
             {
-                DirectorySecurity rules = Directory.GetAccessControl(directoryPath);
-                AuthorizationRuleCollection collection = rules.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
+                DirectorySecurity security = Directory.GetAccessControl(directoryPath);
+                AuthorizationRuleCollection collection = security.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
                 return IsAccessAllowedUnderRulesUsingIdentity(FileSystemRights.Write, collection, WindowsIdentity.GetCurrent());
             }
             catch (PlatformNotSupportedException)

@@ -99,7 +99,7 @@ namespace RFAToAXMAddon
             }
             return result;
         }
-        #region Local varibles
+        #region Supported categories
         /// <summary>
         /// Supported categories: mass, casework, entourage, furniture, furniture systems, parking, site, generic models, specialty equipment
         /// </summary>
@@ -751,7 +751,7 @@ namespace RFAToAXMAddon
         #endregion
 
         /// <summary>
-        /// A delegate to handle progress dialog cancel button click event
+        /// A delegate for the event raised each time one file finishes generating
         /// </summary>
         public delegate void FileGenerateFinishDelegate();
 
